@@ -470,7 +470,7 @@ public partial class MainWindow
                 text = $"{UiStrings.hmd()}{sign}{CastJson.QtyText(p.Points)}{UiStrings.hme()}{CastJson.QtyText(p.Balance)}{UiStrings.eej()}";
             }
             // Losses show as a warning toast.
-            ToastService.Show(text, p.Points >= 0d ? ToastType.Info : ToastType.Warning);
+            ToastService.Show(text, p.Points >= 0d ? ToastType.Info : ToastType.Warn);
 
             var userInfo = window.Auth?.UserInfo;
             if (userInfo != null)

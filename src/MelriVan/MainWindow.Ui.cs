@@ -495,7 +495,7 @@ public partial class MainWindow
                         }
                         else
                         {
-                            Dispatcher.BeginInvoke(() => ToastService.Show($"截图失败：{A11yTree.DebugErrorSummary(res)}", ToastType.Warning));
+                            Dispatcher.BeginInvoke(() => ToastService.Show($"截图失败：{A11yTree.DebugErrorSummary(res)}", ToastType.Warn));
                         }
                     });
                 break;
@@ -513,7 +513,7 @@ public partial class MainWindow
                         Dispatcher.BeginInvoke(() =>
                             ToastService.Show(res.Ok ? $"已发送 {raw.Length} 字符"
                                                      : $"输入失败：{A11yTree.DebugErrorSummary(res)}",
-                                              res.Ok ? ToastType.Info : ToastType.Warning));
+                                              res.Ok ? ToastType.Info : ToastType.Warn));
                     });
                 }
                 catch (Exception ex) { ToastService.Show("读取剪贴板失败: " + ex.Message, ToastType.Error); }

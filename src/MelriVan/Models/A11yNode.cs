@@ -99,7 +99,7 @@ public class A11yNode
             Depth = (int?)el.Attribute("depth") ?? 0,
             Clickable = ParseBool(el.Attribute("clickable")),
             Scrollable = ParseBool(el.Attribute("scrollable")),
-            Enabled = ParseBool(el.Attribute("enabled")),
+            Enabled = el.Attribute("enabled") == null || ParseBool(el.Attribute("enabled")),
             Checkable = ParseBool(el.Attribute("checkable")),
             Checked = ParseBool(el.Attribute("checked")),
             Focusable = ParseBool(el.Attribute("focusable")),
