@@ -9,6 +9,7 @@ using D3D9 = Vortice.Direct3D9.D3D9;
 using Format = Vortice.DXGI.Format;
 using MapFlags = Vortice.Direct3D11.MapFlags;
 using PresentFlags = Vortice.Direct3D9.PresentFlags;
+using PresentParameters = Vortice.Direct3D9.PresentParameters;
 using SwapEffect = Vortice.Direct3D9.SwapEffect;
 using Usage = Vortice.Direct3D9.Usage;
 
