@@ -101,3 +101,31 @@ public class AdtsFrameEndTests
         Assert.Equal(300, AacDecoder.FindAdtsFrameEnd(zeroLen));
     }
 }
+
+public class FrameExporterTests
+{
+    [Fact]
+    public void LatestFrameLandsInNamedSharedMemory()
+    {
+        var path = Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath(),
+            "MelriVan_Frame_18D1_2D01_1_5_AB12");
+        var dead = new List<string>();
+        using (var ex = new FrameExporter(0x18D1, 0x2D01, 1, 5, "AB-12"))
+        {
+            ex.OnShmDead += dead.Add;
+            ex.UpdateFrameNv12(new byte[] { 1, 2, 3, 4, 5, 6 }, 2, 2);
+            ex.UpdateFrameNv12(new byte[] { 9, 8, 7, 6, 5, 4, 99 }, 2, 2);
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var head = new byte[38];
+            fs.ReadExactly(head);
+            Assert.Equal("NV12"u8.ToArray(), head[0..4]);
+            Assert.Equal(2, BitConverter.ToInt32(head, 4));
+            Assert.Equal(2, BitConverter.ToInt32(head, 8));
+            Assert.Equal(6, BitConverter.ToInt32(head, 12));
+            Assert.Equal(4, BitConverter.ToInt64(head, 16));  // two frames, even: complete
+            Assert.Equal(new byte[] { 9, 8, 7, 6, 5, 4 }, head[32..38]);
+        }
+        Assert.Empty(dead);
+        Assert.False(File.Exists(path));
+    }
+}
