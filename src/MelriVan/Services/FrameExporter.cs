@@ -67,7 +67,8 @@ public sealed class FrameExporter : IDisposable
     {
         long cap = HeaderSize + MaxFrameBytes;
         if (OperatingSystem.IsWindows())
-            _mmf = MemoryMappedFile.CreateOrOpen(_name, cap);
+            _mmf = MemoryMappedFile.CreateOrOpen(_name, cap, MemoryMappedFileAccess.ReadWrite,
+                MemoryMappedFileOptions.DelayAllocatePages, HandleInheritability.None); // 按实际写入提交页
         else
         {
             var dir = Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath();
