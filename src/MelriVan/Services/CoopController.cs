@@ -64,9 +64,9 @@ public class CoopController
         {
             if (collapsible)
             {
-                // Scans from the newest entry. A replaced move keeps its old queue slot, so it
-                // still goes out before any later Down/Up for that finger.
-                for (int k = _bq.Count - 1; k >= 0; k--)
+                // Scans from the newest entry and stops at a Down/Up of the same finger, so a move
+                // only replaces a move of the same stroke and never overtakes that Down/Up.
+                for (int k = _bq.Count - 1; k >= 0 && (_bq[k].collapsible || _bq[k].peer != peer); k--)
                     if (_bq[k].collapsible && _bq[k].peer == peer)
                     {
                         _bq[k] = (true, peer, send);

@@ -235,7 +235,7 @@ public class UsbDeviceMonitor : IDisposable
                     // With no limit injected, vip is 0, so this check always holds and no switch
                     // is ever started. Each device key is prompted once; after that the loop
                     // breaks silently on every round.
-                    if (aoaDevices >= vip)
+                    if (aoaDevices >= vip && IsVipCheck?.Invoke() != true)
                     {
                         if (!_vipPromptedKeys.Add(key))
                         {
@@ -476,13 +476,13 @@ public class UsbDeviceMonitor : IDisposable
         var rawDevices = new List<(int vid, int pid, string serial, string product, bool isAoa, string? service, string? manufacturer, string pnpId)>();
         var peripheralVids = new HashSet<int>(); // 记录哪些 VID 带有外设类接口
 
-        using (var searcher = new System.Management.ManagementObjectSearcher("SELECT DeviceID,Description,WMIPNPDeviceID FROM Win32_SerialPort WHERE WMIPNPDeviceID LIKE 'USB%'"))
+        using (var searcher = new System.Management.ManagementObjectSearcher("SELECT DeviceID,Description,Service,Manufacturer FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB%'"))
         using (var collection = searcher.Get())
         {
             foreach (var obj in collection)
             using (var mo = obj)
             {
-                var pnp = mo["WMIPNPDeviceID"]?.ToString();
+                var pnp = mo["DeviceID"]?.ToString();
                 if (string.IsNullOrEmpty(pnp)) continue;
                 // 仅处理 USB 开头的设备实例ID
                 if (!pnp.StartsWith("USB", StringComparison.OrdinalIgnoreCase)) continue;
