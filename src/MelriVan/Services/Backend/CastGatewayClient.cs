@@ -118,7 +118,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         var parts = _addr.Split(':');
         _sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         // _addr must be "host:port". A missing or non-numeric port throws before any socket I/O.
-        await _sock.ConnectAsync(parts[0], int.Parse(parts[1]), ct);
+        await _sock.ConnectAsync(parts[0], int.Parse(parts[1]), ct).ConfigureAwait(false);
         // This timeout bounds the synchronous handshake ReadFrame, so a silent server throws after
         // 10 s instead of blocking forever.
         _sock.ReceiveTimeout = HandshakeTimeoutMs;
@@ -143,6 +143,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         if (resp.Code != 0)
             throw new ObnevelApiException(resp.Code, "握手失败: " + resp.Msg);
         Handshake = CastHandshakeCfg.Parse(resp.D);
+        _clockOffsetSec = Handshake.ClockOffsetSec;
         FileLogger.LogInfo($"[obnevel-gw] 握手响应: server_time={Handshake.ServerTime} offset={Handshake.ClockOffsetSec}s pc {Handshake.PcVersion} fu={Handshake.PcForceUpdate}");
 
         _pending.Clear();
@@ -169,12 +170,12 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         return StampTime(CastUserInfo.Parse(resp));
     }
 
-    // 把服务端时间(握手时取得,缺失时用本地 UTC)与本地接收时刻记入 UserInfo。
+    // 把当前服务端时间(本地 UTC + 握手校时偏移)与本地接收时刻记入 UserInfo。
     private CastUserInfo StampTime(CastUserInfo u)
     {
-        // If the handshake supplied no server time (0 or less), local UTC is used instead.
-        u.ServerTimeUnix = Handshake.ServerTime > 0 ? Handshake.ServerTime : DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        // Without a handshake server time the offset is 0, so local UTC is used.
         u.FetchedAtLocalUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        u.ServerTimeUnix = u.FetchedAtLocalUnix + Handshake.ClockOffsetSec;
         return u;
     }
 
@@ -484,7 +485,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         var items = new List<CastUnreadNotice>();
         if (resp.TryGetProperty("记录列表", out var arr) && arr.ValueKind == JsonValueKind.Array)
             foreach (var x in arr.EnumerateArray()) items.Add(CastUnreadNotice.Parse(x));
-        return (items, CastJson.Int64(resp, "total"), CastJson.Bool(resp, "has_more"));
+        return (items, items.Count > 0 ? items[^1].Id : 0, CastJson.Bool(resp, "has_more"));
     }
 
     /// <summary>确认通知已读。</summary>
@@ -760,9 +761,11 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
 
     private void ReadLoop()
     {
+        // This connection's token: a reconnect swaps _cts, and a stale loop must not see the new one.
+        var cts = _cts;
         try
         {
-            while (!_cts.IsCancellationRequested)
+            while (!cts.IsCancellationRequested)
             {
                 byte[] frame = ReadFrame();
                 Resp resp = ParseResp(AesDecrypt(frame));
@@ -820,7 +823,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
             FileLogger.LogWarn("[obnevel-gw] 读线程退出: " + ex.Message);
             // A failure after Disconnect or OnConnectionClosed has cancelled _cts counts as
             // intentional and is not reported again.
-            if (!_cts.IsCancellationRequested)
+            if (!cts.IsCancellationRequested)
                 OnConnectionClosed(ex.Message);
         }
     }

@@ -97,6 +97,13 @@ public static class CastJson
     /// </summary>
     public static string QtyText(double v) => v.ToString("0.##");
 
+    /// <summary>异常的简短文字(首行,最多 80 字),用于 toast。</summary>
+    public static string Brief(Exception ex)
+    {
+        var msg = MelriVan.Backend.NoticeReader.ReadableError(ex).Split('\n')[0].Trim();
+        return msg.Length > 80 ? msg[..80] + "…" : msg;
+    }
+
     /// <summary>解析 unix 或 RFC3339 时间为 unix 秒；无法解析返回 0</summary>
     public static long UnixOrRfc3339(JsonElement e, string name)
     {
