@@ -59,24 +59,24 @@ public partial class App : System.Windows.Application
         // 协议激活：浏览器通过自定义协议链接启动本程序。
         string? protocolArg = args.Length >= 2 && args[1].StartsWith(UiStrings.gis(), StringComparison.OrdinalIgnoreCase)
             ? args[1].Trim() : null;
-        // --update-helper [--hash <hex>] [--parent-md5 <md5>] [--launcher-proc <name>] [--reverify <ms>]
+        // --update-helper --url <url> [--file <name>] [--md5 <md5>] [--pid <pid>]
         // 自更新助手模式：只显示更新窗口。
         if (args.Length >= 2 && args[1] == "--update-helper")
         {
-            string? expectedHash = null, parentMd5 = null, launcherProcName = null;
-            int reverifyDelayMs = 0;
+            string? url = null, fileName = null, md5 = null;
+            int parentPid = 0;
             // The i + 1 bound keeps args[++i] in range, so a trailing flag without a value is
-            // ignored. A --reverify value that fails to parse leaves the delay at 0.
+            // ignored. A --pid value that fails to parse leaves the pid at 0 (no wait).
             for (int i = 2; i + 1 < args.Length; ++i)
             {
                 var a = args[i];
-                if (a == "--hash") expectedHash = args[++i];
-                else if (a == "--parent-md5") parentMd5 = args[++i];
-                else if (a == "--launcher-proc") launcherProcName = args[++i];
-                else if (a == "--reverify") _ = int.TryParse(args[++i], out reverifyDelayMs);
+                if (a == "--url") url = args[++i];
+                else if (a == "--file") fileName = args[++i];
+                else if (a == "--md5") md5 = args[++i];
+                else if (a == "--pid") _ = int.TryParse(args[++i], out parentPid);
             }
-            // Without --hash the helper exits with code 1 before any window is created.
-            if (string.IsNullOrEmpty(expectedHash))
+            // Without --url the helper exits with code 1 before any window is created.
+            if (string.IsNullOrEmpty(url))
             {
                 Environment.Exit(1);
                 return;
@@ -84,7 +84,7 @@ public partial class App : System.Windows.Application
             try { ThemeManager.Apply(ConfigManager.Load().Theme); }
             catch (Exception themeEx) { FileLogger.LogWarn("自更新窗口主题应用失败：" + themeEx.Message); }
             base.OnStartup(e);
-            var patcher = new UpdateWindow(expectedHash, parentMd5 ?? "", launcherProcName ?? "", reverifyDelayMs);
+            var patcher = new UpdateWindow(url, fileName ?? "", md5 ?? "", parentPid);
             Current.MainWindow = patcher;
             patcher.Show();
             return;

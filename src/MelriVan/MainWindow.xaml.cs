@@ -91,7 +91,7 @@ namespace MelriVan
         private void OnAuthPlanExpired(string msg) =>
             Dispatcher.BeginInvoke(() =>
             {
-                if (MsgBox.Show(msg, "套餐将在 3 天后到期", MessageBoxButton.OKCancel, MessageBoxImage.Information, Window.GetWindow(this)) == MessageBoxResult.OK)
+                if (MsgBox.Show(Window.GetWindow(this), msg, "套餐将在 3 天后到期", MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
                     PlanModal.OpenIfAllowed();
             });
 
@@ -122,7 +122,7 @@ namespace MelriVan
                 var owner = Window.GetWindow(this);
                 foreach (var notice in notices)
                 {
-                    MsgBox.Show(notice.Content, notice.Title, MessageBoxButton.OK, MessageBoxImage.Information, owner);
+                    MsgBox.Show(owner, notice.Content, notice.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     // Each notice is marked read after its modal box closes. The request is not
                     // awaited.
                     _ = Auth.MarkNoticeReadAsync(notice.Id);
@@ -501,11 +501,11 @@ namespace MelriVan
             updateBtn.Click += (_, _) =>
             {
                 if (MsgBox.Show(
+                        box,
                         UiStrings.UpdateFlow_StartPrompt,
                         UiStrings.UpdateFlow_StartCaption,
                         MessageBoxButton.YesNo,
-                        MessageBoxImage.Question,
-                        box) != MessageBoxResult.Yes)
+                        MessageBoxImage.Question) != MessageBoxResult.Yes)
                     return;
 
                 // The box closes before the self-update starts, which shuts the application down
@@ -601,7 +601,7 @@ namespace MelriVan
             // aligned. The id of this process is passed along.
             var args = new[]
             {
-                "--update", "--url", cfg.UpdateUrl ?? string.Empty,
+                "--update-helper", "--url", cfg.UpdateUrl ?? string.Empty,
                 "--file", cfg.UpdateFileName ?? string.Empty,
                 "--md5", cfg.UpdateMd5 ?? string.Empty,
                 "--pid", Environment.ProcessId.ToString()
