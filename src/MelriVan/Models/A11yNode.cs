@@ -42,6 +42,8 @@ public class A11yNode
     /// </summary>
     public bool IsExpanded { get; set; } = true;
     public bool IsMatch { get; set; }
+    /// <summary>设备端查找 / 签名标记命中的目标节点。</summary>
+    public bool IsTarget { get; set; }
 
     public List<A11yNode> Children { get; set; } = new();
     /// <summary>最大递归深度（防超深树 StackOverflow）</summary>
