@@ -94,7 +94,7 @@ public sealed class TcpLink : DeviceBase
 }
 
 /// <summary>手机端：读帧、自动应答、记录收到的帧；Send* 主动上报。</summary>
-public sealed class PhoneStandIn : IDisposable
+public sealed partial class PhoneStandIn : IDisposable
 {
     readonly DeviceBase _link;
     readonly Thread _reader;
@@ -201,6 +201,9 @@ public sealed class PhoneStandIn : IDisposable
                 var ack = new byte[8];
                 BinaryPrimitives.WriteInt64BigEndian(ack, _fileData.Length);
                 Send(SVC_DISPLAY, MSG_FILE_ACK, ack);
+                break;
+            case MSG_A11Y_TREE_QUERY or MSG_A11Y_ACTION or MSG_A11Y_FIND_QUERY or MSG_A11Y_WINDOWS_QUERY or MSG_A11Y_FOCUS_QUERY or MSG_A11Y_CAPABILITY_QUERY:
+                AnswerA11y(f);
                 break;
             case MSG_FILE_END when _fileData != null:
                 if (FileError != null) { Send(SVC_DISPLAY, MSG_FILE_ERROR, Encoding.UTF8.GetBytes(FileError)); break; }
