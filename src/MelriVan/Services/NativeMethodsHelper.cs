@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-<<<<<<< HEAD
 namespace MelriVan;
 
 /// <summary>少量 Win32 调用。</summary>
@@ -11,15 +10,4 @@ internal static class NativeMethodsHelper
     [DllImport("gdi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool DeleteObject(IntPtr hObject);
-=======
-namespace MelriVan.Services;
-
-/// <summary>零散的 Win32 调用。</summary>
-public static class NativeMethodsHelper
-{
-    /// <summary>释放 GDI 对象（如 Bitmap.GetHbitmap 得到的句柄）。</summary>
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool DeleteObject(IntPtr hObject);
->>>>>>> wip-shell
 }
