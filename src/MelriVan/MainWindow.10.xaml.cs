@@ -22,27 +22,6 @@ namespace MelriVan;
 
 public partial class MainWindow : Window
 {
-    private async Task RefreshLotteryCardAsync()
-    {
-        // B 模式才有后端;未登录不显示
-        if (Auth == null || !Auth.IsLoggedIn) return;
-        try
-        {
-            await Auth.EnsureGatewayAsync();
-            var info = await Auth.Gateway!.GetLotteryAsync();
-            LotteryPointsText.Text = info.TotalPoints.ToString(CultureInfo.InvariantCulture);
-            LotteryAvailablePointsText.Text = ti("lottery.available", info.AvailablePoints);
-            // A missing Clip block shows as zero grants and zero restarts.
-            LotteryGrantsText.Text   = ti("lottery.grants",   info.Clip?.Grants  ?? 0);
-            LotteryRestartsText.Text = ti("lottery.restarts", info.Clip?.Restart ?? 0);
-            LotteryStreamText.Text   = ti("lottery.stream",   info.StreamMaxSessions);
-        }
-        catch
-        {
-            // 静默:卡片显示 "—" 占位(XAML 初始值)
-        }
-    }
-
     // 点积分内的彩票图标 → 打开彩票窗遮罩
     private async Task OnLotteryClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {

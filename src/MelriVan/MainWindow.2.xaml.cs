@@ -56,33 +56,8 @@ public partial class MainWindow : Window
         // download at a time.
         if (_carouselImageCache.ContainsKey(url) || _carouselImageLoading.Contains(url)) return;
         _carouselImageLoading.Add(url);
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                // The download runs on a thread-pool thread. OnLoad decodes the whole stream
-                // during EndInit, so disposing the MemoryStream afterwards is allowed. Freeze lets
-                // the UI thread use a bitmap created on another thread.
-                var bytes = await _httpClient.GetByteArrayAsync(url);
-                using var ms = new System.IO.MemoryStream(bytes);
-                var bmp = new System.Windows.Media.Imaging.BitmapImage();
-                bmp.BeginInit();
-                bmp.StreamSource = ms;
-                bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                bmp.EndInit();
-                bmp.Freeze();
-                // The cache and the loading set are only written on the dispatcher thread, so the
-                // UI-thread checks in ShowCarousel and PreloadCarouselImage see consistent state.
-                Dispatcher.Invoke(() => _carouselImageCache[url] = bmp);
-            }
-            catch { }
-            finally
-            {
-                // The URL is always removed from the loading set, even when the download failed. A
-                // failed URL is therefore tried again the next time its slide is shown.
-                Dispatcher.Invoke(() => _carouselImageLoading.Remove(url));
-            }
-        });
+        // 下载、失败占位与当前页更新都在 LoadCarouselImageAsync 里
+        _ = LoadCarouselImageAsync(url);
     }
 
     /// <summary>Advance to next carousel slide.</summary>
@@ -328,18 +303,7 @@ public partial class MainWindow : Window
         NodeTree.ItemsSource = null;
         NodeOverlay.Children.Clear();
         ResetDevToolsOverlay();
-        _ = RefreshNodeCaptureAfterSwitchAsync();
-    }
-
-    private async Task RefreshNodeCaptureAfterSwitchAsync()
-    {
-        // The snapshot is taken off the UI thread. A null result leaves the empty hint showing.
-        var shot = await Task.Run(() => _vm.GetDumpSnapshot());
-        await Dispatcher.InvokeAsync(() =>
-        {
-            if (shot == null) return;
-            UpdateNodePreview(shot);
-        });
+        _ = AutoRefreshNodeCaptureAsync();
     }
 
     /// <summary>
@@ -363,38 +327,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            FileTransferPanel.Visibility = Visibility.Visible;
-            FileTransferCancelBtn.IsEnabled = true;
-            FileTransferProgress.Value = 0;
-            FileTransferPercent.Text = "0%";
-            FileTransferText.Text = "Preparing...";
-
-            // The handler is attached only for the duration of this await and detached in finally,
-            // so progress events reach the panel only while a transfer started here is running.
-            _vm.FileTransfer += OnFileProgress;
-            try
-            {
-                var (ok, msg) = await _vm.TransferFileToActiveDevice(filePath);
-                // If the progress callback already reported "queued", that text is kept instead of
-                // being replaced by the final message.
-                if (!ok) FileTransferText.Text = $"Failed: {msg}";
-                else if (!FileTransferText.Text.Contains("queued", StringComparison.OrdinalIgnoreCase))
-                    FileTransferText.Text = msg; // "queued" already set by OnFileProgress; keep it
-            }
-            catch (Exception ex) { FileTransferText.Text = $"Error: {ex.Message}"; }
-            finally
-            {
-                _vm.FileTransfer -= OnFileProgress;
-                // Task.Delay's continuation runs on a thread-pool thread, hence the
-                // Dispatcher.Invoke. After 6 s the panel hides only if the text says done or
-                // queued, so failure, error and "Cancelled" messages stay visible.
-                _ = Task.Delay(6000).ContinueWith(_ => Dispatcher.Invoke(() =>
-                {
-                    if (FileTransferText.Text.Contains("done", StringComparison.OrdinalIgnoreCase) ||
-                        FileTransferText.Text.Contains("queued", StringComparison.OrdinalIgnoreCase))
-                        FileTransferPanel.Visibility = Visibility.Collapsed;
-                }));
-            }
+            await SendFileAsync(filePath);
         }
         catch (Exception ex)
         {
@@ -428,31 +361,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            FileTransferPanel.Visibility = Visibility.Visible;
-            FileTransferCancelBtn.IsEnabled = true;
-            FileTransferProgress.Value = 0;
-            FileTransferPercent.Text = "0%";
-            FileTransferText.Text = "Preparing...";
-
-            _vm.FileTransfer += OnFileProgress;
-            try
-            {
-                var (ok, msg) = await _vm.TransferFileToActiveDevice(dlg.FileName);
-                if (!ok) FileTransferText.Text = $"Failed: {msg}";
-                else if (!FileTransferText.Text.Contains("queued", StringComparison.OrdinalIgnoreCase))
-                    FileTransferText.Text = msg;
-            }
-            catch (Exception ex) { FileTransferText.Text = $"Error: {ex.Message}"; }
-            finally
-            {
-                _vm.FileTransfer -= OnFileProgress;
-                _ = Task.Delay(6000).ContinueWith(_ => Dispatcher.Invoke(() =>
-                {
-                    if (FileTransferText.Text.Contains("done", StringComparison.OrdinalIgnoreCase) ||
-                        FileTransferText.Text.Contains("queued", StringComparison.OrdinalIgnoreCase))
-                        FileTransferPanel.Visibility = Visibility.Collapsed;
-                }));
-            }
+            await SendFileAsync(dlg.FileName);
         }
         catch (Exception ex)
         {
@@ -485,6 +394,9 @@ public partial class MainWindow : Window
             if (files.Length > 1)
                 ToastService.Show($"多文件拖放仅发送第一个: {System.IO.Path.GetFileName(files[0])}", ToastType.Warn);
 
+            // Handled keeps the drop from bubbling to Window_DragDrop and sending the file twice.
+            e.Handled = true;
+            DragHintOverlay.Visibility = Visibility.Collapsed;
             // Only the first file is sent; the others were reported in the toast above.
             await TransferDroppedFile(files[0]);
         }

@@ -392,63 +392,6 @@ namespace MelriVan
             _feedbackWindow.Activate();
         }
 
-        private async void BtnCheckin_Click(object sender, RoutedEventArgs e)
-        {
-            var auth = Auth;
-            if (auth == null || !auth.IsLoggedIn) return;
-            try
-            {
-                var sign = await auth.ApiClient.SignInAsync();
-                // Points and the profile are refreshed before the status switch. Every outcome,
-                // including "already signed" and "inactive", then shows current values.
-                auth.RefreshPoints();
-                RefreshProfilePage();
-                switch (sign.Status)
-                {
-                    // Status 1 is success. Each bonus is listed only when it is above zero, and
-                    // with no bonus the format gets an empty string.
-                    case 1:
-                        _vm.AddLog(UiStrings.SignInActivityTitle, UiStrings.LogSignInSuccess);
-                        SoundService.Play("coin", _vm.Config.VolumeHint);
-                        var parts = new System.Collections.Generic.List<string>();
-                        if (sign.BonusMultiphone > 0) parts.Add(UiStrings.AddHotspot(sign.BonusMultiphone));
-                        if (sign.BonusBindPhone > 0) parts.Add(UiStrings.BonusBindPhoneReward(sign.BonusBindPhone));
-                        if (sign.RandomReward > 0)
-                            parts.Add($"{sign.RandomRewardText}{CastJson.QtyText(sign.RandomReward)}");
-                        MsgBox.Show(this,
-                            string.Format(UiStrings.CheckinDoneFormat, CastJson.QtyText(sign.Points),
-                                parts.Count > 0 ? string.Join(UiStrings.CheckinRewardJoin, parts) : ""),
-                            UiStrings.SignInActivityTitle);
-                        break;
-                    // Status 4 means a phone must be bound. A non-empty server message replaces
-                    // the local fallback text, as in the other non-success cases.
-                    case 4:
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.CheckinNeedBindPhoneToast : sign.Msg, ToastType.Warn);
-                        break;
-                    // Status 2 means already signed in. It shows auth.Points as read after the
-                    // refresh above.
-                    case 2:
-                        MsgBox.Show(this,
-                            string.Format(UiStrings.CheckinAlreadyFormat, CastJson.QtyText(auth.Points)),
-                            UiStrings.SignInActivityTitle);
-                        break;
-                    case 0:
-                        // 积分功能暂时关闭（StatusInactive）：刷新已拿到，提示即可，不算失败
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.CheckinInactiveToast : sign.Msg, ToastType.Info);
-                        break;
-                    default: // -1：参数错误 / 未登录等，用服务端原话
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.FailCheckinToast : sign.Msg, ToastType.Error);
-                        break;
-                }
-                // The badge is refreshed after any status, but not when the request throws.
-                RefreshNoticeBadge();
-            }
-            catch (Exception ex)
-            {
-                ToastService.Show(string.Format(UiStrings.CheckinFailFormat, MelriVan.Backend.NoticeReader.ReadableError(ex)), ToastType.Error);
-            }
-        }
-
         // ==================== 公告 ====================
         private void RefreshNoticeBadge()
         {
@@ -504,12 +447,10 @@ namespace MelriVan
         {
             var auth = Auth;
             if (auth == null || !auth.IsLoggedIn) return;
-            // The block reason is fetched only when a new window is built. An already open window
-            // keeps the reason it was created with.
+            // An already open window is reused and brought to the front.
             if (_lotteryWindow == null || !_lotteryWindow.IsLoaded)
             {
-                var blockReason = await Plugins.SharedServices.LotteryRpc.PushBlockReasonAsync();
-                _lotteryWindow = new LotteryWindow(auth, blockReason) { Owner = this };
+                _lotteryWindow = new LotteryWindow(auth) { Owner = this };
             }
             _lotteryWindow.Show();
             _lotteryWindow.Activate();
@@ -554,7 +495,7 @@ namespace MelriVan
             // so a later call the same day tries again.
             var info = await _lotteryInfoStore.GetAsync(force: true, requestTimeoutMs: 5000);
             if (info == null) return; // 拿不到就静默，绝不插 MsgBox 打断
-            int costPoints = info.CostPoints;
+            double costPoints = info.CostPoints;
 
             if (auth == null || !auth.IsLoggedIn || auth.UserInfo is { NeedBindPhone: true })
             {

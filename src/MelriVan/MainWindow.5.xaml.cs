@@ -1,4 +1,9 @@
 using System.Windows;
+using System.Windows.Data;
+using System.Windows.Documents;
+using MelriVan.Models;
+using MelriVan.Services;
+using MelriVan.Services.Backend;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -108,6 +113,10 @@ namespace MelriVan
 
         // ==================== 设备资源 ====================
         internal Button ResourceRefreshBtn;
+        internal TextBlock ResourceRefreshGlyph;
+        internal Button ResourcePrevBtn;
+        internal TextBlock ResourcePageText;
+        internal Button ResourceNextBtn;
         internal WrapPanel ResourceCateBar;
         internal ItemsControl ResourceList;
         internal TextBlock ResourceEmpty;
@@ -147,6 +156,10 @@ namespace MelriVan
         internal ContextMenu NodeBatchMenu;
         internal Button NodeClearBtn;
         internal Button NodeWindowsBtn;
+        internal ToggleButton NodeWindowsDropBtn;
+        internal TextBlock NodeCountText;
+        internal Label NodeSelectedIdLabel;
+        internal TextBlock TreeColBtnText;
         internal Button NodeFocusBtn;
         internal Border NodeCapChip;
         internal TextBlock NodeCapChipText;
@@ -261,6 +274,7 @@ namespace MelriVan
             MainTabControl.Items.Add(new TabItem { Content = BuildNodeTab() });
             MainTabControl.Items.Add(new TabItem { Content = BuildProfileTab() });
 
+            NavTabScreen.IsChecked = true;
             var statusBar = BuildStatusBar();
             ToastHost = new ItemsControl();
             var guideOverlay = BuildGuideOverlay();
@@ -277,6 +291,43 @@ namespace MelriVan
             dropHost.DragLeave += Window_DragLeave;
             dropHost.Drop += Window_DragDrop;
             Content = dropHost;
+
+            ApplyInitialState();
+        }
+
+        /// <summary>
+        /// Overlays, popups and drag rectangles start hidden; item templates and the names the
+        /// first-run guide looks up with FindName are set up here.
+        /// </summary>
+        private void ApplyInitialState()
+        {
+            foreach (var el in new UIElement[] { GuideOverlay, FileTransferOverlay, DragHintOverlay, PerfOverlay, ConnectingPanel,
+                         DeviceSelectionRect, SelectionRect, DevSelRect, DevSelActions, DevLoupe, DevHintBar, ToastHost })
+                el.Visibility = Visibility.Collapsed;
+            foreach (var el in new FrameworkElement[] { DeviceSelectionRect, SelectionRect, DevSelRect, DevSelActions, DevLoupe })
+            {
+                el.HorizontalAlignment = HorizontalAlignment.Left;
+                el.VerticalAlignment = VerticalAlignment.Top;
+            }
+            DeviceSelectionRect.BorderBrush = SelectionRect.BorderBrush = Brushes.DodgerBlue;
+            DeviceSelectionRect.BorderThickness = SelectionRect.BorderThickness = new Thickness(1);
+            DevSelRect.Stroke = Brushes.DodgerBlue;
+            DevSelRect.StrokeThickness = 1;
+            DevLoupeSwatch.Width = DevLoupeSwatch.Height = 24;
+            BrightnessSlider.Minimum = 0;
+            BrightnessSlider.Maximum = 100;
+
+            NameScope.SetNameScope(this, new NameScope());
+            RegisterName(MacroGuideResources.TargetWelcomeCard, LeftPanel);
+            RegisterName(MacroGuideResources.TargetPlayScreen, VideoBorder);
+            RegisterName(MacroGuideResources.TargetWechatCard, ConnectGuidePanel);
+            RegisterName(MacroGuideResources.TargetDeviceCard, DeviceGrid);
+            RegisterName(MacroGuideResources.TargetNewZone, CoopDeviceListGrid);
+            RegisterName(MacroGuideResources.TargetBulkRow, ShopList);
+            RegisterName(MacroGuideResources.TargetQuickRow, NodeBatchBtn);
+            RegisterName(MacroGuideResources.TargetNodeTree, NodeTree);
+
+            BuildItemTemplates();
         }
 
         private Border BuildTitleBar()
@@ -524,7 +575,11 @@ namespace MelriVan
 
         private DockPanel BuildResourceTab()
         {
-            ResourceRefreshBtn = NewButton(ResourceRefresh_Click);
+            ResourceRefreshGlyph = new TextBlock { Text = "⟳" };
+            ResourceRefreshBtn = NewButton(ResourceRefresh_Click, ResourceRefreshGlyph);
+            ResourcePrevBtn = NewButton(ResourcePrev_Click, "‹");
+            ResourcePageText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
+            ResourceNextBtn = NewButton(ResourceNext_Click, "›");
             ResourceCateBar = new WrapPanel();
             ResourceList = new ItemsControl();
             ResourceEmpty = new TextBlock();
@@ -533,6 +588,7 @@ namespace MelriVan
             return AddChildren(new DockPanel(),
                 Docked(ResourceRefreshBtn, Dock.Top),
                 Docked(ResourceCateBar, Dock.Top),
+                Docked(Stack(Orientation.Horizontal, ResourcePrevBtn, ResourcePageText, ResourceNextBtn), Dock.Bottom),
                 AddChildren(new Grid(), ResourceList, ResourceEmpty));
         }
 
@@ -544,16 +600,18 @@ namespace MelriVan
             ShopSpentText = new TextBlock();
             // These radios sit in their own StackPanel, so they form a group apart from the
             // exchange filters and the title tabs.
+            // Tag is the type filter ShopTypeFilter_Checked parses: 0 all, 1 virtual, 2 physical.
             var shopTypeFilters = Stack(Orientation.Horizontal,
-                NewRadio(ShopTypeFilter_Checked), NewRadio(ShopTypeFilter_Checked), NewRadio(ShopTypeFilter_Checked));
+                Tagged(NewRadio(ShopTypeFilter_Checked), "0"), Tagged(NewRadio(ShopTypeFilter_Checked), "1"), Tagged(NewRadio(ShopTypeFilter_Checked), "2"));
             ShopList = new ItemsControl();
             ShopEmptyText = new TextBlock();
             ShopEmpty = Stack(Orientation.Vertical, ShopEmptyText);
 
             // The four exchange radios form a separate group by the same parent rule.
+            // Tag: 0 all, 1 in progress, 2 done, 3 failed or cancelled (ApplyExchangeFilterView).
             var exchangeFilters = Stack(Orientation.Horizontal,
-                NewRadio(ExchangeFilter_Checked), NewRadio(ExchangeFilter_Checked),
-                NewRadio(ExchangeFilter_Checked), NewRadio(ExchangeFilter_Checked));
+                Tagged(NewRadio(ExchangeFilter_Checked), "0"), Tagged(NewRadio(ExchangeFilter_Checked), "1"),
+                Tagged(NewRadio(ExchangeFilter_Checked), "2"), Tagged(NewRadio(ExchangeFilter_Checked), "3"));
             ExchangeList = new ItemsControl();
             ExchangeEmptyText = new TextBlock();
             ExchangeEmpty = Stack(Orientation.Vertical, ExchangeEmptyText);
@@ -591,21 +649,31 @@ namespace MelriVan
             NodeSearchBox.TextChanged += NodeSearch_TextChanged;
             NodeSearchBox.KeyDown += NodeSearch_KeyDown;
             NodeFindModeToggle = NewToggle(NodeFindMode_Click);
-            NodeFindType = new ComboBox();
+            NodeFindType = new ComboBox { IsEnabled = false };
+            // OnNodeSearchKeyDown reads the selected ComboBoxItem's Content as the find type.
+            foreach (var findType in new[] { "button", "text", "id", "desc" })
+                NodeFindType.Items.Add(new ComboBoxItem { Content = findType });
+            NodeFindType.SelectedIndex = 0;
 
             // 批量操作菜单（8 项共用一个处理器）
             NodeBatchMenu = new ContextMenu();
-            // All eight items share NodeBatchAction_Click and carry no index. Only the sending
-            // MenuItem, and so its place in this list, tells them apart.
-            for (int i = 0; i < 8; i++)
-                NodeBatchMenu.Items.Add(NewMenuItem(NodeBatchAction_Click));
+            // All eight items share OnNodeBatchActionClick, which reads the action from the Tag.
+            foreach (var act in new[] { A11yActionCatalog.Click, A11yActionCatalog.LongClick, A11yActionCatalog.SetText,
+                         A11yActionCatalog.Focus, A11yActionCatalog.ScrollForward, A11yActionCatalog.ScrollBackward,
+                         A11yActionCatalog.Copy, A11yActionCatalog.Paste })
+            {
+                var item = NewMenuItem(OnNodeBatchActionClick);
+                item.Header = item.Tag = act;
+                NodeBatchMenu.Items.Add(item);
+            }
             NodeBatchBtn = NewButton(NodeBatch_Click);
             // Right click opens NodeBatchMenu; a left click only runs NodeBatch_Click.
             NodeBatchBtn.ContextMenu = NodeBatchMenu;
 
             NodeClearBtn = NewButton(NodeClear_Click);
-            NodeWindowsBtn = NewButton(NodeWindows_Click);
-            NodeFocusBtn = NewButton(NodeFocus_Click);
+            NodeWindowsDropBtn = new ToggleButton { IsHitTestVisible = false, Content = "▾" };
+            NodeWindowsBtn = NewButton(OnNodeWindowsClick, NodeWindowsDropBtn);
+            NodeFocusBtn = NewButton(OnNodeReadFocusedClick);
             NodeCapChipText = new TextBlock();
             NodeCapChip = new Border { Child = NodeCapChipText };
 
@@ -660,6 +728,9 @@ namespace MelriVan
             NodeCountChipBorder = new Border { Child = NodeCountChipText };
             NodeSelectedChipText = new TextBlock();
             NodeSelectedChipBorder = new Border { Child = NodeSelectedChipText };
+            NodeCountText = new TextBlock();
+            NodeSelectedIdLabel = new Label();
+            TreeColBtnText = new TextBlock();
             NodeTree = new TreeView();
             NodeTree.SelectedItemChanged += NodeTree_SelectedChanged;
             NodeLocatorCopyBtn = NewButton(NodeLocatorCopy_Click);
@@ -667,14 +738,16 @@ namespace MelriVan
             NodeInfoPanel = new StackPanel();
 
             NodeWindowsList = new ItemsControl();
-            NodeWindowsPopup = new Popup { Child = NodeWindowsList };
+            NodeWindowsPopup = new Popup { Child = NodeWindowsList, PlacementTarget = NodeWindowsBtn, StaysOpen = false };
+            NodeWindowsPopup.Closed += (_, _) => NodeWindowsDropBtn.IsChecked = false;
             NodeDeviceList = new ItemsControl();
-            NodeDevicePopup = new Popup { Child = NodeDeviceList };
+            NodeDevicePopup = new Popup { Child = NodeDeviceList, PlacementTarget = NodeDeviceBtn, StaysOpen = false };
 
             // A Popup takes no space in the stack, and its child shows in a separate window while
             // it is open.
             var details = Stack(Orientation.Vertical,
-                NodeCountChipBorder, NodeSelectedChipBorder, NodeTree,
+                NodeCountChipBorder, NodeSelectedChipBorder, NodeCountText, NodeSelectedIdLabel,
+                NewButton((_, _) => ShowNodeTreeRows(), TreeColBtnText), NodeTree,
                 NodeLocatorCopyBtn, NodeInfoCopyBtn, NodeInfoPanel,
                 NodeWindowsPopup, NodeDevicePopup);
 
@@ -696,7 +769,7 @@ namespace MelriVan
             ProfileLoggedOutPanel = Stack(Orientation.Vertical,
                 NewButton(LoginPromptBtn_Click), NewButton(BtnRegister_Click));
 
-            ProfileAvatarText = new TextBlock();
+            ProfileAvatarText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             ProfileUserNameText = new TextBlock();
             ProfileMemberBadgeText = new TextBlock();
             ProfileMemberBadge = new Border { Child = ProfileMemberBadgeText };
@@ -710,12 +783,11 @@ namespace MelriVan
             ProfileInviteText = new TextBlock();
             ProfileRegisterTimeText = new TextBlock();
             ProfileLastLoginText = new TextBlock();
-            // The recharge button runs BtnRegister_Click, the same handler as the register button
-            // in ProfileLoggedOutPanel. The logout button runs BtnLogin_Click.
-            ProfileRechargeBtn = NewButton(BtnRegister_Click);
-            ProfileLogoutBtn = NewButton(BtnLogin_Click);
+            // The recharge button opens the plan / recharge modal; logout confirms and logs out.
+            ProfileRechargeBtn = NewButton((_, _) => PlanModal.OpenIfAllowed());
+            ProfileLogoutBtn = NewButton(TopAvatarLogout_Click);
             ProfileLoggedInPanel = Stack(Orientation.Vertical,
-                ProfileAvatarText, ProfileUserNameText, ProfileMemberBadge, ProfileExpireText,
+                new Border { Child = ProfileAvatarText, Width = 64, Height = 64, CornerRadius = new CornerRadius(32) }, ProfileUserNameText, ProfileMemberBadge, ProfileExpireText,
                 ProfilePointsFloatHost, ProfileTotalPointsText, ProfileCastText, ProfileOnlineText,
                 BtnInviteCopy, ProfileInviteText, ProfileRegisterTimeText, ProfileLastLoginText,
                 ProfileRechargeBtn, ProfileLogoutBtn, NewButton(ChangePassword_Click));
@@ -723,7 +795,7 @@ namespace MelriVan
             // 功能磁贴
             CheckinTileSubText = new TextBlock();
             // CheckinTileSubText is the tile's whole content.
-            BtnCheckin = NewButton(BtnCheckin_Click, CheckinTileSubText);
+            BtnCheckin = NewButton((_, _) => RunDailyCheckin(), CheckinTileSubText);
             // This tile runs BtnLotteryRecords_Click; the lottery card in the right panel is the
             // one wired to BtnLottery_Click.
             BtnLottery = NewButton(BtnLotteryRecords_Click);
@@ -796,6 +868,113 @@ namespace MelriVan
             return GuideOverlay;
         }
 
+        // ==================== 列表项模板 ====================
+
+        /// <summary>
+        /// Item templates for the code-built lists. Each shows the members its bindings read and
+        /// carries the handlers that look at the item through DataContext or Tag.
+        /// </summary>
+        private void BuildItemTemplates()
+        {
+            // 设备卡片：单击切换，Ctrl/Shift 单击加入协同；右键切换 / 修改排序
+            var cardMenu = new ContextMenu();
+            cardMenu.Items.Add(new MenuItem { Header = "切换此设备" });
+            cardMenu.Items.Add(new MenuItem { Header = "修改排序" });
+            ((MenuItem)cardMenu.Items[0]).Click += CtxSwitchDevice_Click;
+            ((MenuItem)cardMenu.Items[1]).Click += CtxEditIndex_Click;
+            var card = Fx<Border>(Fx<StackPanel>(
+                Row(Bound(nameof(DeviceInfo.DisplayIndex), "#{0}"), Bound(nameof(DeviceInfo.Alias)), Bound(nameof(DeviceInfo.ShortName))),
+                Row(Bound(nameof(DeviceInfo.Battery), "{0}%"), Bound(nameof(DeviceInfo.WirelessStatusText)), Bound(nameof(DeviceInfo.DisconnectReason))),
+                Row(Act("改名", BtnEditAlias_Click), Act("无障碍", BtnCardA11y_Click), Act("音频", BtnAudioForwardToggle_Click),
+                    Act("响铃", BtnPlayNotify_Click, nameof(DeviceInfo.DevicePath)), Act("重连", BtnReconnect_Click, nameof(DeviceInfo.DevicePath)))));
+            card.SetValue(Border.BorderBrushProperty, Brushes.Gray);
+            card.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            card.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+            card.SetValue(FrameworkElement.ContextMenuProperty, cardMenu);
+            card.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(DeviceCard_Click));
+            DeviceGrid.ItemTemplate = Tpl(card);
+            DeviceGrid.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+
+            CoopDeviceList.SelectionMode = SelectionMode.Extended;
+            CoopDeviceList.ItemTemplate = Tpl(Row(Bound(nameof(DeviceInfo.DisplayIndex), "#{0}"), Bound(nameof(DeviceInfo.Alias)), Bound(nameof(DeviceInfo.ShortName))));
+
+            var picker = Row(Bound(nameof(DeviceInfo.DisplayIndex), "#{0}"), Bound(nameof(DeviceInfo.Alias)), Bound(nameof(DeviceInfo.ShortName)));
+            picker.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
+            picker.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(NodeDevicePick_Click));
+            NodeDeviceList.ItemTemplate = Tpl(picker);
+
+            var win = Bound(nameof(NodeWindowItem.DisplayName));
+            win.SetValue(TextBlock.BackgroundProperty, Brushes.Transparent);
+            win.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(NodeWindowItem_Click));
+            NodeWindowsList.ItemTemplate = Tpl(win);
+
+            // 节点树：子节点来自 Children，关键字命中的节点加粗
+            var nodeText = Bound(nameof(A11yNode.DisplayText));
+            nodeText.Name = "t";
+            var tree = new HierarchicalDataTemplate(typeof(A11yNode)) { ItemsSource = new Binding(nameof(A11yNode.Children)), VisualTree = nodeText };
+            tree.Triggers.Add(new DataTrigger { Binding = new Binding(nameof(A11yNode.IsMatch)), Value = true, Setters = { new Setter(TextBlock.FontWeightProperty, FontWeights.Bold, "t") } });
+            NodeTree.ItemTemplate = tree;
+            var treeItem = new Style(typeof(TreeViewItem));
+            treeItem.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding(nameof(A11yNode.IsExpanded)) { Mode = BindingMode.TwoWay }));
+            NodeTree.ItemContainerStyle = treeItem;
+
+            ResourceList.ItemTemplate = Tpl(Fx<StackPanel>(
+                Row(Bound(nameof(CastResourceItem.Name)), Bound(nameof(CastResourceItem.Version)), Bound(nameof(CastResourceItem.Size)), Bound(nameof(CastResourceItem.PointsText))),
+                Bound(nameof(CastResourceItem.Intro)), Bound(nameof(CastResourceItem.LockReason)),
+                Act("下载", DownloadResourceItem_Click)));
+
+            var exchangeBtn = Act("兑换", ExchangeShopItem_Click);
+            exchangeBtn.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(CastShopItem.Affordable)));
+            ShopList.ItemTemplate = Tpl(Fx<StackPanel>(
+                Row(Bound(nameof(CastShopItem.Name)), Bound(nameof(CastShopItem.PointsCost), "{0:0.##}")),
+                Bound(nameof(CastShopItem.Description)), Bound(nameof(CastShopItem.NoExchangeReason)), exchangeBtn));
+            ExchangeList.ItemTemplate = Tpl(Row(Bound(nameof(CastExchange.ItemName)), Bound(nameof(CastExchange.StatusText)),
+                Bound(nameof(CastExchange.PointsText)), Bound(nameof(CastExchange.CreatedText)), Bound(nameof(CastExchange.DeliverText))));
+
+            var toast = Fx<Border>(Bound(nameof(ToastItem.Message)));
+            toast.SetValue(Border.BackgroundProperty, Brushes.Black);
+            toast.SetValue(TextElement.ForegroundProperty, Brushes.White);
+            toast.SetValue(Border.PaddingProperty, new Thickness(12, 6, 12, 6));
+            toast.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 4, 0, 0));
+            ToastHost.ItemTemplate = Tpl(toast);
+            ToastHost.HorizontalAlignment = HorizontalAlignment.Center;
+            ToastHost.VerticalAlignment = VerticalAlignment.Top;
+            ToastHost.IsHitTestVisible = false;
+        }
+
+        private static DataTemplate Tpl(FrameworkElementFactory root) => new DataTemplate { VisualTree = root };
+
+        private static FrameworkElementFactory Fx<T>(params FrameworkElementFactory[] children)
+        {
+            var f = new FrameworkElementFactory(typeof(T));
+            foreach (var c in children) f.AppendChild(c);
+            return f;
+        }
+
+        private static FrameworkElementFactory Row(params FrameworkElementFactory[] children)
+        {
+            var f = Fx<StackPanel>(children);
+            f.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            return f;
+        }
+
+        private static FrameworkElementFactory Bound(string path, string? format = null)
+        {
+            var f = new FrameworkElementFactory(typeof(TextBlock));
+            f.SetBinding(TextBlock.TextProperty, new Binding(path) { StringFormat = format });
+            f.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+            return f;
+        }
+
+        private static FrameworkElementFactory Act(string text, RoutedEventHandler click, string? tagPath = null)
+        {
+            var f = new FrameworkElementFactory(typeof(Button));
+            f.SetValue(ContentControl.ContentProperty, text);
+            f.AddHandler(ButtonBase.ClickEvent, click);
+            if (tagPath != null) f.SetBinding(FrameworkElement.TagProperty, new Binding(tagPath));
+            return f;
+        }
+
         // ==================== 布局辅助 ====================
 
         private static Button NewButton(RoutedEventHandler click, object? content = null)
@@ -822,6 +1001,12 @@ namespace MelriVan
             var radio = new RadioButton();
             radio.Checked += onChecked;
             return radio;
+        }
+
+        private static T Tagged<T>(T element, object tag) where T : FrameworkElement
+        {
+            element.Tag = tag;
+            return element;
         }
 
         private static MenuItem NewMenuItem(RoutedEventHandler click)

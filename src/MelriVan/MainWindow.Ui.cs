@@ -192,7 +192,7 @@ public partial class MainWindow
         NodeWindowsDropBtn.IsChecked = true;
         NodeCountText.Text = "扫描窗口...";
         // 清旧列表
-        NodeWindowList.ItemsSource = null;
+        NodeWindowsList.ItemsSource = null;
         // Bridges the socket callback to this awaiting handler; every path below completes it,
         // with an empty list on any failure.
         var tcs = new TaskCompletionSource<List<NodeWindowItem>>();
@@ -280,7 +280,7 @@ public partial class MainWindow
         // can be set directly.
         var windows = await tcs.Task;
         NodeCountText.Text = $"共 {windows.Count} 个窗口";
-        NodeWindowList.ItemsSource = windows;
+        NodeWindowsList.ItemsSource = windows;
     }
 
     private void NodeWindowItem_Click(object sender, MouseButtonEventArgs e)
@@ -300,7 +300,7 @@ public partial class MainWindow
             // Takes the first node in AllNodes order with the same package, which need not be that
             // window's root.
             var pkgNode = _nodeTree.AllNodes.FirstOrDefault(n => n.Package == item.Window.Package);
-            if (pkgNode != null) SelectNode(pkgNode, byClick: true);
+            if (pkgNode != null) SelectNode(pkgNode, selectInTree: true);
         }
     }
 
@@ -354,9 +354,9 @@ public partial class MainWindow
             UpdateNodeCountLabel();
             // 重画节点图
             NodeOverlay.Children.Clear();
-            if (_nodeImg != null)
+            if (_nodeSnapshot != null)
             {
-                NodeImage.Source = _nodeImg;
+                NodeImage.Source = _nodeSnapshot;
                 // Every NodeId in _nodeColorMap must exist in the new tree, or First throws and
                 // the catch below skips the rest of the refresh.
                 foreach (var kv in _nodeColorMap)
@@ -366,7 +366,7 @@ public partial class MainWindow
             var bestMatch = FindBestNodeMatch(_nodeTree.AllNodes, sel);
             if (bestMatch != null)
             {
-                SelectNode(bestMatch, byClick: false);
+                SelectNode(bestMatch, selectInTree: false);
                 // After a match, the tree rows are shown and the column button glyph is set to
                 // match.
                 ShowNodeTreeRows(); TreeColBtnText.Text = "⧉";
@@ -377,7 +377,7 @@ public partial class MainWindow
                 // With no match the selection is cleared, so later actions cannot target a node
                 // from the old tree.
                 _selectedNode = null; UpdateNodeSelectedLabel();
-                FileLogger.LogInfo($"[focus] 未在新树中匹配: pkg={sel.Package} class={sel.Class} bounds={sel.Bounds} id={sel.StableId}");
+                FileLogger.LogInfo($"[focus] 未在新树中匹配: pkg={sel.Package} class={sel.Class} bounds={sel.Bounds} id={sel.NodeId}");
             }
         }
         catch (Exception ex) { FileLogger.LogInfo($"[focus] 刷新树异常: {ex.Message}"); }

@@ -66,17 +66,12 @@ namespace MelriVan
             Dispatcher.BeginInvoke(ReloadLazyTabsForLogin);
 
         private void OnAuthNotice(CastNotice n) =>
-            Dispatcher.BeginInvoke(() =>
-            {
-                // Notices without message text are ignored.
-                if (!string.IsNullOrEmpty(n.Message))
-                    TryShowAnnouncementPopup(n.Title, n.Message);
-            });
+            Dispatcher.BeginInvoke(new NoticeDisplayState { notice = n, window = this }.ShowNotice);
 
         private void OnAuthPointsNotice(CastPointsNotice p) =>
             Dispatcher.BeginInvoke(() =>
             {
-                TryShowAnnouncementPopup(p.Title, p.Message);
+                new PointsNoticeState { pointsNotice = p, window = this }.ShowPointsToast();
                 RefreshLotteryCardAsync();
             });
 
@@ -718,7 +713,7 @@ namespace MelriVan
         {
             // OrderBy is stable, so items with equal Sort keep their cloud order. The caches are
             // cleared so images from the previous config are dropped.
-            _carouselItems = carousels?.OrderBy(c => c.Sort).ToList() ?? new List<CarouselItem>();
+            _carouselItems = carousels?.OrderBy(c => c.SortOrder).ToList() ?? new List<CarouselItem>();
             _carouselImageCache.Clear();
             _carouselImageLoading.Clear();
 
