@@ -48,13 +48,14 @@ public static class ProtocolIpc
     {
         if (_listenCts != null) return;
         var cts = _listenCts = new CancellationTokenSource();
+        var name = PipeName;
         _ = Task.Run(async () =>
         {
             while (!cts.IsCancellationRequested)
             {
                 try
                 {
-                    await using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
+                    await using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
                         PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                     await pipe.WaitForConnectionAsync(cts.Token);
                     using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
