@@ -1,17 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-<<<<<<< HEAD
-namespace MelriVan;
-
-/// <summary>少量 Win32 调用。</summary>
-internal static class NativeMethodsHelper
-{
-    /// <summary>释放 GDI 对象（如 Bitmap.GetHbitmap 得到的 HBITMAP）。</summary>
-    [DllImport("gdi32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool DeleteObject(IntPtr hObject);
-=======
 namespace MelriVan.Services;
 
 /// <summary>零散的 Win32 调用。</summary>
@@ -21,5 +10,4 @@ public static class NativeMethodsHelper
     [DllImport("gdi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool DeleteObject(IntPtr hObject);
->>>>>>> wip-shell
 }
