@@ -22,27 +22,6 @@ namespace MelriVan;
 
 public partial class MainWindow : Window
 {
-    private async Task RefreshLotteryCardAsync()
-    {
-        // B 模式才有后端;未登录不显示
-        if (Auth == null || !Auth.IsLoggedIn) return;
-        try
-        {
-            await Auth.EnsureGatewayAsync();
-            var info = await Auth.Gateway!.GetLotteryAsync();
-            LotteryPointsText.Text = info.TotalPoints.ToString(CultureInfo.InvariantCulture);
-            LotteryAvailablePointsText.Text = ti("lottery.available", info.AvailablePoints);
-            // A missing Clip block shows as zero grants and zero restarts.
-            LotteryGrantsText.Text   = ti("lottery.grants",   info.Clip?.Grants  ?? 0);
-            LotteryRestartsText.Text = ti("lottery.restarts", info.Clip?.Restart ?? 0);
-            LotteryStreamText.Text   = ti("lottery.stream",   info.StreamMaxSessions);
-        }
-        catch
-        {
-            // 静默:卡片显示 "—" 占位(XAML 初始值)
-        }
-    }
-
     // 点积分内的彩票图标 → 打开彩票窗遮罩
     private async Task OnLotteryClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
@@ -108,8 +87,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            DrawDeviceBounds(info.Bounds, Color.FromRgb(0xF5, 0x9E, 0x0B),
-                             strokeThickness: 2.5);
+            DrawDeviceBounds(info.Bounds, Color.FromRgb(0xF5, 0x9E, 0x0B), 2.5, 35);
             AddInfoRow(t("node.focusClass"), info.ClassName);
             AddInfoRow(t("node.focusText"), info.Text);
             AddInfoRow(t("node.focusPassword"),
@@ -263,7 +241,7 @@ public partial class MainWindow : Window
                 // On failure, the info panel is replaced by the error row alone.
                 NodeInfoPanel.Children.Clear();
                 AddInfoRow(t("node.actionFailed"), r.Error ?? t("connection.unknownError"));
-                ToastService.Show($"{t("node.actionOk")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{r.Error}",
+                ToastService.Show($"{t("node.actionFailed")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{r.Error}",
                                   ToastType.Warn);
             }
         }
@@ -279,7 +257,7 @@ public partial class MainWindow : Window
 
     // 截一帧当前画面,拉取无障碍节点树并画到图片上 —— 只有在开启无障碍
     // 的设备上才会拉到树。
-    private async void OnNodeCaptureClick(object sender, RoutedEventArgs e)
+    private async void NodeCapture_Click(object sender, RoutedEventArgs e)
     {
         var bmp = _vm.VideoBitmap;
         if (bmp == null || bmp.PixelWidth == 0)
@@ -327,7 +305,7 @@ public partial class MainWindow : Window
             // never change the frame the overlay is drawn against.
             snapshot.Freeze();
 
-            _nodeSnapshot = snapshot;
+            _nodeSnapshot = _nodeImg = snapshot;
             _nodeHasImage = true;
             _nodeBitmapW = pixelW;
             _nodeBitmapH = pixelH;

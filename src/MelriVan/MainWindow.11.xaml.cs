@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             {
                 _lotteryCanDraw = canDraw;
                 _lotteryEnabled = enabled;
-                RefreshLotteryCardUi();
+                new LotteryCardUpdater { canDraw = canDraw, enabled = enabled, window = this }.UpdateLotteryCard();
             }));
             if (canDraw)
                 MaybeLotteryNudge();

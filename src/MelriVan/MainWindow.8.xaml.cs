@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     /// <summary>顶栏头像：加载完成后若头像地址未变则填充圆形头像。</summary>
     private async Task LoadTopAvatarAsync(string avatarUrl)
     {
-        BitmapSource? bmp = await LoadAvatarAsync(avatarUrl);
+        BitmapSource? bmp = await LoadAvatarBitmapAsync(avatarUrl);
         if (bmp == null) return;
 
         Dispatcher.BeginInvoke(() =>
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     /// <summary>个人页大头像：加载失败时显示首字占位。</summary>
     private async Task ApplyHeroAvatarAsync(Border? heroBorder, string avatarUrl)
     {
-        BitmapSource? bmp = await LoadAvatarAsync(avatarUrl);
+        BitmapSource? bmp = await LoadAvatarBitmapAsync(avatarUrl);
         if (bmp == null)
         {
             Dispatcher.BeginInvoke(() => ProfileAvatarText.Visibility = Visibility.Visible);
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             UpdateActiveDeviceName();
             UpdatePageDeviceLabels();
             if (_vm.ConnectedCount > 0)
-                RefreshNodeCapabilityAsync();
+                _ = RefreshNodeCapInfoAsync();
             else
                 NodeCapChipText.Text = Localization.UiStrings.eix();
             UpdateConnectGuideState();

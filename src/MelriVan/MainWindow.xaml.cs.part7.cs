@@ -45,6 +45,7 @@ public partial class MainWindow
     // 子系统在后台线程启动，避免阻塞 Dispatcher。
     internal void StartSubsystemsInBackground()
     {
+        StartUserRefreshTimer();
         // StartSubsystems runs on a thread pool thread. Any UI change it makes must go through the
         // Dispatcher. Exceptions are logged as warnings, not rethrown, and the task is not
         // awaited.
@@ -187,7 +188,7 @@ public partial class MainWindow
                 MainTabControl.UpdateLayout();
                 DumpWindowPng(this, Localization.UiStrings.emx());
 
-                // Tab 4 关于 → 截图
+                // Tab 4 个人中心 → 截图
                 MainTabControl.SelectedIndex = 4;
                 MainTabControl.UpdateLayout();
                 DumpWindowPng(this, Localization.UiStrings.emy());
@@ -228,15 +229,15 @@ public partial class MainWindow
         {
             try
             {
-                if (wwin != null) { try { DumpWindowLayout(wwin, ":" + "smoke-wl.txt"); DumpWindowPng(wwin, "obnevel-smoke-wireless.png"); } catch (Exception ex) { FileLogger.LogWarn("" + ex.Message); } wwin.Close(); }
+                if (wwin != null) { try { DumpWindowLayout(wwin, "obnevel-" + "smoke-wl.txt"); DumpWindowPng(wwin, "obnevel-smoke-wireless.png"); } catch (Exception ex) { FileLogger.LogWarn("" + ex.Message); } wwin.Close(); }
                 // The video window is not closed here. The overlay audit closes it after its own
                 // steps.
-                if (vwin != null) { try { DumpWindowLayout(vwin, "i:" + "smoke-vl.txt"); DumpWindowPng(vwin, "obnevel-smoke-video.png"); } catch (Exception ex) { FileLogger.LogWarn("i" + ex.Message); } ScheduleVideoOverlayAudit(vwin, result); }
-                if (swin != null) { try { DumpWindowLayout(swin, "i" + "smoke-sl.txt"); DumpWindowPng(swin, "ismoke-settings.png"); } catch (Exception ex) { FileLogger.LogWarn("i:" + ex.Message); } swin.Close(); }
+                if (vwin != null) { try { DumpWindowLayout(vwin, "obnevel-" + "smoke-vl.txt"); DumpWindowPng(vwin, "obnevel-smoke-video.png"); } catch (Exception ex) { FileLogger.LogWarn("i" + ex.Message); } ScheduleVideoOverlayAudit(vwin, result); }
+                if (swin != null) { try { DumpWindowLayout(swin, "obnevel-" + "smoke-sl.txt"); DumpWindowPng(swin, "obnevel-smoke-settings.png"); } catch (Exception ex) { FileLogger.LogWarn("i:" + ex.Message); } swin.Close(); }
                 if (nwin != null) { try { DumpWindowPng(nwin, "obnevel-smoke-notice.png"); } catch (Exception ex) { FileLogger.LogWarn("i" + ex.Message); } nwin.Close(); }
                 if (rwin != null) { try { DumpWindowPng(rwin, "obnevel-smoke-records.png"); } catch (Exception ex) { FileLogger.LogWarn("i." + ex.Message); } rwin.Close(); }
                 if (dwin != null) { try { DumpWindowPng(dwin, "obnevel-smoke-devices.png"); } catch (Exception ex) { FileLogger.LogWarn("ie." + ex.Message); } dwin.Close(); }
-                DumpWindowLayout(this, "i" + "smoke-ml.txt");
+                DumpWindowLayout(this, "obnevel-" + "smoke-ml.txt");
                 // If result still equals its initial value, no step added an error.
                 if (result == Localization.UiStrings.emv()) result = "smoke result: ok";
             }
@@ -318,7 +319,8 @@ public partial class MainWindow
         var sb = new System.Text.StringBuilder();
         sb.AppendLine(Localization.UiStrings.enw() + w.Title + Localization.UiStrings.enx() + w.ActualWidth.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.ekl() + w.ActualHeight.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.enm() + w.Left.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.enn() + w.Top.ToString(Localization.UiStrings.enl()));
         // The window's Content must be a Visual, or this cast throws.
-        DumpVisualTree((System.Windows.Media.Visual)((System.Windows.Controls.ContentControl)w).Content,1, sb);
+        var dc = new DumpContext { Host = w, Text = sb };
+        DumpVisualTree((System.Windows.Media.Visual)((System.Windows.Controls.ContentControl)w).Content,1, ref dc);
         // Files are written to the temp folder and overwrite the previous run's files.
         System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName), sb.ToString());
     }

@@ -345,7 +345,7 @@ public partial class MainWindow
         int repeatCount = Math.Min(n, 30);
         // The lambda captures this drag's own cts, so a later drag swapping the field cannot
         // change the token this loop sees.
-        Task.Run(() => SendKeysLoop(key, repeatCount, cts.Token));
+        Task.Run(new BrightnessSendContext { window = this, key = key, repeatCount = repeatCount, cts = cts }.SendKeysLoop);
     }
 
     /// <summary>
@@ -480,7 +480,7 @@ public partial class MainWindow
         if (!KeyToHidUsage.TryGetValue(key, out byte code)) return;
 
         // If nothing was sent, the key is left unhandled so the window still receives it.
-        if (!_vm.SendHidKey(code, pressed: true)) return;   // 无 Input 通道 → 放行给窗口
+        if (!_vm.SendHidKey(code, down: true)) return;   // 无 Input 通道 → 放行给窗口
         e.Handled = true;
     }
 
@@ -590,7 +590,7 @@ public partial class MainWindow
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         if (key == Key.None) return;
         if (!KeyToHidUsage.TryGetValue(key, out byte code)) return;
-        if (_vm.SendHidKey(code, pressed: false)) e.Handled = true;
+        if (_vm.SendHidKey(code, down: false)) e.Handled = true;
     }
 
     /// <summary>窗口失焦时松开所有按键/触点，避免残留按下状态。</summary>
@@ -645,7 +645,7 @@ public partial class MainWindow
         if (category != FileLogger.Category.Api) return;
         // Marshalled to the UI thread so AppendLogEntry can touch controls whatever thread logged
         // the line.
-        Dispatcher.BeginInvoke(new Action(() => AppendLogEntry(line, level, category)));
+        Dispatcher.BeginInvoke(new Action(new LogAppender { window = this, line = line, level = level, category = category }.AppendLogEntry));
     }
 
     private void UpdateLogCount()
