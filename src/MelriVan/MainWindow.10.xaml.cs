@@ -87,8 +87,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            DrawDeviceBounds(info.Bounds, Color.FromRgb(0xF5, 0x9E, 0x0B),
-                             strokeThickness: 2.5);
+            DrawDeviceBounds(info.Bounds, Color.FromRgb(0xF5, 0x9E, 0x0B), 2.5, 35);
             AddInfoRow(t("node.focusClass"), info.ClassName);
             AddInfoRow(t("node.focusText"), info.Text);
             AddInfoRow(t("node.focusPassword"),
@@ -242,7 +241,7 @@ public partial class MainWindow : Window
                 // On failure, the info panel is replaced by the error row alone.
                 NodeInfoPanel.Children.Clear();
                 AddInfoRow(t("node.actionFailed"), r.Error ?? t("connection.unknownError"));
-                ToastService.Show($"{t("node.actionOk")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{r.Error}",
+                ToastService.Show($"{t("node.actionFailed")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{r.Error}",
                                   ToastType.Warn);
             }
         }
@@ -258,7 +257,7 @@ public partial class MainWindow : Window
 
     // 截一帧当前画面,拉取无障碍节点树并画到图片上 —— 只有在开启无障碍
     // 的设备上才会拉到树。
-    private async void OnNodeCaptureClick(object sender, RoutedEventArgs e)
+    private async void NodeCapture_Click(object sender, RoutedEventArgs e)
     {
         var bmp = _vm.VideoBitmap;
         if (bmp == null || bmp.PixelWidth == 0)
@@ -306,7 +305,7 @@ public partial class MainWindow : Window
             // never change the frame the overlay is drawn against.
             snapshot.Freeze();
 
-            _nodeSnapshot = snapshot;
+            _nodeSnapshot = _nodeImg = snapshot;
             _nodeHasImage = true;
             _nodeBitmapW = pixelW;
             _nodeBitmapH = pixelH;
