@@ -198,6 +198,7 @@ public class DeviceSession : IDisposable
             }
             errors = 0;
             if (n == 0) continue;
+            global::App.Models.StreamStats.AddReceivedBytes(n);
             if (len + n > buf.Length) Array.Resize(ref buf, Math.Max(buf.Length * 2, len + n));
             Buffer.BlockCopy(chunk, 0, buf, len, n);
             len += n;
@@ -464,7 +465,7 @@ public class DeviceSession : IDisposable
     }
     byte[]? _lastSink;
 
-    public void SendRequestIdr() => Send(SVC_DISPLAY, MSG_REQUEST_IDR, null);
+    public void SendRequestIdr() { global::App.Models.StreamStats.OnIdrRequested(); Send(SVC_DISPLAY, MSG_REQUEST_IDR, null); }
     public void SendAppRestart() => Send(SVC_DISPLAY, MSG_APP_RESTART, null);
     public void SendFindDevice() => Send(SVC_DISPLAY, MSG_FIND_DEVICE, null);
     public bool SendSysKeyInput(int code) => Send(SVC_DISPLAY, MSG_SYS_KEY, new[] { (byte)code });
