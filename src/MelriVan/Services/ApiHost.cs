@@ -122,9 +122,12 @@ public sealed class ApiHost : IDisposable
             {
                 res.ContentType = "text/event-stream";
                 res.SendChunked = true;
-                res.OutputStream.Write(Encoding.UTF8.GetBytes(": ok\n\n"));
-                res.OutputStream.Flush();
-                lock (_clients) _clients.Add(res);
+                lock (_clients)
+                {
+                    res.OutputStream.Write(Encoding.UTF8.GetBytes(": ok\n\n"));
+                    res.OutputStream.Flush();
+                    _clients.Add(res);
+                }
                 return;
             }
             var (status, body) = await RouteAsync(req).ConfigureAwait(false);
