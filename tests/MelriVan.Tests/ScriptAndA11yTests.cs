@@ -44,6 +44,7 @@ namespace MelriVan.Tests
             Assert.True(sw.ElapsedMilliseconds >= 140, $"replayed in {sw.ElapsedMilliseconds} ms");
             other.Phone.WaitFor(MSG_SYS_KEY);
             Assert.Equal(recorded, Inputs(other.Phone));
+            Directory.Delete(ScriptEngine.Dir, true);
         }
     }
 
