@@ -676,6 +676,7 @@ namespace MelriVan.ViewModels
             _usbMonitor.Log += msg => OnLog(msg, FileLogger.Category.Device);
             _usbMonitor.GetAppDownloadUrl = () => App.Auth?.GetAoaAppDownloadUrl() ?? "";
             _usbMonitor.GetFreeDeviceLimit = () => App.Auth?.FreeDeviceCount ?? 0;
+            _usbMonitor.IsVipCheck = () => App.Auth?.IsVipActive == true && IsVipActive;   // 账号 VIP 且原生库认可
             _usbMonitor.VipLimitPrompt += product => VipLimitPrompt?.Invoke(product);
             _usbMonitor.AoaSwitchStarted += d =>
             {
@@ -726,6 +727,7 @@ namespace MelriVan.ViewModels
 
         public void StartSubsystems()
         {
+            _usbMonitor.Paused = false;   // 自动扫描默认开启（F8 实验开关可暂停）
             _usbMonitor.Start();
             InitWirelessServer();
             RefreshApiService();
@@ -1033,7 +1035,7 @@ namespace MelriVan.ViewModels
                     var dev = Devices[i];
                     if (dev.IsWireless)
                     {
-                        dev.DisconnectedAt = null;
+                        if (dev.IsConnected) dev.DisconnectedAt = null;   // 离线无线卡保留掉线时间
                     }
                     else if (!present.Contains(dev.DevicePath))
                     {
@@ -1219,18 +1221,6 @@ namespace MelriVan.ViewModels
                 OnLog("[" + device.LogTag + "] 静默安装失败（root 自动装包）：" + json, FileLogger.Category.Device);
             };
             session.SeedCodecFromPref();
-            var exporter = _exporters.GetOrAdd(device.DevicePath,
-                _ => new FrameExporter(device.Vid, device.Pid, device.Bus, device.Address, device.Serial));
-            if (_shmDeadHooked.TryAdd(device.DevicePath, true))
-            {
-                exporter.OnShmDead += shm =>
-                {
-                    OnLog($"[{device.LogTag}] 画面导出通道异常（{shm}）——脚本侧将持续无帧，重连设备可重建", FileLogger.Category.Device);
-                    var name = string.IsNullOrEmpty(device.Alias) ? device.LogTag : device.Alias;
-                    Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                        ToastService.Show("「" + name + "」画面导出通道异常，脚本侧将持续无帧", ToastType.Warn)));
-                };
-            }
             device.IsAudioForward = false;
             device.BrightnessPct = -1;
             _audioPlayers.GetOrAdd(device.DevicePath, _ => new AudioPlayer()).Muted = true;
@@ -1431,6 +1421,19 @@ namespace MelriVan.ViewModels
                 {
                     if (session.Start())
                     {
+                        // USB 的 bus/address 由 Start 填入，导出器名称依赖它们，故在 Start 之后创建
+                        var exporter = _exporters.GetOrAdd(device.DevicePath,
+                            _ => new FrameExporter(device.Vid, device.Pid, device.Bus, device.Address, device.Serial));
+                        if (_shmDeadHooked.TryAdd(device.DevicePath, true))
+                        {
+                            exporter.OnShmDead += shm =>
+                            {
+                                OnLog($"[{device.LogTag}] 画面导出通道异常（{shm}）——脚本侧将持续无帧，重连设备可重建", FileLogger.Category.Device);
+                                var name = string.IsNullOrEmpty(device.Alias) ? device.LogTag : device.Alias;
+                                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+                                    ToastService.Show("「" + name + "」画面导出通道异常，脚本侧将持续无帧", ToastType.Warn)));
+                            };
+                        }
                         var did = !string.IsNullOrEmpty(device.Serial) ? device.Serial : device.DevicePath;
                         _apiHost.NotifyDeviceOnline(did);
                         try
@@ -1491,9 +1494,12 @@ namespace MelriVan.ViewModels
                         if (nalType >= 32 && nalType <= 34)
                             sniffed = MfVideoDecoder.VideoCodec.HEVC;
                         else
+                        {
+                            nalType = (byte)(data[off] & 0x1F);   // H.264 NAL 头：低 5 位为类型
                             sniffed = nalType == 1 || nalType == 5 || nalType == 7 || nalType == 8
                                 ? MfVideoDecoder.VideoCodec.H264
                                 : session.Codec;
+                        }
                         if (sniffed != session.Codec)
                         {
                             OnLog($"[Decoder] CSD 嗅探纠偏: codec {session.Codec} -> {sniffed}（NAL type={nalType}，手机上报缺失/谎报）", FileLogger.Category.Device);
@@ -2039,7 +2045,11 @@ namespace MelriVan.ViewModels
             // 仅移除仍绑定为本会话的条目
             TeardownDeviceResources(device.DevicePath, releaseSession: false);
             if (_sessions.TryGetValue(device.DevicePath, out var sd) && ReferenceEquals(sd, session))
+            {
                 _sessions.TryRemove(device.DevicePath, out _);
+                UsageSessionEnd(device.DevicePath);                    // 使用时长在断开时结算
+                _castStartReported.TryRemove(device.DevicePath, out _); // 下次会话首帧重新上报
+            }
             ProtectNative.EndSession();
             // 会话结束上报服务端
             if (session.CastStartReported) _ = ReportCastStopAsync(device);
@@ -2368,9 +2378,9 @@ namespace MelriVan.ViewModels
             int off = d[2] == 1 ? 3 : (d[2] == 0 && d[3] == 1 ? 4 : -1);
             if (off < 0) return false;
             var b = d[off];
+            if ((b & 0x1F) == 5) return true;   // H.264 IDR 先判：nal_ref_idc=1 的 0x25 按 HEVC 位读是 18
             var hevc = (b >> 1) & 0x3F;
             if (hevc >= 16 && hevc <= 23) { codec = MfVideoDecoder.VideoCodec.HEVC; return true; }
-            if ((b & 0x1F) == 5) return true;
             return false;
         }
 
@@ -2469,7 +2479,7 @@ namespace MelriVan.ViewModels
 
         public void ClearText() => _input?.ClearText();
 
-        public bool SendHidKey(byte usage, bool down) => _input?.SendHidKey(usage, down) ?? false;
+        public bool SendHidKey(byte usage, bool pressed) => _input?.SendHidKey(usage, pressed) ?? false;
 
         public void ReleaseHidKeys() => _input?.ReleaseHidKeys();
 
