@@ -2479,7 +2479,7 @@ namespace MelriVan.ViewModels
 
         public void ClearText() => _input?.ClearText();
 
-        public bool SendHidKey(byte usage, bool pressed) => _input?.SendHidKey(usage, pressed) ?? false;
+        public bool SendHidKey(byte usage, bool down) => _input?.SendHidKey(usage, down) ?? false;
 
         public void ReleaseHidKeys() => _input?.ReleaseHidKeys();
 
