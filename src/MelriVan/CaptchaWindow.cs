@@ -101,7 +101,7 @@ public partial class CaptchaWindow : Window
                 DragPanel.Visibility = Visibility.Collapsed;
                 _clickPoints.Clear();
                 UpdateClickSeqText();
-                ClickWordBox.Source = DecodeBase64Image(_challenge.MasterImage);
+                ClickWordBox.Source = DecodeBase64Image(_challenge.Image);
                 TipText.Text = "请点击图中文字";
             }
             else if (_challenge.IsDrag)
@@ -128,9 +128,9 @@ public partial class CaptchaWindow : Window
                 DragTile.Width = _challenge.TileWidth > 0 ? _challenge.TileWidth : double.NaN;
                 DragTile.Height = _challenge.TileHeight > 0 ? _challenge.TileHeight : double.NaN;
 
-                // Only type "drag" asks for a drag to the right; every other drag type asks for a
-                // drag to the left.
-                TipText.Text = _challenge.Type == "drag" ? "向右拖动滑块完成验证" : "向左拖动滑块完成验证";
+                // The tile starts at the left edge and cannot go below 0, so every drag type is a
+                // drag to the right.
+                TipText.Text = "向右拖动滑块完成验证";
             }
         }
         catch (Exception ex) { SetError($"验证码加载失败：{ex.Message}"); }
@@ -191,9 +191,8 @@ public partial class CaptchaWindow : Window
 
     private void UpdateClickSeqText()
     {
-        // The required count is the larger of DotSize and the number of texts. For example,
-        // DotSize 3 with 4 texts means 4 clicks.
-        int required = Math.Max((int)_challenge.DotSize, _challenge.Texts.Count);
+        // One click per text to pick; DotSize is a dot diameter in pixels, not a count.
+        int required = _challenge.Texts.Count;
         ClickWordSeqText.Text = required > 0 && _clickPoints.Count < required
             ? $"请按顺序点击 {required} 个文字（已选 {_clickPoints.Count}/{required}）"
             : _clickPoints.Count > 0 ? "已选择所有文字" : "";

@@ -30,9 +30,13 @@ namespace MelriVan
             Color.FromRgb(0xFF, 0xB3, 0x66),
         };
 
-        public LotteryWindow(AuthManager auth)
+        // 打开时查到的不可抽原因（null = 可抽）；有值时转盘只展示不可抽
+        private readonly string? _blockReason;
+
+        public LotteryWindow(AuthManager auth, string? blockReason = null)
         {
             _auth = auth;
+            _blockReason = blockReason;
             InitializeComponent();
             Loaded += async (_, _) => await LoadAsync();
         }
@@ -46,6 +50,8 @@ namespace MelriVan
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
+
+        private async void BtnRefresh_Click(object sender, RoutedEventArgs e) => await LoadAsync();
 
         // ---------- 加载与渲染 ----------
 
@@ -87,7 +93,7 @@ namespace MelriVan
 
                 // 账户被锁定时整个转盘冻结，并显示锁定提示
                 var lockText = _auth.UserInfo != null && _auth.UserInfo.ExchangeLocked
-                    ? _auth.UserInfo.ExchangeLockedText("用户账户校验异常") : "";
+                    ? _auth.UserInfo.ExchangeLockedText("用户账户校验异常") : _blockReason ?? "";
                 // An empty lock text means the account is not locked.
                 BtnDraw.IsEnabled = lockText.Length == 0;
                 LotteryTipText.Text = lockText.Length > 0 ? lockText : "转动转盘，试试手气！";

@@ -178,7 +178,7 @@ public partial class PasswordRecoveryWindow : Window
                 await gw.ChangePwdAsync(oldPwd, newPwd);
                 // 改密成功后顺手把记住的密码同步掉，免得下次自动登录用旧密码失败
                 RememberStore.UpdatePasswordIfRemembered(_auth.Username, newPwd);
-                MsgBox.Show(this, /*密码修改成功*/"密码修改成功", /*找回密码*/"找回密码", MessageBoxButton.OK, MessageBoxImage.Information);
+                MsgBox.Show(this, /*密码修改成功*/"密码修改成功", /*修改密码*/"修改密码", MessageBoxButton.OK, MessageBoxImage.Information);
                 DialogResult = true;
                 Close();
             }

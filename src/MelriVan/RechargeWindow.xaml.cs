@@ -273,7 +273,7 @@ public partial class RechargeWindow : Window
             try
             {
                 await Task.Delay(2000, ct);
-                var status = await _auth.Gateway!.GetOrderStatusAsync(orderNo, ct);
+                var status = await (await _auth.EnsureGatewayAsync(ct)).GetOrderStatusAsync(orderNo, ct);
 
                 FileLogger.LogInfo($"[充值] 订单 {orderNo} 状态 {status.Status}");
 
