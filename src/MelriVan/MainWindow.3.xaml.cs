@@ -398,32 +398,30 @@ namespace MelriVan
             if (auth == null || !auth.IsLoggedIn) return;
             try
             {
-                var sign = await auth.ApiClient.SignInAsync();
-                // Points and the profile are refreshed before the status switch. Every outcome,
-                // including "already signed" and "inactive", then shows current values.
-                auth.RefreshPoints();
-                RefreshProfilePage();
-                switch (sign.Status)
+                // 网关签到:先刷新用户信息,按其状态判定(1 可签到 / 2 今日已签 / 4 须先绑定手机),
+                // 可签到时再签到并刷新一次,得到签到所得点数
+                var gateway = await auth.EnsureGatewayAsync();
+                await auth.RefreshUserInfoAsync();
+                var user = auth.UserInfo;
+                int status = user == null ? -1 : user.NeedBindPhone ? 4 : user.TodayCheckedIn ? 2 : 1;
+                double before = auth.Points;
+                if (status == 1)
                 {
-                    // Status 1 is success. Each bonus is listed only when it is above zero, and
-                    // with no bonus the format gets an empty string.
+                    await gateway.DailyCheckInAsync();
+                    await auth.RefreshUserInfoAsync();
+                }
+                RefreshProfilePage();
+                switch (status)
+                {
                     case 1:
                         _vm.AddLog(UiStrings.SignInActivityTitle, UiStrings.LogSignInSuccess);
                         SoundService.Play("coin", _vm.Config.VolumeHint);
-                        var parts = new System.Collections.Generic.List<string>();
-                        if (sign.BonusMultiphone > 0) parts.Add(UiStrings.AddHotspot(sign.BonusMultiphone));
-                        if (sign.BonusBindPhone > 0) parts.Add(UiStrings.BonusBindPhoneReward(sign.BonusBindPhone));
-                        if (sign.RandomReward > 0)
-                            parts.Add($"{sign.RandomRewardText}{CastJson.QtyText(sign.RandomReward)}");
                         MsgBox.Show(this,
-                            string.Format(UiStrings.CheckinDoneFormat, CastJson.QtyText(sign.Points),
-                                parts.Count > 0 ? string.Join(UiStrings.CheckinRewardJoin, parts) : ""),
+                            string.Format(UiStrings.CheckinDoneFormat, CastJson.QtyText(auth.Points - before), ""),
                             UiStrings.SignInActivityTitle);
                         break;
-                    // Status 4 means a phone must be bound. A non-empty server message replaces
-                    // the local fallback text, as in the other non-success cases.
                     case 4:
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.CheckinNeedBindPhoneToast : sign.Msg, ToastType.Warn);
+                        ToastService.Show(UiStrings.CheckinNeedBindPhoneToast, ToastType.Warn);
                         break;
                     // Status 2 means already signed in. It shows auth.Points as read after the
                     // refresh above.
@@ -432,12 +430,8 @@ namespace MelriVan
                             string.Format(UiStrings.CheckinAlreadyFormat, CastJson.QtyText(auth.Points)),
                             UiStrings.SignInActivityTitle);
                         break;
-                    case 0:
-                        // 积分功能暂时关闭（StatusInactive）：刷新已拿到，提示即可，不算失败
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.CheckinInactiveToast : sign.Msg, ToastType.Info);
-                        break;
-                    default: // -1：参数错误 / 未登录等，用服务端原话
-                        ToastService.Show(string.IsNullOrEmpty(sign.Msg) ? UiStrings.FailCheckinToast : sign.Msg, ToastType.Error);
+                    default:
+                        ToastService.Show(UiStrings.FailCheckinToast, ToastType.Error);
                         break;
                 }
                 // The badge is refreshed after any status, but not when the request throws.

@@ -69,14 +69,14 @@ namespace MelriVan
             Dispatcher.BeginInvoke(() =>
             {
                 // Notices without message text are ignored.
-                if (!string.IsNullOrEmpty(n.Message))
-                    TryShowAnnouncementPopup(n.Title, n.Message);
+                if (!string.IsNullOrEmpty(n.Content))
+                    TryShowAnnouncementPopup(n.Title, n.Content);
             });
 
         private void OnAuthPointsNotice(CastPointsNotice p) =>
             Dispatcher.BeginInvoke(() =>
             {
-                TryShowAnnouncementPopup(p.Title, p.Message);
+                TryShowAnnouncementPopup(p.Remark, (p.Points >= 0d ? UiStrings.efu() : UiStrings.ecf()) + CastJson.QtyText(p.Points));
                 RefreshLotteryCardAsync();
             });
 
@@ -716,9 +716,9 @@ namespace MelriVan
 
         private void StartCarousel(List<CarouselItem>? carousels)
         {
-            // OrderBy is stable, so items with equal Sort keep their cloud order. The caches are
+            // OrderBy is stable, so items with equal SortOrder keep their cloud order. The caches are
             // cleared so images from the previous config are dropped.
-            _carouselItems = carousels?.OrderBy(c => c.Sort).ToList() ?? new List<CarouselItem>();
+            _carouselItems = carousels?.OrderBy(c => c.SortOrder).ToList() ?? new List<CarouselItem>();
             _carouselImageCache.Clear();
             _carouselImageLoading.Clear();
 

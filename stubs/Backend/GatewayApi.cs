@@ -104,6 +104,8 @@ public sealed partial class BackendServer
             SiteConfig.DownloadUrl = SiteBaseUrl + "/files/app.apk";
             Banners.Add(new CarouselItem { Id = 1, Title = "新版上线", Url = "#", ImageUrl = "banner/1.png", SortOrder = 0, Status = 1 });
             Vars["qq_group"] = "10000";
+            Vars["wechat_group"] = "https://weixin.example/group";
+            Vars["contact_qq"] = "20000";
             PlanCategories.Add(new Category(1, "会员"));
             Plans.Add(new Plan(1, 1, "月卡", 30, 1990, 5, 100, "vip"));
             Plans.Add(new Plan(2, 1, "年卡", 365, 19900, 10, 1000, "vip"));
@@ -133,6 +135,7 @@ public sealed partial class BackendServer
         {
             case CastCommands.CastPing: return null;
             case CastCommands.CastCaptcha: return NewCaptcha();
+            case CastCommands.CastVar: return new JsonObject { ["value"] = Vars.GetValueOrDefault(Str(d, "name"), "") };
             case CastCommands.CastCheckRegister:
             {
                 string phone = Str(d, "phone");
@@ -213,7 +216,6 @@ public sealed partial class BackendServer
         switch (api)
         {
             case CastCommands.CastUserInfo: return UserJson(me);
-            case CastCommands.CastVar: return new JsonObject { ["value"] = Vars.GetValueOrDefault(Str(d, "name"), "") };
             case CastCommands.CastChangePwd:
                 if (!VerifyPassword(me, Str(d, "old_password"))) throw new ApiError(400, "原密码错误");
                 CheckPassword(Str(d, "new_password"));

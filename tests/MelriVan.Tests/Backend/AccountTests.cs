@@ -68,6 +68,9 @@ public sealed class AccountTests(BackendFixture fx)
             Assert.Equal(1, initialized);
             Assert.Equal(fx.Server.SiteConfig.PcVersion, auth.AppConfig!.Version);
             Assert.Equal(fx.Server.SiteConfig.DownloadUrl, auth.GetAoaAppDownloadUrl());
+            Assert.Equal(fx.Server.Vars["contact_qq"], auth.AppConfig.ContactQq);
+            Assert.Equal("", auth.AppConfig.ContactWx);
+            Assert.Equal(fx.Server.Vars["qq_group"], await auth.EnsureQqGroupAsync());
             var banner = Assert.Single(auth.AppConfig.Carousels);
             Assert.StartsWith(fx.Server.SiteBaseUrl, banner.ImageUrl);
             Assert.True(auth.IsLoggedIn);

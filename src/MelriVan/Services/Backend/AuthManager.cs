@@ -9,7 +9,11 @@ namespace MelriVan.Services.Backend;
 /// </summary>
 public sealed class AuthManager : IDisposable
 {
+    // 网关变量名(cast.var):交流群与联系方式
     private const string QqGroupVar = "qq_group";
+    private const string WechatGroupVar = "wechat_group";
+    private const string ContactQqVar = "contact_qq";
+    private const string ContactWxVar = "contact_wx";
 
     private readonly AppConfig _cfg;
     private readonly SemaphoreSlim _gwGate = new(1, 1);
@@ -83,6 +87,15 @@ public sealed class AuthManager : IDisposable
             catch (Exception ex) { FileLogger.LogWarn("[auth] 轮播拉取失败: " + ex.Message); }
             cfg.UpdateSourceVerified = IsSiteHost(cfg.UpdateUrl);
             AppConfig = cfg;
+            try
+            {
+                var gw = await EnsureGatewayAsync();
+                cfg.QqGroup = await gw.GetVarAsync(QqGroupVar);
+                cfg.WechatGroup = await gw.GetVarAsync(WechatGroupVar);
+                cfg.ContactQq = await gw.GetVarAsync(ContactQqVar);
+                cfg.ContactWx = await gw.GetVarAsync(ContactWxVar);
+            }
+            catch (Exception ex) { FileLogger.LogWarn("[auth] 群号/联系方式拉取失败: " + ex.Message); }
             AppConfigReady?.Invoke(this, EventArgs.Empty);
             CheckVersionBlocked();
 
