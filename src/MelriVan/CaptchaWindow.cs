@@ -191,7 +191,7 @@ public partial class CaptchaWindow : Window
 
     private void UpdateClickSeqText()
     {
-        // One click per text to pick; DotSize is a dot diameter in pixels, not a count.
+        // One click per listed text; DotSize is a dot diameter in pixels, not a count.
         int required = _challenge.Texts.Count;
         ClickWordSeqText.Text = required > 0 && _clickPoints.Count < required
             ? $"请按顺序点击 {required} 个文字（已选 {_clickPoints.Count}/{required}）"

@@ -14,6 +14,8 @@ namespace MelriVan
     public partial class LotteryWindow : Window
     {
         private readonly AuthManager _auth;
+        // 打开时算出的不可抽原因(null = 可抽),在提示行显示
+        private readonly string? _blockReason;
         private CastLotteryInfo? _info;
         private CastLotteryDrawResult? _lastResult;
         private bool _loading;
@@ -29,9 +31,6 @@ namespace MelriVan
             Color.FromRgb(0xFF, 0xE0, 0xB2),
             Color.FromRgb(0xFF, 0xB3, 0x66),
         };
-
-        // 打开时查到的不可抽原因（null = 可抽）；有值时转盘只展示不可抽
-        private readonly string? _blockReason;
 
         public LotteryWindow(AuthManager auth, string? blockReason = null)
         {
@@ -93,10 +92,10 @@ namespace MelriVan
 
                 // 账户被锁定时整个转盘冻结，并显示锁定提示
                 var lockText = _auth.UserInfo != null && _auth.UserInfo.ExchangeLocked
-                    ? _auth.UserInfo.ExchangeLockedText("用户账户校验异常") : _blockReason ?? "";
+                    ? _auth.UserInfo.ExchangeLockedText("用户账户校验异常") : "";
                 // An empty lock text means the account is not locked.
                 BtnDraw.IsEnabled = lockText.Length == 0;
-                LotteryTipText.Text = lockText.Length > 0 ? lockText : "转动转盘，试试手气！";
+                LotteryTipText.Text = lockText.Length > 0 ? lockText : _blockReason ?? "转动转盘，试试手气！";
             }
             catch (ObnevelApiException ex)
             {
