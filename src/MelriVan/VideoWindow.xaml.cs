@@ -105,6 +105,17 @@ public partial class VideoWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>拖文件到画面上：与主窗口视频区一样发送到当前手机（多个只发第一个）。</summary>
+    private async void FsImage_Drop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } files) return;
+        e.Handled = true;
+        if (files.Length > 1)
+            ToastService.Show("多文件拖放仅发送第一个: " + System.IO.Path.GetFileName(files[0]), ToastType.Warn);
+        try { await _vm.SendFileAsync(files[0]); }
+        catch (Exception ex) { FileLogger.LogWarn("VideoWindow 拖放发送失败: " + ex.Message); }
+    }
+
     // ---- 标注 ----
 
     private void Tool_Click(object sender, RoutedEventArgs e)
