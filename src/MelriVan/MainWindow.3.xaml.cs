@@ -447,10 +447,12 @@ namespace MelriVan
         {
             var auth = Auth;
             if (auth == null || !auth.IsLoggedIn) return;
-            // An already open window is reused and brought to the front.
+            // The block reason is fetched only when a new window is built. An already open window
+            // keeps the reason it was created with.
             if (_lotteryWindow == null || !_lotteryWindow.IsLoaded)
             {
-                _lotteryWindow = new LotteryWindow(auth) { Owner = this };
+                var blockReason = await Plugins.SharedServices.LotteryRpc.PushBlockReasonAsync();
+                _lotteryWindow = new LotteryWindow(auth, blockReason) { Owner = this };
             }
             _lotteryWindow.Show();
             _lotteryWindow.Activate();
