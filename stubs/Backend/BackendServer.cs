@@ -158,6 +158,9 @@ public sealed partial class BackendServer : IDisposable
                 Action? after = null;
                 try
                 {
+                    // 请求须带客户端时间戳(本地时间 + 握手校时偏移),与服务器时间差超过 5 分钟即拒绝
+                    if (!req.TryGetProperty("客户端时间戳", out var ts) || !ts.TryGetInt64(out long t) || Math.Abs(t - Now) > 300)
+                        throw new ApiError(401, "客户端时间与服务器不一致");
                     JsonNode? result;
                     lock (_lock) result = Handle(c, api, d, ref after);
                     resp["code"] = 0;
@@ -238,7 +241,9 @@ public sealed partial class BackendServer : IDisposable
             Push(c, api, (JsonObject)d.DeepClone());
     }
 
-    internal static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    /// <summary>服务器时钟相对本机 UTC 的偏差(秒),用来模拟客户端时钟不准。</summary>
+    public long ClockSkewSec { get; set; }
+    private long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ClockSkewSec;
 
     // ---------- 测试 / 控制台可用的操作 ----------
 

@@ -511,17 +511,17 @@ public sealed partial class BackendServer
 
     // ---------- 点数 / 套餐 / 兑换 / 抽奖 ----------
 
-    private static void AddPoints(User u, double delta, string source, string remark)
+    private void AddPoints(User u, double delta, string source, string remark)
     {
         u.Points += delta;
         if (delta > 0) u.TotalPoints += delta;
         u.PointLogs.Insert(0, new JsonObject { ["source"] = source, ["points"] = delta, ["remark"] = remark, ["status"] = 1, ["created_at"] = Now });
     }
 
-    private static bool VipActive(User u) => u.Level.Length > 0 && u.PlanExpireAt > Now;
-    private static int CastLimitOf(User u) => VipActive(u) ? u.CastLimit : FreeCastLimit;
+    private bool VipActive(User u) => u.Level.Length > 0 && u.PlanExpireAt > Now;
+    private int CastLimitOf(User u) => VipActive(u) ? u.CastLimit : FreeCastLimit;
 
-    private static void GrantPlan(User u, Plan p)
+    private void GrantPlan(User u, Plan p)
     {
         u.PlanExpireAt = Math.Max(Now, u.PlanExpireAt) + p.Days * 86400L;
         u.Level = p.Level;
@@ -629,7 +629,7 @@ public sealed partial class BackendServer
         ["owned"] = me.OwnedResources.Contains(r.Id),
     };
 
-    private static Device UpsertDevice(User u, JsonElement d)
+    private Device UpsertDevice(User u, JsonElement d)
     {
         string id = Str(d, "cast_device_id");
         if (id.Length == 0) throw new ApiError(400, "缺少设备标识");
@@ -642,7 +642,7 @@ public sealed partial class BackendServer
         return v;
     }
 
-    private static long OnlineSeconds(Device v) => v.OnlineSeconds + (v.Active ? Now - v.ActiveSince : 0);
+    private long OnlineSeconds(Device v) => v.OnlineSeconds + (v.Active ? Now - v.ActiveSince : 0);
 
     // 列表型应答:客户端从 d["记录列表"] 读
     private static JsonObject List(JsonArray items) => new() { ["记录列表"] = items };
@@ -665,5 +665,5 @@ public sealed partial class BackendServer
         => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : def;
 
     private static string Hex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
-    private static string Day(int offset) => DateTime.UtcNow.AddDays(offset).ToString("yyyy-MM-dd");
+    private string Day(int offset) => DateTimeOffset.FromUnixTimeSeconds(Now).AddDays(offset).ToString("yyyy-MM-dd");
 }

@@ -83,6 +83,26 @@ public sealed class AccountTests(BackendFixture fx)
     }
 
     [Fact]
+    public async Task Initialize_ForcedNewerVersion_RaisesVersionBlocked()
+    {
+        var site = fx.Server.SiteConfig;
+        (site.PcForceUpdate, site.PcVersion, site.PcDownloadUrl) = (1, "99.0.0", fx.Server.SiteBaseUrl + "/files/setup.exe");
+        try
+        {
+            using var auth = new AuthManager(fx.Config);
+            int blocked = 0;
+            auth.VersionBlocked += (_, _) => blocked++;
+            await auth.InitializeAsync();
+            Assert.Equal(1, blocked);
+            Assert.True(auth.AppConfig!.UpdateSourceVerified);
+        }
+        finally
+        {
+            (site.PcForceUpdate, site.PcVersion, site.PcDownloadUrl) = (0, "1.0.0", "");
+        }
+    }
+
+    [Fact]
     public async Task Logout_EndsSession_AndKickedWhenSameAccountLogsInElsewhere()
     {
         var (first, phone) = await fx.LoggedInAsync();
@@ -188,6 +208,24 @@ public sealed class AccountTests(BackendFixture fx)
         Assert.Equal(phone, auth.UserInfo.Phone);
         await gw.DailyCheckInAsync();
         auth.Dispose();
+    }
+
+    [Fact]
+    public async Task SkewedLocalClock_RequestsUseHandshakeOffset()
+    {
+        fx.Server.ClockSkewSec = 3600;
+        try
+        {
+            var (auth, _) = await fx.LoggedInAsync();
+            long serverNow = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
+            Assert.InRange(auth.UserInfo!.ServerTimeUnix, serverNow - 5, serverNow + 5);
+            await auth.RefreshUserInfoAsync();
+            auth.Dispose();
+        }
+        finally
+        {
+            fx.Server.ClockSkewSec = 0;
+        }
     }
 
     [Fact]
