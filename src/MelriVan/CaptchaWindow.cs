@@ -101,7 +101,7 @@ public partial class CaptchaWindow : Window
                 DragPanel.Visibility = Visibility.Collapsed;
                 _clickPoints.Clear();
                 UpdateClickSeqText();
-                ClickWordBox.Source = DecodeBase64Image(_challenge.Image);
+                ClickWordBox.Source = DecodeBase64Image(_challenge.MasterImage);
                 TipText.Text = "请点击图中文字";
             }
             else if (_challenge.IsDrag)
@@ -191,8 +191,9 @@ public partial class CaptchaWindow : Window
 
     private void UpdateClickSeqText()
     {
-        // One click per listed text; DotSize is a dot diameter in pixels, not a count.
-        int required = _challenge.Texts.Count;
+        // The required count is the larger of DotSize and the number of texts. For example,
+        // DotSize 3 with 4 texts means 4 clicks.
+        int required = Math.Max((int)_challenge.DotSize, _challenge.Texts.Count);
         ClickWordSeqText.Text = required > 0 && _clickPoints.Count < required
             ? $"请按顺序点击 {required} 个文字（已选 {_clickPoints.Count}/{required}）"
             : _clickPoints.Count > 0 ? "已选择所有文字" : "";

@@ -14,8 +14,6 @@ namespace MelriVan
     public partial class LotteryWindow : Window
     {
         private readonly AuthManager _auth;
-        // 打开时算出的不可抽原因(null = 可抽),在提示行显示
-        private readonly string? _blockReason;
         private CastLotteryInfo? _info;
         private CastLotteryDrawResult? _lastResult;
         private bool _loading;
@@ -32,10 +30,9 @@ namespace MelriVan
             Color.FromRgb(0xFF, 0xB3, 0x66),
         };
 
-        public LotteryWindow(AuthManager auth, string? blockReason = null)
+        public LotteryWindow(AuthManager auth)
         {
             _auth = auth;
-            _blockReason = blockReason;
             InitializeComponent();
             Loaded += async (_, _) => await LoadAsync();
         }
@@ -93,7 +90,7 @@ namespace MelriVan
                     ? _auth.UserInfo.ExchangeLockedText("用户账户校验异常") : "";
                 // An empty lock text means the account is not locked.
                 BtnDraw.IsEnabled = lockText.Length == 0;
-                LotteryTipText.Text = lockText.Length > 0 ? lockText : _blockReason ?? "转动转盘，试试手气！";
+                LotteryTipText.Text = lockText.Length > 0 ? lockText : "转动转盘，试试手气！";
             }
             catch (ObnevelApiException ex)
             {
