@@ -199,6 +199,9 @@ public sealed class ApiHost : IDisposable
             case "/encode":
                 var (w, h, fps, br) = _deps.GetEncode();
                 return (200, new { width = w, height = h, fps, bitrate = br, codec = _deps.GetCodec() });
+            case "/frame":
+                var exporter = string.IsNullOrEmpty(device) ? null : _deps.ExporterByPath(device);
+                return exporter == null ? Fail(404, "no frame") : (200, new { shm = exporter.Name });
             case "/macro" when post:
                 return await RunMacroAsync(device, body).ConfigureAwait(false);
             case "/a11y/capability":

@@ -27,6 +27,9 @@ public sealed class FrameExporter : IDisposable
 
     public event Action<string>? OnShmDead;
 
+    /// <summary>共享内存名（读方按名打开；非 Windows 为同名文件）</summary>
+    public string Name => _name;
+
     public FrameExporter(int vid, int pid, int bus, int address, string? serial)
     {
         var sn = new string((serial ?? "").Where(char.IsLetterOrDigit).ToArray());
