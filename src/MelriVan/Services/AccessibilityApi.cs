@@ -126,6 +126,13 @@ public sealed class AccessibilityApi
         return new A11yActionResult { Ok = error == null && A11yTree.Bool(el, "ok"), Error = error };
     }
 
+    /// <summary>让设备打开系统无障碍设置页（开启本应用的无障碍服务）；无会话或发送失败返回 false。</summary>
+    public bool OpenAccessibilitySettings(string? devicePath = null)
+    {
+        var session = _resolve(devicePath);
+        return session != null && session.SendFrame(Protocol.SVC_DISPLAY, Protocol.MSG_A11Y_OPEN_SETTINGS, JsonSerializer.SerializeToUtf8Bytes(new JsonObject()));
+    }
+
     /// <summary>发一条查询并等同 seq 的应答；无会话返回 null，发送失败 / 超时返回 {error}。</summary>
     private async Task<JsonElement?> QueryAsync(string? devicePath, int query, int reply, JsonObject args, int timeoutMs)
     {
