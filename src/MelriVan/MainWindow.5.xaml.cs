@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Documents;
@@ -301,7 +302,7 @@ namespace MelriVan
         /// </summary>
         private void ApplyInitialState()
         {
-            foreach (var el in new UIElement[] { GuideOverlay, FileTransferOverlay, DragHintOverlay, PerfOverlay, ConnectingPanel,
+            foreach (var el in new UIElement[] { VideoImage, GuideOverlay, FileTransferOverlay, DragHintOverlay, PerfOverlay, ConnectingPanel,
                          DeviceSelectionRect, SelectionRect, DevSelRect, DevSelActions, DevLoupe, DevHintBar, ToastHost })
                 el.Visibility = Visibility.Collapsed;
             foreach (var el in new FrameworkElement[] { DeviceSelectionRect, SelectionRect, DevSelRect, DevSelActions, DevLoupe })
@@ -328,6 +329,15 @@ namespace MelriVan
             RegisterName(MacroGuideResources.TargetNodeTree, NodeTree);
 
             BuildItemTemplates();
+
+            // The title radios and the tab strip stay in step, so a tab chosen either way gets the
+            // same lazy loading (the radios sit in ChromeTitleBar, which standard chrome hides).
+            var navRadios = ((Panel)NavTabScreen.Parent).Children.OfType<RadioButton>().ToList();
+            MainTabControl.SelectionChanged += (_, e) =>
+            {
+                if (e.Source == MainTabControl && MainTabControl.SelectedIndex is int i && i >= 0 && i < navRadios.Count)
+                    navRadios[i].IsChecked = true;
+            };
         }
 
         private Border BuildTitleBar()
