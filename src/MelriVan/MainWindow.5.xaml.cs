@@ -315,6 +315,8 @@ namespace MelriVan
             DevSelRect.Stroke = Brushes.DodgerBlue;
             DevSelRect.StrokeThickness = 1;
             DevLoupeSwatch.Width = DevLoupeSwatch.Height = 24;
+            // A transparent background lets a press on the empty device area start the drag box.
+            DeviceSelectHost.Background = Brushes.Transparent;
             BrightnessSlider.Minimum = 0;
             BrightnessSlider.Maximum = 100;
 
@@ -940,6 +942,8 @@ namespace MelriVan
                 Bound(nameof(CastShopItem.Description)), Bound(nameof(CastShopItem.NoExchangeReason)), exchangeBtn));
             ExchangeList.ItemTemplate = Tpl(Row(Bound(nameof(CastExchange.ItemName)), Bound(nameof(CastExchange.StatusText)),
                 Bound(nameof(CastExchange.PointsText)), Bound(nameof(CastExchange.CreatedText)), Bound(nameof(CastExchange.DeliverText))));
+
+            LogList.ItemTemplate = Tpl(Bound(nameof(LogEntry.Line)));
 
             var toast = Fx<Border>(Bound(nameof(ToastItem.Message)));
             toast.SetValue(Border.BackgroundProperty, Brushes.Black);
