@@ -604,8 +604,8 @@ namespace MelriVan
             NodeBatchBtn.ContextMenu = NodeBatchMenu;
 
             NodeClearBtn = NewButton(NodeClear_Click);
-            NodeWindowsBtn = NewButton(NodeWindows_Click);
-            NodeFocusBtn = NewButton(NodeFocus_Click);
+            NodeWindowsBtn = NewButton(OnNodeWindowsClick);
+            NodeFocusBtn = NewButton(OnNodeReadFocusedClick);
             NodeCapChipText = new TextBlock();
             NodeCapChip = new Border { Child = NodeCapChipText };
 
