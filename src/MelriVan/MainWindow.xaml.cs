@@ -55,6 +55,7 @@ namespace MelriVan
                 RefreshUserUi();
                 RefreshShopPoints();
                 RefreshLotteryCardUi();
+                _ = RefreshLotteryNavAsync();
                 UpdateDeviceAreaState();
                 MaybePromptBindPhone();
             });
