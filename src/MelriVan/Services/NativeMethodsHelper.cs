@@ -1,13 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace MelriVan;
+namespace MelriVan.Services;
 
-/// <summary>少量 Win32 调用。</summary>
-internal static class NativeMethodsHelper
+/// <summary>零散的 Win32 调用。</summary>
+public static class NativeMethodsHelper
 {
-    /// <summary>释放 GDI 对象（如 Bitmap.GetHbitmap 得到的 HBITMAP）。</summary>
+    /// <summary>释放 GDI 对象（如 Bitmap.GetHbitmap 得到的句柄）。</summary>
     [DllImport("gdi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool DeleteObject(IntPtr hObject);
+    public static extern bool DeleteObject(IntPtr hObject);
 }
