@@ -305,7 +305,7 @@ public partial class MainWindow : Window
             // never change the frame the overlay is drawn against.
             snapshot.Freeze();
 
-            _nodeSnapshot = _nodeImg = snapshot;
+            _nodeSnapshot = snapshot;
             _nodeHasImage = true;
             _nodeBitmapW = pixelW;
             _nodeBitmapH = pixelH;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -18,7 +17,7 @@ public sealed record LogEntry(string Line, FileLogger.Level Level, FileLogger.Ca
 
 /// <summary>
 /// MainWindow 部分类：日志 / 性能小窗 / 浮动窗 / 亮度 / 引导 / 诊断开关的状态，协作列表同步，
-/// VIP 提示队列，用户信息定时刷新，以及自绘窗口边框与剪贴板监听用到的 Win32 声明。
+/// VIP 提示队列与用户信息定时刷新。
 /// </summary>
 public partial class MainWindow
 {
@@ -119,32 +118,4 @@ public partial class MainWindow
         _userRefreshTimer.Tick += h.OnRefreshTick;
         _userRefreshTimer.Start();
     }
-
-    // ===== Win32：自绘边框、阴影层、深色标题栏与剪贴板监听 =====
-    private const int WM_GETMINMAXINFO = 0x24, WM_NCCALCSIZE = 0x83, WM_NCPAINT = 0x85, WM_NCACTIVATE = 0x86;
-    private const int WM_SIZING = 0x214, WM_ENTERSIZEMOVE = 0x231, WM_EXITSIZEMOVE = 0x232, WM_CLIPBOARDUPDATE = 0x31D;
-    private const int GWL_EXSTYLE = -20, WS_EX_TRANSPARENT = 0x20, WS_EX_NOACTIVATE = 0x08000000;
-    private const int DWMWA_USE_IMMERSIVE_DARK_MODE_OLD = 19;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeRect { public int Left, Top, Right, Bottom; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MonitorInfo { public int cbSize; public NativeRect rcMonitor, rcWork; public uint dwFlags; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativePointXY { public int x, y; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeMinMaxInfo { public NativePointXY ptReserved, ptMaxSize, ptMaxPosition, ptMinTrackSize, ptMaxTrackSize; }
-
-    [DllImport("user32.dll")] private static extern bool AddClipboardFormatListener(nint hwnd);
-    [DllImport("user32.dll")] private static extern bool RemoveClipboardFormatListener(nint hwnd);
-    [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
-    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll")] private static extern nint MonitorFromWindow(nint hwnd, uint flags);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(nint hMonitor, ref MonitorInfo info);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint SendMessage(nint hwnd, int msg, nint wParam, nint lParam);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowLong(nint hwnd, int index);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int SetWindowLong(nint hwnd, int index, int value);
 }
