@@ -295,8 +295,10 @@ public partial class MainWindow : Window
             try
             {
                 CastGatewayClient gateway = await auth.EnsureGatewayAsync(default);
-                (double gems, long streak) = await gateway.DailyCheckInAsync(default);
-                string qty = CastJson.QtyText(gems);
+                double before = auth.Points;
+                // 返回的是签到后的当前积分，本次所得为差值
+                (double credits, long streak) = await gateway.DailyCheckInAsync(default);
+                string qty = CastJson.QtyText(credits - before);
                 CheckinTileSubText.Text =
                     $"{Localization.UiStrings.hmy()}{qty}{Localization.UiStrings.hmz()}{streak}{Localization.UiStrings.gxh()}";
                 ToastService.Show(
