@@ -68,6 +68,9 @@ public sealed class AccountTests(BackendFixture fx)
             Assert.Equal(1, initialized);
             Assert.Equal(fx.Server.SiteConfig.PcVersion, auth.AppConfig!.Version);
             Assert.Equal(fx.Server.SiteConfig.DownloadUrl, auth.GetAoaAppDownloadUrl());
+            Assert.Equal(fx.Server.Vars["contact_qq"], auth.AppConfig.ContactQq);
+            Assert.Equal("", auth.AppConfig.ContactWx);
+            Assert.Equal(fx.Server.Vars["qq_group"], await auth.EnsureQqGroupAsync());
             var banner = Assert.Single(auth.AppConfig.Carousels);
             Assert.StartsWith(fx.Server.SiteBaseUrl, banner.ImageUrl);
             Assert.True(auth.IsLoggedIn);
@@ -76,6 +79,26 @@ public sealed class AccountTests(BackendFixture fx)
         finally
         {
             RememberStore.Clear();
+        }
+    }
+
+    [Fact]
+    public async Task Initialize_ForcedNewerVersion_RaisesVersionBlocked()
+    {
+        var site = fx.Server.SiteConfig;
+        (site.PcForceUpdate, site.PcVersion, site.PcDownloadUrl) = (1, "99.0.0", fx.Server.SiteBaseUrl + "/files/setup.exe");
+        try
+        {
+            using var auth = new AuthManager(fx.Config);
+            int blocked = 0;
+            auth.VersionBlocked += (_, _) => blocked++;
+            await auth.InitializeAsync();
+            Assert.Equal(1, blocked);
+            Assert.True(auth.AppConfig!.UpdateSourceVerified);
+        }
+        finally
+        {
+            (site.PcForceUpdate, site.PcVersion, site.PcDownloadUrl) = (0, "1.0.0", "");
         }
     }
 
@@ -185,6 +208,24 @@ public sealed class AccountTests(BackendFixture fx)
         Assert.Equal(phone, auth.UserInfo.Phone);
         await gw.DailyCheckInAsync();
         auth.Dispose();
+    }
+
+    [Fact]
+    public async Task SkewedLocalClock_RequestsUseHandshakeOffset()
+    {
+        fx.Server.ClockSkewSec = 3600;
+        try
+        {
+            var (auth, _) = await fx.LoggedInAsync();
+            long serverNow = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
+            Assert.InRange(auth.UserInfo!.ServerTimeUnix, serverNow - 5, serverNow + 5);
+            await auth.RefreshUserInfoAsync();
+            auth.Dispose();
+        }
+        finally
+        {
+            fx.Server.ClockSkewSec = 0;
+        }
     }
 
     [Fact]
