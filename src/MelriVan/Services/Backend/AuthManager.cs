@@ -391,15 +391,6 @@ public sealed class AuthManager : IDisposable
         });
     }
 
-    public void UpdatePointsFromServer(double points, double? spent)
-    {
-        var ui = UserInfo;
-        if (ui == null) return;
-        ui.Points = points;
-        if (spent != null) ui.SpentPoints = spent;
-        UserInfoChanged?.Invoke(this, EventArgs.Empty);
-    }
-
     // 账号 VIP 状态与路数交给原生库(其 IsVip/会话数门槛由原生库自己判定)
     private void PushVipToNative()
     {
