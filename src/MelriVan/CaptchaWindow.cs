@@ -128,9 +128,9 @@ public partial class CaptchaWindow : Window
                 DragTile.Width = _challenge.TileWidth > 0 ? _challenge.TileWidth : double.NaN;
                 DragTile.Height = _challenge.TileHeight > 0 ? _challenge.TileHeight : double.NaN;
 
-                // Only type "drag" asks for a drag to the right; every other drag type asks for a
-                // drag to the left.
-                TipText.Text = _challenge.Type == "drag" ? "向右拖动滑块完成验证" : "向左拖动滑块完成验证";
+                // The tile starts at the left edge and cannot go below 0, so every drag type is a
+                // drag to the right.
+                TipText.Text = "向右拖动滑块完成验证";
             }
         }
         catch (Exception ex) { SetError($"验证码加载失败：{ex.Message}"); }

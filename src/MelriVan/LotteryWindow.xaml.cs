@@ -50,6 +50,8 @@ namespace MelriVan
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
 
+        private async void BtnRefresh_Click(object sender, RoutedEventArgs e) => await LoadAsync();
+
         // ---------- 加载与渲染 ----------
 
         private async System.Threading.Tasks.Task LoadAsync()
