@@ -13,7 +13,11 @@ using MelriVan.Services;
 namespace MelriVan;
 
 /// <summary>API 日志视图的一行。</summary>
-public sealed record LogEntry(string Line, FileLogger.Level Level, FileLogger.Category Category);
+public sealed record LogEntry(string Line, FileLogger.Level Level, FileLogger.Category Category)
+{
+    // 列表无模板时按原始日志行显示
+    public override string ToString() => Line;
+}
 
 /// <summary>
 /// MainWindow 部分类：日志 / 性能小窗 / 浮动窗 / 亮度 / 引导 / 诊断开关的状态，协作列表同步，
