@@ -222,7 +222,7 @@ namespace MelriVan
                 {
                     try
                     {
-                        var bmp = await LoadAvatarAsync(captured);
+                        var bmp = await LoadAvatarBitmapAsync(captured);
                         if (bmp == null) return;
                         _ = Dispatcher.InvokeAsync(() =>
                         {
@@ -297,7 +297,7 @@ namespace MelriVan
                 {
                     try
                     {
-                        var bmp = await LoadAvatarAsync(capturedUrl);
+                        var bmp = await LoadAvatarBitmapAsync(capturedUrl);
                         if (bmp == null) return;
                         _ = Dispatcher.InvokeAsync(() =>
                         {
