@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -14,11 +13,15 @@ using MelriVan.Services;
 namespace MelriVan;
 
 /// <summary>API 日志视图的一行。</summary>
-public sealed record LogEntry(string Line, FileLogger.Level Level, FileLogger.Category Category);
+public sealed record LogEntry(string Line, FileLogger.Level Level, FileLogger.Category Category)
+{
+    // 列表无模板时按原始日志行显示
+    public override string ToString() => Line;
+}
 
 /// <summary>
 /// MainWindow 部分类：日志 / 性能小窗 / 浮动窗 / 亮度 / 引导 / 诊断开关的状态，协作列表同步，
-/// VIP 提示队列，用户信息定时刷新，以及自绘窗口边框与剪贴板监听用到的 Win32 声明。
+/// VIP 提示队列与用户信息定时刷新。
 /// </summary>
 public partial class MainWindow
 {
