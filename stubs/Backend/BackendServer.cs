@@ -32,6 +32,8 @@ public sealed partial class BackendServer : IDisposable
         _httpPort = httpPort > 0 ? httpPort : FreePort();
     }
 
+    /// <summary>浏览器授权已确认的会话 → 账号</summary>
+    public Dictionary<string, string> ConfirmedSessions { get; } = new();
     public string PublicKeyPem => _rsa.ExportSubjectPublicKeyInfoPem();
     public int TcpPort => ((IPEndPoint)_tcp.LocalEndpoint).Port;
     public string GatewayAddress => "127.0.0.1:" + TcpPort;
@@ -85,17 +87,29 @@ public sealed partial class BackendServer : IDisposable
             {
                 string path = ctx.Request.Url!.AbsolutePath;
                 object? data = null;
+                int code = 0;
+                string msg = "";
                 lock (_lock)
                 {
                     if (path.EndsWith(UiStrings.ApiSiteMobileV3Banners(), StringComparison.Ordinal))
                         data = new { list = Banners.ToList() };
                     else if (path.EndsWith(UiStrings.ApiSiteConfigAppV2(), StringComparison.Ordinal))
                         data = SiteConfig;
+                    else if (path.EndsWith(UiStrings.DefaultConfirmUrl(), StringComparison.Ordinal) && ctx.Request.HttpMethod == "POST")
+                    {
+                        // 浏览器授权确认：{session, token}，令牌须属于已登录用户
+                        var req = JsonNode.Parse(ctx.Request.InputStream) as JsonObject;
+                        string token = req?["token"]?.GetValue<string>() ?? "", session = req?["session"]?.GetValue<string>() ?? "";
+                        var u = _users.Values.FirstOrDefault(x => token.Length > 0 && x.Token == token);
+                        if (u == null || session.Length == 0) { code = 401; msg = "not logged in or no session"; }
+                        else ConfirmedSessions[session] = u.Account;
+                        data = new { };
+                    }
                 }
                 ctx.Response.StatusCode = data == null ? 404 : 200;
                 if (data != null)
                 {
-                    var body = JsonSerializer.SerializeToUtf8Bytes(new { code = 0, data, msg = "" });
+                    var body = JsonSerializer.SerializeToUtf8Bytes(new { code, data, msg });
                     ctx.Response.ContentType = "application/json";
                     ctx.Response.OutputStream.Write(body);
                 }
