@@ -902,7 +902,14 @@ namespace MelriVan
             card.SetValue(Border.BorderBrushProperty, Brushes.Gray);
             card.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             card.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-            card.SetValue(FrameworkElement.ContextMenuProperty, cardMenu);
+            // One menu serves every card; it takes the clicked card's device as its DataContext.
+            card.AddHandler(UIElement.MouseRightButtonUpEvent, new MouseButtonEventHandler((sender, e) =>
+            {
+                cardMenu.DataContext = ((FrameworkElement)sender).DataContext;
+                cardMenu.PlacementTarget = (UIElement)sender;
+                cardMenu.IsOpen = true;
+                e.Handled = true;
+            }));
             card.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(DeviceCard_Click));
             DeviceGrid.ItemTemplate = Tpl(card);
             DeviceGrid.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
