@@ -751,6 +751,7 @@ namespace MelriVan
 
             NodeWindowsList = new ItemsControl();
             NodeWindowsPopup = new Popup { Child = NodeWindowsList, PlacementTarget = NodeWindowsBtn, StaysOpen = false };
+            NodeWindowsPopup.Opened += (_, _) => NodeWindowsDropBtn.IsChecked = true;
             NodeWindowsPopup.Closed += (_, _) => NodeWindowsDropBtn.IsChecked = false;
             NodeDeviceList = new ItemsControl();
             NodeDevicePopup = new Popup { Child = NodeDeviceList, PlacementTarget = NodeDeviceBtn, StaysOpen = false };
