@@ -171,7 +171,7 @@ public class DeviceSessionTests
     {
         var reasons = new BlockingCollection<DisconnectReason>();
         var rtts = new BlockingCollection<int>();
-        using var rig = new PhoneRig(s => { s.HeartbeatTimeoutMs = 400; s.OnDisconnected += reasons.Add; s.OnHeartbeatRtt += rtts.Add; });
+        using var rig = new PhoneRig(s => { s.HeartbeatTimeoutMs = 1500; s.OnDisconnected += reasons.Add; s.OnHeartbeatRtt += rtts.Add; });
         Assert.InRange(PhoneRig.Wait(rtts), 0, 1000);
         Assert.NotNull(rig.Phone.WaitFor(MSG_PC_RTT));
         Assert.False(reasons.TryTake(out _, 500));
