@@ -115,14 +115,10 @@ namespace MelriVan
         private void OnAuthUnreadNotices(IReadOnlyList<CastUnreadNotice> notices) =>
             Dispatcher.BeginInvoke(() =>
             {
-                var owner = Window.GetWindow(this);
+                // Stored for the notice list and badge, popups shown; each is marked read (not awaited).
+                ShowUnreadNotices(notices);
                 foreach (var notice in notices)
-                {
-                    MsgBox.Show(owner, notice.Content, notice.Title, MessageBoxButton.OK, MessageBoxImage.Information);
-                    // Each notice is marked read after its modal box closes. The request is not
-                    // awaited.
                     _ = Auth.MarkNoticeReadAsync(notice.Id);
-                }
             });
 
         private void OnAuthInitialized(object? sender, EventArgs e) =>
