@@ -60,8 +60,8 @@ namespace MelriVan
                 var user = _auth.UserInfo;
                 // These stats come from the cached user info, not from the fetched devices. For
                 // example, 1234.6 total hours shows as 1,235 under a comma-grouping culture.
-                StatToday.Text  = user != null ? $"{user.TodayOnlineHours:F1} 已时" : "--";
-                StatTotal.Text  = user != null ? $"{user.TotalOnlineHours:N0} 已时" : "--";
+                StatToday.Text  = user != null ? $"{user.TodayOnlineHours:F1} 小时" : "--";
+                StatTotal.Text  = user != null ? $"{user.TotalOnlineHours:N0} 小时" : "--";
                 StatRate.Text   = user != null ? $"{user.LevelRate:F1}%" : "--";
             }
             catch (Exception ex)
