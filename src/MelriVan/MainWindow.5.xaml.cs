@@ -957,7 +957,7 @@ namespace MelriVan
             toast.SetValue(Border.BackgroundProperty, Brushes.Black);
             toast.SetValue(TextElement.ForegroundProperty, Brushes.White);
             toast.SetValue(Border.PaddingProperty, new Thickness(12, 6, 12, 6));
-            toast.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 4, 0, 0));
+            toast.SetBinding(FrameworkElement.MarginProperty, new Binding(nameof(ToastItem.Margin)));
             ToastHost.ItemTemplate = Tpl(toast);
             ToastHost.HorizontalAlignment = HorizontalAlignment.Center;
             ToastHost.VerticalAlignment = VerticalAlignment.Top;

@@ -12,8 +12,9 @@ public sealed class ToastItem
 {
     public string Message { get; init; } = "";
     public ToastType Type { get; init; }
-    /// <summary>距窗口顶部的偏移（像素）</summary>
+    /// <summary>距上一条（或窗口顶部）的额外偏移（像素）</summary>
     public double Top { get; init; }
+    public Thickness Margin => new(0, 4 + Top, 0, 0);
 }
 
 /// <summary>浮动提示：Items 绑定到主窗口的 ToastHost，任意线程可调用 Show。</summary>
@@ -22,7 +23,7 @@ public static class ToastService
     private const int MaxItems = 4;
     public static ObservableCollection<ToastItem> Items { get; } = new();
 
-    public static void Show(string message, ToastType type = ToastType.Info, double top = 60.0)
+    public static void Show(string message, ToastType type = ToastType.Info, double top = 0)
     {
         var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null) return;
