@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         ThemeManager.ThemeChanged += (_, _) => Dispatcher.BeginInvoke(new Action(UpdateThemeButton));
 
         var cfg = ConfigManager.Load();
-        _backendBaseUrl = Endpoints.DefaultHttp;
+        _backendBaseUrl = SiteApiClient.BaseUrl;
         _keyboardForwarding = cfg.KeyboardForwarding;
         _carouselHttp = new HttpClient();
         InitAuthEvents();

@@ -355,25 +355,11 @@ namespace MelriVan
             var navTabNode = NewRadio(TitleTab_Checked);
             NavTabProfile = NewRadio(TitleTab_Checked);
 
-            IconTheme = new Path();
-            BtnThemeToggle = NewButton(BtnThemeToggle_Click, IconTheme);
-
-            TopAvatarCircle = new Ellipse();
-            TopAvatarGlyph = new Path();
-            TopAvatarMenu = new ContextMenu();
-            TopAvatarMenu.Items.Add(NewMenuItem(TopAvatarProfile_Click));
-            TopAvatarMenu.Items.Add(NewMenuItem(TopAvatarLogout_Click));
-            // The circle and glyph share one cell, with the glyph drawn over the circle.
-            TopAvatarBtn = NewButton(TopAvatarBtn_Click, AddChildren(new Grid(), TopAvatarCircle, TopAvatarGlyph));
-            // Right click opens TopAvatarMenu; left click runs TopAvatarBtn_Click.
-            TopAvatarBtn.ContextMenu = TopAvatarMenu;
-
             ChromeTitleBar = new Border
             {
                 Child = Stack(Orientation.Horizontal,
                     NewButton(BtnMinimize_Click), NewButton(BtnMaximize_Click), NewButton(BtnClose_Click),
-                    NavTabScreen, NavTabResource, NavTabShop, navTabNode, NavTabProfile,
-                    BtnThemeToggle, NewButton(BtnSettings_Click), TopAvatarBtn)
+                    NavTabScreen, NavTabResource, NavTabShop, navTabNode, NavTabProfile)
             };
             // Buttons and radios mark MouseLeftButtonDown as handled, so this handler runs only
             // for presses on the bar outside them.
@@ -404,12 +390,13 @@ namespace MelriVan
 
         private DockPanel BuildLeftPanel()
         {
-            VideoToggleIcon = new Path();
+            // A chevron that SetCenterCollapsed turns about its centre.
+            VideoToggleIcon = new Path { Data = Geometry.Parse("M0,0 L6,6 L0,12"), Stroke = Brushes.Gray, StrokeThickness = 2, RenderTransformOrigin = new Point(0.5, 0.5) };
             VideoToggleBtn = NewClickBorder(VideoToggleBtn_Click, VideoToggleIcon);
             CardOrientationBtnText = new TextBlock();
             CardOrientationBtn = NewClickBorder(CardOrientationBtn_Click, CardOrientationBtnText);
-            WirelessBtn = NewClickBorder(WirelessBar_Click);
-            QqGroupBarBtn = NewClickBorder(BtnQqGroup_Click);
+            WirelessBtn = NewClickBorder(WirelessBar_Click, new TextBlock { Text = "无线" });
+            QqGroupBarBtn = NewClickBorder(BtnQqGroup_Click, new TextBlock { Text = "QQ群" });
 
             MarqueeTransform = new TranslateTransform();
             // RenderTransform moves the text without affecting layout, and a Canvas measures a
@@ -855,7 +842,22 @@ namespace MelriVan
             PipelineText = new TextBlock();
             BrokenCountText = new TextBlock();
             VersionText = new TextBlock();
-            return Stack(Orientation.Horizontal, StatusDot, StatusBarText, PipelineText, BrokenCountText, VersionText);
+
+            // Theme, settings and account sit in the status bar, which both chrome modes show.
+            IconTheme = new Path();
+            BtnThemeToggle = NewButton(BtnThemeToggle_Click, IconTheme);
+
+            TopAvatarCircle = new Ellipse();
+            TopAvatarGlyph = new Path();
+            TopAvatarMenu = new ContextMenu();
+            TopAvatarMenu.Items.Add(NewMenuItem(TopAvatarProfile_Click));
+            TopAvatarMenu.Items.Add(NewMenuItem(TopAvatarLogout_Click));
+            // The circle and glyph share one cell, with the glyph drawn over the circle.
+            TopAvatarBtn = NewButton(TopAvatarBtn_Click, AddChildren(new Grid(), TopAvatarCircle, TopAvatarGlyph));
+            // Right click opens TopAvatarMenu; left click runs TopAvatarBtn_Click.
+            TopAvatarBtn.ContextMenu = TopAvatarMenu;
+            return Stack(Orientation.Horizontal, StatusDot, StatusBarText, PipelineText, BrokenCountText, VersionText,
+                BtnThemeToggle, NewButton(BtnSettings_Click), TopAvatarBtn);
         }
 
         private Grid BuildGuideOverlay()
@@ -895,9 +897,12 @@ namespace MelriVan
             cardMenu.Items.Add(new MenuItem { Header = "修改排序" });
             ((MenuItem)cardMenu.Items[0]).Click += CtxSwitchDevice_Click;
             ((MenuItem)cardMenu.Items[1]).Click += CtxEditIndex_Click;
+            // Root state: the badge, with the detail as its tooltip.
+            var rootBadge = Bound(nameof(DeviceInfo.RootBadge));
+            rootBadge.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(DeviceInfo.RootDetail)));
             var card = Fx<Border>(Fx<StackPanel>(
                 Row(Bound(nameof(DeviceInfo.DisplayIndex), "#{0}"), Bound(nameof(DeviceInfo.Alias)), Bound(nameof(DeviceInfo.ShortName))),
-                Row(Bound(nameof(DeviceInfo.Battery), "{0}%"), Bound(nameof(DeviceInfo.WirelessStatusText)), Bound(nameof(DeviceInfo.DisconnectReason))),
+                Row(Bound(nameof(DeviceInfo.Battery), "{0}%"), Bound(nameof(DeviceInfo.WirelessStatusText)), Bound(nameof(DeviceInfo.DisconnectReason)), rootBadge),
                 Row(Act("改名", BtnEditAlias_Click), Act("无障碍", BtnCardA11y_Click), Act("音频", BtnAudioForwardToggle_Click),
                     Act("响铃", BtnPlayNotify_Click, nameof(DeviceInfo.DevicePath)), Act("重连", BtnReconnect_Click, nameof(DeviceInfo.DevicePath)))));
             card.SetValue(Border.BorderBrushProperty, Brushes.Gray);
@@ -1040,9 +1045,9 @@ namespace MelriVan
 
         private static Border NewClickBorder(MouseButtonEventHandler onMouseDown, UIElement? child = null)
         {
-            // A Border with no Background is hit only where its child or border stroke paints, so
-            // clicks register only there.
-            var border = new Border { Child = child };
+            // The transparent background makes the whole border, not only what its child paints,
+            // take clicks.
+            var border = new Border { Child = child, Background = Brushes.Transparent };
             border.MouseLeftButtonDown += onMouseDown;
             return border;
         }

@@ -47,7 +47,11 @@ public partial class MainWindow
             // refreshes on every tick. The task is not awaited, so RefreshUserInfoAsync catches
             // and logs its own errors.
             if (tick % 6 == 0)
+            {
                 Task.Run(() => RefreshUserInfoAsync());
+                // Notices published while the user was offline come in with the same refresh.
+                Task.Run(() => FetchNoticesAsync());
+            }
             Owner.RefreshUserUi();
         }
 
@@ -415,7 +419,10 @@ public partial class MainWindow
             // own window instead of a toast.
             if (notice.Popup)
             {
-                var noticeWindow = new NoticeWindow(notice.Title, notice.Content) { Owner = window };
+                var noticeWindow = new NoticeWindow(notice.Title, notice.Content);
+                // Owned only once the main window has been shown (WPF refuses it before).
+                if (window.IsVisible) noticeWindow.Owner = window;
+                else noticeWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 noticeWindow.Show();
                 noticeWindow.Activate();
                 return;

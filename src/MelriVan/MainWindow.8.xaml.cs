@@ -115,7 +115,10 @@ public partial class MainWindow : Window
         {
             if (n.Popup && popped < 3)
             {
-                var win = new NoticeWindow(n.Title, n.Content) { Owner = this };
+                var win = new NoticeWindow(n.Title, n.Content);
+                // Owned only once the main window has been shown (WPF refuses it before).
+                if (IsVisible) win.Owner = this;
+                else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 win.Show();
                 win.Activate();
                 popped++;
@@ -304,6 +307,7 @@ public partial class MainWindow : Window
                 ToastService.Show(
                     $"{Localization.UiStrings.hna()}{qty}{Localization.UiStrings.hnb()}{streak}{Localization.UiStrings.hnc()}",
                     ToastType.Success);
+                SoundService.Play("coin", _vm.Config.VolumeHint);
                 if (auth.UserInfo != null)
                 {
                     auth.UserInfo.TodayCheckedIn = true;

@@ -176,10 +176,11 @@ namespace MelriVan
             if (auth?.IsLoggedIn != true || _bindWindow != null)
                 return;
 
-            var win = new BindPhoneWindow(auth)
-            {
-                Owner = this
-            };
+            var win = new BindPhoneWindow(auth);
+            // A restored login can get here before the main window is shown, and WPF refuses an
+            // owner that was never shown: then the window centres on screen.
+            if (IsVisible) win.Owner = this;
+            else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             // _bindWindow is set before ShowDialog, so calls that arrive during the modal loop
             // find it and either return or activate it instead of opening a second window.
             _bindWindow = win;

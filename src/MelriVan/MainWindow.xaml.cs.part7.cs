@@ -152,7 +152,7 @@ public partial class MainWindow
         // A closed window is replaced with a new one, as for the script window.
         if (_wirelessWindow == null || !_wirelessWindow.IsLoaded)
         {
-            _wirelessWindow = new WirelessWindow(cfg.WirelessPort, _vm.WirelessListening)
+            _wirelessWindow = new WirelessWindow(cfg.WirelessPort, _vm.WirelessListening, cfg)
             {
                 Owner = this
             };
@@ -201,7 +201,7 @@ public partial class MainWindow
         catch (Exception ex) { result += Localization.UiStrings.emz() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }
         WirelessWindow? wwin = null; SettingsWindow? swin = null; VideoWindow? vwin = null;
         // 26888 is used only when Config is null.
-        try { wwin = new WirelessWindow(_vm.Config?.WirelessPort ?? 26888, _vm.WirelessListening) { Owner = this }; wwin.Show(); }
+        try { wwin = new WirelessWindow(_vm.Config?.WirelessPort ?? 26888, _vm.WirelessListening, _vm.Config) { Owner = this }; wwin.Show(); }
         catch (Exception ex) { result += Localization.UiStrings.ena() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }
         try { vwin = new VideoWindow(_vm) { Owner = this }; vwin.Show(); }
         catch (Exception ex) { result += Localization.UiStrings.enb() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }

@@ -10,7 +10,7 @@ using MelriVan.ViewModels;
 namespace MelriVan;
 
 /// <summary>
-/// 设置浮动窗：左侧 NavList 分页（画面 / 输入 / 无线 / 热键 / 外观）。
+/// 设置浮动窗：左侧 NavList 分页（画面 / 输入 / 无线 / 热键 / 外观 / 关于）。
 /// 「应用」只把改动过的项交给视图模型或主窗口生效并写入配置。
 /// </summary>
 public partial class SettingsWindow : Window
@@ -36,7 +36,12 @@ public partial class SettingsWindow : Window
         LoadValues();
         NavList.SelectedIndex = 0;
         ThemeManager.ThemeChanged += OnThemeChanged;
-        Closed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
+        _vm.UsageStatsChanged += OnUsageStatsChanged;
+        Closed += (_, _) =>
+        {
+            ThemeManager.ThemeChanged -= OnThemeChanged;
+            _vm.UsageStatsChanged -= OnUsageStatsChanged;
+        };
     }
 
     private void LoadValues()
@@ -65,6 +70,7 @@ public partial class SettingsWindow : Window
             .ToList();
         HotkeyList.ItemsSource = _hotkeys;
         OnThemeChanged(this, EventArgs.Empty);
+        OnUsageStatsChanged();
     }
 
     private void NavList_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -74,6 +80,14 @@ public partial class SettingsWindow : Window
     }
 
     private void OnThemeChanged(object? sender, EventArgs e) => ThemeText.Text = "当前主题：" + ThemeManager.Current;
+
+    /// <summary>关于页的使用统计；会话开始和结束时由视图模型通知（可能不在界面线程）。</summary>
+    private void OnUsageStatsChanged() => Dispatcher.BeginInvoke(() =>
+    {
+        var (today, seconds, lastDevice) = _vm.GetUsageStats();
+        UsageText.Text = $"今日投屏 {today} 次，累计 {seconds / 3600} 小时 {seconds / 60 % 60} 分钟，"
+            + "上次设备：" + (string.IsNullOrEmpty(lastDevice) ? "无" : lastDevice);
+    });
 
     private void BtnTheme_Click(object sender, RoutedEventArgs e) => ThemeManager.ToggleAndSave(_cfg);
 

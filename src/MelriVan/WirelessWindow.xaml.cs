@@ -11,10 +11,12 @@ namespace MelriVan;
 /// <summary>无线投屏浮动窗：监听状态、本机地址与端口（手机端按此连接）、已信任手机列表。</summary>
 public partial class WirelessWindow : Window
 {
-    private readonly AppConfig _config = ConfigManager.Load();
+    private readonly AppConfig _config;
 
-    public WirelessWindow(int port, bool listening)
+    /// <summary><paramref name="config"/> is the view model's, which the running server checks.</summary>
+    public WirelessWindow(int port, bool listening, AppConfig? config = null)
     {
+        _config = config ?? ConfigManager.Load();
         InitializeComponent();
         StateText.Text = listening ? $"正在监听端口 {port}，手机与电脑连同一局域网后即可接入"
                                    : $"端口 {port} 未在监听（端口被占用或已在设置中关闭无线投屏）";
