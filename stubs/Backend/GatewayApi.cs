@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using App.Models;
 using MelriVan.Services.Backend;
+using UiStrings = Localization.UiStrings;
 
 namespace MelriVan.Stubs.Backend;
 
@@ -398,7 +399,7 @@ public sealed partial class BackendServer
         // 连续输错 2 次后要求验证码
         if (_failedLogins.GetValueOrDefault(phone) >= 2)
         {
-            if (Str(d, "captcha_id").Length == 0) throw new ApiError(403, "请完成安全验证", new JsonObject { ["needCaptcha"] = true });
+            if (Str(d, "captcha_id") == UiStrings.ecf()) throw new ApiError(403, "请完成安全验证", new JsonObject { ["needCaptcha"] = true });
             CheckCaptcha(d);
         }
         var u = _users.Values.FirstOrDefault(x => x.Account == phone || x.Phone == phone);

@@ -29,10 +29,10 @@ public sealed class AccountTests(BackendFixture fx)
 
         for (int i = 0; i < 2; i++)
         {
-            var wrong = await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, "badpass", "", ""));
+            var wrong = await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, "badpass", UiStrings.ecf(), UiStrings.ecf()));
             Assert.False(wrong.NeedCaptcha);
         }
-        var need = await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, "", ""));
+        var need = await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf()));
         Assert.True(need.NeedCaptcha);
         Assert.False(auth.IsLoggedIn);
 
@@ -110,7 +110,7 @@ public sealed class AccountTests(BackendFixture fx)
         first.Kicked += (_, reason) => kicked.TrySetResult(reason);
 
         using var second = new AuthManager(fx.Config);
-        await second.LoginAsync(phone, Pwd, "", "");
+        await second.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf());
         Assert.False(string.IsNullOrEmpty(await Wait.For(kicked)));
         Assert.False(first.IsLoggedIn);
         Assert.Null(first.UserInfo);
@@ -144,7 +144,7 @@ public sealed class AccountTests(BackendFixture fx)
         string sms = fx.Server.LastSms(phone)!;
         await Assert.ThrowsAsync<ObnevelApiException>(() => auth.RegisterAsync(phone, Pwd, sms == "000000" ? "111111" : "000000", code));
         await auth.RegisterAsync(phone, Pwd, sms, code);
-        await auth.LoginAsync(phone, Pwd, "", "");
+        await auth.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf());
         Assert.True(auth.IsLoggedIn);
 
         var (invites, total) = await (await inviter.EnsureGatewayAsync()).GetMyInvitesAsync(1, 20);
@@ -171,7 +171,7 @@ public sealed class AccountTests(BackendFixture fx)
             using var restored = new AuthManager(fx.Config);
             await restored.InitializeAsync();
             Assert.True(restored.IsLoggedIn);
-            await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, "", ""));
+            await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf()));
         }
         finally
         {
@@ -187,8 +187,8 @@ public sealed class AccountTests(BackendFixture fx)
         await Assert.ThrowsAsync<ObnevelApiException>(() => gw.ChangePwdAsync("wrongold", "changed1"));
         await gw.ChangePwdAsync(Pwd, "changed1");
         await auth.LogoutAsync();
-        await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, "", ""));
-        await auth.LoginAsync(phone, "changed1", "", "");
+        await Assert.ThrowsAsync<ObnevelApiException>(() => auth.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf()));
+        await auth.LoginAsync(phone, "changed1", UiStrings.ecf(), UiStrings.ecf());
         auth.Dispose();
     }
 

@@ -1,4 +1,5 @@
 extern alias stub;
+using Localization;
 using MelriVan.Services;
 using MelriVan.Services.Backend;
 using stub::MelriVan.Stubs.Backend;
@@ -37,7 +38,7 @@ public sealed class BackendFixture : IDisposable
         string phone = NewPhone();
         Server.AddUser(phone, Pwd, needBindPhone, points);
         var auth = new AuthManager(Config);
-        await auth.LoginAsync(phone, Pwd, "", "");
+        await auth.LoginAsync(phone, Pwd, UiStrings.ecf(), UiStrings.ecf());
         return (auth, phone);
     }
 
