@@ -624,7 +624,7 @@ public sealed partial class BackendServer
 
     private JsonObject ResourceJson(User me, Resource r) => new()
     {
-        ["id"] = r.Id, ["name"] = r.Name, ["version"] = r.Version, ["file_size"] = r.FileSize, ["icon"] = "", ["intro"] = r.Intro,
+        ["id"] = r.Id, ["name"] = r.Name, ["version"] = r.Version, ["file_size"] = r.FileSize.ToString(), ["icon"] = "", ["intro"] = r.Intro,
         ["type"] = r.CategoryId, ["type_name"] = ResourceCategories.FirstOrDefault(k => k.Id == r.CategoryId)?.Name ?? "",
         ["required_points"] = r.RequiredPoints, ["locked"] = r.VipOnly && !VipActive(me), ["lock_reason"] = r.VipOnly && !VipActive(me) ? "会员专享" : "",
         ["owned"] = me.OwnedResources.Contains(r.Id),
