@@ -516,7 +516,7 @@ public sealed partial class BackendServer
     {
         u.Points += delta;
         if (delta > 0) u.TotalPoints += delta;
-        u.PointLogs.Insert(0, new JsonObject { ["source"] = source, ["points"] = delta, ["remark"] = remark, ["status"] = 1, ["created_at"] = Now });
+        u.PointLogs.Insert(0, new JsonObject { ["source"] = source, ["points"] = delta, ["remark"] = remark, ["status"] = 0, ["created_at"] = Now });
     }
 
     private bool VipActive(User u) => u.Level.Length > 0 && u.PlanExpireAt > Now;
