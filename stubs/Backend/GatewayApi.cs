@@ -551,7 +551,7 @@ public sealed partial class BackendServer
         me.Exchanges.Insert(0, x);
         return new JsonObject
         {
-            ["intID"] = x.Id, ["item_name"] = x.ItemName, ["deliver_text"] = x.DeliverText, ["status"] = x.Status,
+            ["intID"] = x.Id, ["item_name"] = x.ItemName, ["deliver_text"] = x.DeliverText, ["status"] = item.Type == 2 ? 4 : x.Status,
             ["new_points"] = me.Points, ["new_stock"] = item.Stock,
         };
     }

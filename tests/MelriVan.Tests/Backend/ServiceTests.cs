@@ -152,7 +152,7 @@ public sealed class ServiceTests(BackendFixture fx)
 
         var gw = await auth.EnsureGatewayAsync();
         var physical = await gw.ExchangeAsync(2, "张三 13900000000", new Dictionary<string, string> { ["size"] = "L" });
-        Assert.Equal(0, physical.Status);
+        Assert.Equal(4, physical.Status);
         fx.Server.DeliverExchange(physical.Id, "SF123");
         var x = await Wait.For(exchange);
         Assert.Equal("SF123", x.DeliverText);
