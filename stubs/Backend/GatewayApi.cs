@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using App.Models;
 using MelriVan.Services.Backend;
+using UiStrings = Localization.UiStrings;
 
 namespace MelriVan.Stubs.Backend;
 
@@ -398,7 +399,7 @@ public sealed partial class BackendServer
         // 连续输错 2 次后要求验证码
         if (_failedLogins.GetValueOrDefault(phone) >= 2)
         {
-            if (Str(d, "captcha_id").Length == 0) throw new ApiError(403, "请完成安全验证", new JsonObject { ["needCaptcha"] = true });
+            if (Str(d, "captcha_id") == UiStrings.ecf()) throw new ApiError(403, "请完成安全验证", new JsonObject { ["needCaptcha"] = true });
             CheckCaptcha(d);
         }
         var u = _users.Values.FirstOrDefault(x => x.Account == phone || x.Phone == phone);
@@ -515,7 +516,7 @@ public sealed partial class BackendServer
     {
         u.Points += delta;
         if (delta > 0) u.TotalPoints += delta;
-        u.PointLogs.Insert(0, new JsonObject { ["source"] = source, ["points"] = delta, ["remark"] = remark, ["status"] = 1, ["created_at"] = Now });
+        u.PointLogs.Insert(0, new JsonObject { ["source"] = source, ["points"] = delta, ["remark"] = remark, ["status"] = 0, ["created_at"] = Now });
     }
 
     private bool VipActive(User u) => u.Level.Length > 0 && u.PlanExpireAt > Now;
@@ -550,7 +551,7 @@ public sealed partial class BackendServer
         me.Exchanges.Insert(0, x);
         return new JsonObject
         {
-            ["intID"] = x.Id, ["item_name"] = x.ItemName, ["deliver_text"] = x.DeliverText, ["status"] = x.Status,
+            ["intID"] = x.Id, ["item_name"] = x.ItemName, ["deliver_text"] = x.DeliverText, ["status"] = item.Type == 2 ? 4 : x.Status,
             ["new_points"] = me.Points, ["new_stock"] = item.Stock,
         };
     }
@@ -623,7 +624,7 @@ public sealed partial class BackendServer
 
     private JsonObject ResourceJson(User me, Resource r) => new()
     {
-        ["id"] = r.Id, ["name"] = r.Name, ["version"] = r.Version, ["file_size"] = r.FileSize, ["icon"] = "", ["intro"] = r.Intro,
+        ["id"] = r.Id, ["name"] = r.Name, ["version"] = r.Version, ["file_size"] = r.FileSize.ToString(), ["icon"] = "", ["intro"] = r.Intro,
         ["type"] = r.CategoryId, ["type_name"] = ResourceCategories.FirstOrDefault(k => k.Id == r.CategoryId)?.Name ?? "",
         ["required_points"] = r.RequiredPoints, ["locked"] = r.VipOnly && !VipActive(me), ["lock_reason"] = r.VipOnly && !VipActive(me) ? "会员专享" : "",
         ["owned"] = me.OwnedResources.Contains(r.Id),
