@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Localization;
 using MelriVan.Models;
 using MelriVan.Services;
@@ -11,7 +12,7 @@ namespace MelriVan.Tests;
 public class ApiHostTests
 {
     [Fact]
-    public async Task ListsDevicesSetsTheActiveOneRunsMacrosAndPushesNotifications()
+    public async Task ListsDevicesSetsTheActiveOneRunsMacrosMarksFoundNodesAndPushesNotifications()
     {
         using var rig = new PhoneRig();
         string? active = null;
@@ -56,6 +57,10 @@ public class ApiHostTests
         Assert.Equal(400, badStatus);
         Assert.Equal(1, bad.GetProperty("index").GetInt32());
         Assert.Equal(UiStrings.fuz() + "nope", bad.GetProperty("error").GetString());
+
+        rig.Phone.Screen = JsonNode.Parse("""{"nodeId":0,"children":[{"nodeId":1,"text":"Login"}]}""")!.AsObject();
+        var root = (await Call(HttpMethod.Get, "a11y/find?type=text&query=Login")).Item2.GetProperty("root");
+        Assert.Equal((false, true), (root.GetProperty("target").GetBoolean(), root.GetProperty("children")[0].GetProperty("target").GetBoolean()));
 
         using var events = new StreamReader(await http.GetStreamAsync("events"));
         Assert.Equal(": ok", await events.ReadLineAsync());

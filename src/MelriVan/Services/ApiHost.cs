@@ -263,6 +263,7 @@ public sealed class ApiHost : IDisposable
     private static Dictionary<string, object> NodeJson(A11yNode n)
     {
         var d = n.ToDict();
+        d["target"] = n.IsTarget;
         d["children"] = n.Children.Select(NodeJson).ToList();
         return d;
     }
