@@ -167,17 +167,19 @@ public class DeviceSessionTests
     }
 
     [Fact]
-    public void EchoedHeartbeatsGiveRttAndTheirSilenceEndsInHeartbeatTimeout()
+    public void EchoedHeartbeatsGiveRttAndTheirSilenceEndsInHeartbeatTimeoutWhoseHandlerStillRestartsTheApp()
     {
         var reasons = new BlockingCollection<DisconnectReason>();
         var rtts = new BlockingCollection<int>();
-        using var rig = new PhoneRig(s => { s.HeartbeatTimeoutMs = 1500; s.OnDisconnected += reasons.Add; s.OnHeartbeatRtt += rtts.Add; });
+        // As in MainViewModel, the handler sends the restart later, from another thread.
+        using var rig = new PhoneRig(s => { s.HeartbeatTimeoutMs = 1500; s.OnDisconnected += reasons.Add; s.OnHeartbeatRtt += rtts.Add; s.OnDisconnected += _ => Task.Run(s.SendAppRestart); });
         Assert.InRange(PhoneRig.Wait(rtts), 0, 1000);
         Assert.NotNull(rig.Phone.WaitFor(MSG_PC_RTT));
         Assert.False(reasons.TryTake(out _, 500));
 
         rig.Phone.AnswerHeartbeats = false;
-        Assert.Equal(DisconnectReason.HeartbeatTimeout, PhoneRig.Wait(reasons));
+        Assert.Equal(DisconnectReason.HeartbeatTimeout, PhoneRig.Wait(reasons, 5000));
+        Assert.NotNull(rig.Phone.WaitFor(MSG_APP_RESTART));
         Assert.False(rig.Session.AppAliveAtDisconnect);
         rig.Session.Dispose();
         Assert.False(reasons.TryTake(out _, 100));

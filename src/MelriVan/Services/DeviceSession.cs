@@ -18,7 +18,7 @@ namespace MelriVan.Services;
 /// 一台手机的投屏会话：STRM 协议引擎。
 /// 传输为 null 时走 USB（自己打开 UsbDevice 并注册 AOA HID），否则走给定通道（无线 TCP）。
 /// 读线程按帧解析（坏数据按魔数重同步）并分发；定时器发心跳、看门狗判断首帧/心跳/断流；
-/// 输入、文本、剪贴板、文件等由 Send* 下发。Dispose 可重复调用，OnDisconnected 只触发一次。
+/// 输入、文本、剪贴板、文件等由 Send* 下发。Dispose 可重复调用，OnDisconnected 只触发一次；通道在 Dispose 时关闭。
 /// </summary>
 public class DeviceSession : IDisposable
 {
@@ -151,7 +151,12 @@ public class DeviceSession : IDisposable
         return true;
     }
 
-    public void Dispose() => Disconnect(DisconnectReason.Cancelled);
+    public void Dispose()
+    {
+        Disconnect(DisconnectReason.Cancelled);
+        try { _transport?.Dispose(); } catch (Exception ex) { Log?.Invoke("关闭通道异常：" + ex.Message); }
+        try { _usb?.Dispose(); } catch { }
+    }
 
     void Disconnect(DisconnectReason reason)
     {
@@ -167,8 +172,6 @@ public class DeviceSession : IDisposable
         try { Hid?.Unregister(); } catch { }
         // 读线程在原生读调用里时先等它退出，再关句柄
         if (_reader != null && Thread.CurrentThread != _reader) _reader.Join(Math.Max(1000, ReadTimeoutMs * 3));
-        try { _transport?.Dispose(); } catch (Exception ex) { Log?.Invoke("关闭通道异常：" + ex.Message); }
-        try { _usb?.Dispose(); } catch { }
         Log?.Invoke("会话断开：" + reason);
         OnDisconnected?.Invoke(reason);
     }
@@ -466,7 +469,8 @@ public class DeviceSession : IDisposable
     byte[]? _lastSink;
 
     public void SendRequestIdr() { global::App.Models.StreamStats.OnIdrRequested(); Send(SVC_DISPLAY, MSG_REQUEST_IDR, null); }
-    public void SendAppRestart() => Send(SVC_DISPLAY, MSG_APP_RESTART, null);
+    /// <summary>断开后也发：通道留到 Dispose 才关，断开处理的冷启动指令借此送出。</summary>
+    public void SendAppRestart() => WriteFrame(new StrmFrame(SVC_DISPLAY, MSG_APP_RESTART, Array.Empty<byte>()));
     public void SendFindDevice() => Send(SVC_DISPLAY, MSG_FIND_DEVICE, null);
     public bool SendSysKeyInput(int code) => Send(SVC_DISPLAY, MSG_SYS_KEY, new[] { (byte)code });
     public void SendImePaste(string text) => Send(SVC_DISPLAY, MSG_IME_PASTE, Encoding.UTF8.GetBytes(text));
