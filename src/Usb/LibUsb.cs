@@ -14,7 +14,8 @@ internal static unsafe class LibUsb
 
     static LibUsb()
     {
-        NativeLibrary.SetDllImportResolver(typeof(LibUsb).Assembly, Resolve);
+        // 程序集只能有一个解析器：Windows 上 ProtectLoader 可能已设，默认探测即找到程序旁的 libusb-1.0.dll
+        if (!OperatingSystem.IsWindows()) NativeLibrary.SetDllImportResolver(typeof(LibUsb).Assembly, Resolve);
     }
 
     private static nint Resolve(string name, Assembly asm, DllImportSearchPath? path)
