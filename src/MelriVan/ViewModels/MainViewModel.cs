@@ -2063,6 +2063,7 @@ namespace MelriVan.ViewModels
                 if (!CastAllowed)
                 {
                     OnLog($"[{device.LogTag}] 已退出登录，跳过自动重连（未登录=不能投屏）", FileLogger.Category.Device);
+                    try { session.Dispose(); } catch { } // the channel closes on Dispose, not on disconnect
                     return;
                 }
                 var key = RetryKey(device);
