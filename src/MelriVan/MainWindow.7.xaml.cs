@@ -419,10 +419,7 @@ public partial class MainWindow
             // own window instead of a toast.
             if (notice.Popup)
             {
-                var noticeWindow = new NoticeWindow(notice.Title, notice.Content);
-                // Owned only once the main window has been shown (WPF refuses it before).
-                if (window.IsVisible) noticeWindow.Owner = window;
-                else noticeWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                var noticeWindow = window.OwnedIfShown(new NoticeWindow(notice.Title, notice.Content));
                 noticeWindow.Show();
                 noticeWindow.Activate();
                 return;

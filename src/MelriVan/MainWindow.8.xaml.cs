@@ -115,10 +115,7 @@ public partial class MainWindow : Window
         {
             if (n.Popup && popped < 3)
             {
-                var win = new NoticeWindow(n.Title, n.Content);
-                // Owned only once the main window has been shown (WPF refuses it before).
-                if (IsVisible) win.Owner = this;
-                else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                var win = OwnedIfShown(new NoticeWindow(n.Title, n.Content));
                 win.Show();
                 win.Activate();
                 popped++;

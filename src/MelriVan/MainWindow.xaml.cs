@@ -135,6 +135,17 @@ namespace MelriVan
                 MaybePromptBindPhone();
             });
 
+        /// <summary>
+        /// This window owns <paramref name="win"/> once it has been shown; WPF refuses an owner
+        /// never shown, so before that the window centres on screen (as MsgBox and PlanModal do).
+        /// </summary>
+        private T OwnedIfShown<T>(T win) where T : Window
+        {
+            if (IsVisible) win.Owner = this;
+            else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            return win;
+        }
+
         private void MaybePromptBindPhone()
         {
             var auth = Auth;
@@ -176,11 +187,8 @@ namespace MelriVan
             if (auth?.IsLoggedIn != true || _bindWindow != null)
                 return;
 
-            var win = new BindPhoneWindow(auth);
-            // A restored login can get here before the main window is shown, and WPF refuses an
-            // owner that was never shown: then the window centres on screen.
-            if (IsVisible) win.Owner = this;
-            else win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            // A restored login can get here before the main window is shown.
+            var win = OwnedIfShown(new BindPhoneWindow(auth));
             // _bindWindow is set before ShowDialog, so calls that arrive during the modal loop
             // find it and either return or activate it instead of opening a second window.
             _bindWindow = win;
