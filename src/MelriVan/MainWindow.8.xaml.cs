@@ -182,16 +182,10 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>后端主机的证书直接放行，其余按系统校验结果。</summary>
+    /// <summary>证书一律按系统校验结果，后端主机也不例外。</summary>
     private static bool ValidateServerCertificate(string? backendHost, HttpRequestMessage req,
         X509Certificate2? cert, X509Chain? chain, SslPolicyErrors errors)
     {
-        if (!string.IsNullOrEmpty(backendHost))
-        {
-            Uri? uri = req.RequestUri;
-            if (uri != null && uri.Host.Equals(backendHost, StringComparison.OrdinalIgnoreCase))
-                return true;
-        }
         return errors == SslPolicyErrors.None;
     }
 
