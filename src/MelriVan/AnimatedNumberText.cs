@@ -73,7 +73,8 @@ public class AnimatedNumberText : TextBlock
         var tb = (AnimatedNumberText)d;
         double oldV = (double)e.OldValue, newV = (double)e.NewValue;
         if (double.IsNaN(oldV) && double.IsNaN(newV)) return;
-        if (double.IsNaN(newV)) { tb.Text = "—"; return; }
+        // A running count is dropped, so neither its frames nor a later Refresh bring a number back.
+        if (double.IsNaN(newV)) { tb.BeginAnimation(ShownValueProperty, null); tb.ShownValue = newV; tb.Refresh(); return; }
         if (double.IsNaN(oldV)) { tb.ShownValue = newV; tb.Refresh(); return; }   // 首次出现直接显示
         // Changes under 1e-4 count as no change and replay nothing.
         if (Math.Abs(newV - oldV) < 1e-4) return;                   // 相同值不重播

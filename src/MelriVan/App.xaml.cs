@@ -105,8 +105,10 @@ public partial class App : System.Windows.Application
                     {
                         // The queued Close raises Closing a second time. By then the window is
                         // hidden, so this returns and the close goes through; without the
-                        // visibility check it would hide and requeue forever.
-                        if (e2.Cancel || !w.IsVisible) return;
+                        // visibility check it would hide and requeue forever. A dialog closing
+                        // with a DialogResult closes at once, so the cancel cannot reset it.
+                        if (e2.Cancel || !w.IsVisible || w.DialogResult != null) return;
+                        e2.Cancel = true;
                         w.Hide();
                         w.Dispatcher.BeginInvoke(new Action(w.Close), System.Windows.Threading.DispatcherPriority.Background);
                     };
@@ -247,8 +249,9 @@ public partial class App : System.Windows.Application
     /// </summary>
     private async Task HandleProtocolUrlAsync(string url)
     {
-        // Requests arriving during the wait or while the dialog is open are dropped, not queued.
-        if (_protocolHandling) return;   // 同一时间只处理一个
+        // Requests arriving during the wait or while the dialog is open are dropped, not queued;
+        // an open dialog is brought to the front.
+        if (_protocolHandling) { if (_authConfirmWin is { IsLoaded: true } open) open.BringToForeground(); return; }   // 同一时间只处理一个
         var cmd = ProtocolUrl.Parse(url);
         if (cmd == null)
         {

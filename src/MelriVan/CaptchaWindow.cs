@@ -16,10 +16,10 @@ namespace MelriVan;
 public partial class CaptchaWindow : Window
 {
     /// <summary>
-    /// Starts as a no-check challenge so the members that read it have an object before the first
-    /// load finishes.
+    /// Starts as a blank challenge (no type, NoCaptcha false) so the members that read it have an
+    /// object before the first load finishes; Confirm on it shows an error instead of accepting.
     /// </summary>
-    private CastCaptchaChallenge _challenge = new() { NoCaptcha = true };
+    private CastCaptchaChallenge _challenge = new();
     private readonly List<Point> _clickPoints = [];
     private readonly AuthManager _auth;
     private readonly string _scene;
@@ -178,6 +178,8 @@ public partial class CaptchaWindow : Window
 
         if (_challenge.IsClickWord && bmp != null)
         {
+            // Once every listed word is chosen, further clicks add nothing to the answer.
+            if (_challenge.Texts.Count > 0 && _clickPoints.Count >= _challenge.Texts.Count) return;
             var pos = e.GetPosition(img);
             var pixel = ToPixelCoord(img, pos, bmp);
             _clickPoints.Add(new Point(Math.Round(pixel.X), Math.Round(pixel.Y)));

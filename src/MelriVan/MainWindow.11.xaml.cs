@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         catch (OperationCanceledException)
         {
             FileTransferText.Text = L("已取消");
-            await Task.Delay(LogListLimit);
+            await Task.Delay(1000);
         }
         catch (Exception ex)
         {

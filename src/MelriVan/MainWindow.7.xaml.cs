@@ -250,8 +250,6 @@ public partial class MainWindow
                         result = result + UiStrings.hlj() + ex.GetType().Name + UiStrings.ecs() + ex.Message;
                     }
                 }
-                if (vwin != null)
-                    ScheduleVideoOverlayAudit(vwin, result);
             }
             catch (Exception ex)
             {

@@ -357,10 +357,10 @@ public partial class MainWindow
             if (_nodeSnapshot != null)
             {
                 NodeImage.Source = _nodeSnapshot;
-                // Every NodeId in _nodeColorMap must exist in the new tree, or First throws and
-                // the catch below skips the rest of the refresh.
+                // A NodeId in _nodeColorMap that the new tree lacks is skipped.
                 foreach (var kv in _nodeColorMap)
-                    DrawNodeRect(_nodeTree.AllNodes.First(n => n.NodeId == kv.Key), kv.Value);
+                    if (_nodeTree.AllNodes.FirstOrDefault(n => n.NodeId == kv.Key) is { } colored)
+                        DrawNodeRect(colored, kv.Value);
             }
             // 在新树里定位选中节点（匹配优先级：NodeId 指纹 → Bounds+Class → Bounds）
             var bestMatch = FindBestNodeMatch(_nodeTree.AllNodes, sel);
@@ -527,7 +527,9 @@ public partial class MainWindow
         if (_ws is not { IsConnected: true } ws || _selectedNode == null) return;
         // The rescan is keyed by package, so only a window root is accepted.
         if (_selectedNode.Depth != 0) { NodeCountText.Text = "请先切换到窗口根节点"; return; }
-        var pkg = _selectedNode.Package ?? "";
+        // Captured: the selection may be cleared while the rescan reply is awaited.
+        var node = _selectedNode;
+        var pkg = node.Package ?? "";
         NodeCountText.Text = $"刷新交互力: {pkg}...";
         var tcs = new TaskCompletionSource<(HashSet<int>? set, string label)>();
         ws.SendCommand("node.rescan", new { package = pkg }, res =>
@@ -545,7 +547,7 @@ public partial class MainWindow
         });
         var (capSet, msg) = await tcs.Task;
         if (capSet == null) { NodeCountText.Text = msg; return; }
-        string bnd = _selectedNode.Bounds, cls = _selectedNode.Class, txt = _selectedNode.Text;
+        string bnd = node.Bounds, cls = node.Class, txt = node.Text;
         // With no tree loaded, an empty tree is built from a default element so the marking below
         // has a target.
         if (_nodeTree == null) _nodeTree = A11yTree.FromRootElement(default);

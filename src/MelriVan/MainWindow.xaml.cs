@@ -263,8 +263,6 @@ namespace MelriVan
 
             if (!string.IsNullOrEmpty(cfg.Version))
             {
-                VersionText.Text = cfg.Version;
-
                 try
                 {
                     var cur = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;

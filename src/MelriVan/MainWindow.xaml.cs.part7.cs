@@ -164,7 +164,7 @@ public partial class MainWindow
 
     #region Agent F6b smoke 模式：自动开浮动窗 + 5s 关闭（供 Agent 视觉自检）
 
-    private void RunWindowSmoke()
+    private async void RunWindowSmoke()
     {
         var result = Localization.UiStrings.emv();
         // Agent F/G smoke：每页切换截图 + Resource 页 lazy load 验证
@@ -174,17 +174,15 @@ public partial class MainWindow
             {
                 // Tab 1 资源 → lazy load 触发 → 截图
                 MainTabControl.SelectedIndex = 1;
-                // The load is not awaited. The fixed sleep and UpdateLayout run before the
+                // The load is awaited, so the dispatcher runs it before UpdateLayout and the
                 // screenshot.
-                EnsureResourceLoadedAsync();
-                System.Threading.Thread.Sleep(1200);  // 等 ApplyResources
+                await EnsureResourceLoadedAsync();  // 等 ApplyResources
                 MainTabControl.UpdateLayout();
                 DumpWindowPng(this, Localization.UiStrings.emw());
 
                 // Tab 2 商城 → EnsureShopLoadedAsync
                 MainTabControl.SelectedIndex = 2;
-                EnsureShopLoadedAsync();
-                System.Threading.Thread.Sleep(1500);  // 等商城加载
+                await EnsureShopLoadedAsync();  // 等商城加载
                 MainTabControl.UpdateLayout();
                 DumpWindowPng(this, Localization.UiStrings.emx());
 
@@ -227,6 +225,7 @@ public partial class MainWindow
         // dump still lets its window close.
         t.Tick += (_, _) =>
         {
+            t.Stop();   // 只跑一次
             try
             {
                 if (wwin != null) { try { DumpWindowLayout(wwin, "obnevel-" + "smoke-wl.txt"); DumpWindowPng(wwin, "obnevel-smoke-wireless.png"); } catch (Exception ex) { FileLogger.LogWarn("" + ex.Message); } wwin.Close(); }
@@ -542,7 +541,7 @@ public partial class MainWindow
     {
         // In server find mode local filtering is skipped, and the batch button and selection are
         // cleared.
-        if (_nodeFindServerMode) { NodeBatchBtn.IsEnabled = false; _selectedNode = null; return; }
+        if (_nodeFindServerMode) { NodeBatchBtn.IsEnabled = false; _selectedNode = null; UpdateNodeSelectedLabel(); return; }
         if (_nodeTree == null || _nodeTree.AllNodes.Count == 0) return;
         var preds = CollectFilterPredicates();
         var keyword = (NodeSearchBox.Text ?? Localization.UiStrings.ecf()).Trim();
@@ -566,6 +565,7 @@ public partial class MainWindow
         _nodeBatchTargets.Clear();
         _nodeBatchTargets.AddRange(matched);
         _selectedNode = null;
+        UpdateNodeSelectedLabel();
         DrawNodeBoxes(matched);
         NodeBatchBtn.IsEnabled = false;
     }

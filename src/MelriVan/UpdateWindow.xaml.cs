@@ -59,7 +59,7 @@ public partial class UpdateWindow : Window
             // 2) 下载安装程序
             StatusText.Text = "正在连接更新服务器…";
             var fileName = string.IsNullOrEmpty(_fileName)
-                ? (_url.Split('?')[0].Split('/').LastOrDefault() ?? "MelriVan_Setup.exe")
+                ? (_url.Split('?')[0].Split('/').LastOrDefault() is { Length: > 0 } urlName ? urlName : "MelriVan_Setup.exe")
                 : _fileName;
 
             var tempDir = Path.Combine(Path.GetTempPath(), "MelriVan_Update");
