@@ -1845,7 +1845,12 @@ namespace MelriVan.ViewModels
                         ConfigManager.Save(_config);
                         OnLog($"[无线] {hello.DisplayName} 已记住（下次免确认）", FileLogger.Category.Device);
                     },
-                    ConfirmHandler = (_, _) => Task.FromResult(WirelessTrustDecision.AllowAndRemember)
+                    // 未信任的手机先问用户；无界面或未选允许时拒绝
+                    ConfirmHandler = (hello, _) => Application.Current?.Dispatcher.InvokeAsync(() =>
+                        MsgBox.Show($"{hello.DisplayName} 请求无线接入，是否允许并记住该手机？", "无线接入", MessageBoxButton.YesNo,
+                            MessageBoxImage.Question, "允许并记住", "拒绝", dangerousDefault: true) == MessageBoxResult.Yes
+                            ? WirelessTrustDecision.AllowAndRemember : WirelessTrustDecision.Deny).Task
+                        ?? Task.FromResult(WirelessTrustDecision.Deny)
                 };
                 _wirelessServer.Log += msg => OnLog(msg, FileLogger.Category.Device);
                 _wirelessServer.SessionAccepted += (transport, hello) =>
