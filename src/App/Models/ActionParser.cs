@@ -388,10 +388,11 @@ internal static class ActionParser
             }
             else
             {
-                // Only the timeout and stop-on-error paths call ReleaseAllKeys. When errors are
-                // collected instead, the loop goes on, and the normal return at the end leaves any
-                // keys that are still down as they are.
+                // The timeout and stop-on-error paths call ReleaseAllKeys. When errors are
+                // collected instead, a failed text or keypair step, which may leave Shift or
+                // modifiers down, releases them before the loop goes on.
                 if (stopOnError) return Clean(i, err, executed, true, session);
+                if (item.Kind == UiStrings.epr() || item.Kind == UiStrings.ftt()) Clean(i, err, executed, true, session);
                 if (firstBadIndex < 0) { firstBadIndex = i; firstBadReason = err; }
             }
         }
@@ -432,7 +433,7 @@ internal static class ActionParser
     private static string? ExecuteKeyPair(DeviceSession session, ActionStep item)
     {
         // Modifiers go down in order and come up in reverse. If a press fails midway, the earlier
-        // ones stay down until some later ReleaseAllKeys.
+        // ones stay down until Execute's ReleaseAllKeys for the failed step.
         foreach (var mod in item.Modifiers)
             if (!session.Hid.SendKeyboardKey(mod, true)) return UiStrings.fvi();
         // The press cost is 12 ms plus PressMs. With the default of 40, one combo blocks for at
