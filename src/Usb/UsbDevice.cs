@@ -411,7 +411,8 @@ internal sealed class UsbDevice : DeviceBase, IDisposable
         -4 => "（NO_DEV）",
         -5 => "（NOT_FOUND）",
         -6 => "（BUSY）",
-        -12 => "（NO_MEM）",
+        -11 => "（NO_MEM）",
+        -12 => "（NOT_SUPPORTED）",
         _ => "",
     };
 
