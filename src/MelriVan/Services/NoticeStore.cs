@@ -81,15 +81,17 @@ public static class NoticeStore
                 f.Items ??= new List<StoredNotice>();
             }
         }
+        catch (IOException) { return f; } // 暂时读不了（如被占用）：不缓存，下次重读
         catch { /* 损坏则视作空文件 */ }
-        // This is cached even when the file was unreadable, so the next Write replaces a corrupt
-        // file.
+        // This is cached even when the file was corrupt, so the next Write replaces it. A file
+        // that could not be read is not cached, and Write leaves it alone.
         _cache = f;
         return f;
     }
 
     private static void Write(NoticeStorage f)
     {
+        if (f != _cache) return; // 未读到的文件不被空仓库覆盖
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
