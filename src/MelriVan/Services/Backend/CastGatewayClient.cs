@@ -150,7 +150,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         // ④ 起后台读线程(服务端推送 + 请求响应共用一连接,按 S 分发)
         _sock.ReceiveTimeout = 0;
         _readThread = new Thread(ReadLoop) { IsBackground = true, Name = "obnevel-gw-read" };
-        _readThread.Start();
+        _readThread.Start(_cts);
 
         // ⑤ 起 ping 守护:每 20s 一次
         _pingTimer = new System.Threading.Timer(PingTick, null, PingIntervalMs, PingIntervalMs);
@@ -759,10 +759,11 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
 
     // ---------- 读线程 / 推送分发 ----------
 
-    private void ReadLoop()
+    private void ReadLoop(object? state)
     {
-        // This connection's token: a reconnect swaps _cts, and a stale loop must not see the new one.
-        var cts = _cts;
+        // This connection's token, handed over at Start: a reconnect swaps _cts, and a stale loop
+        // that starts late must not see the new one.
+        var cts = (CancellationTokenSource)state!;
         try
         {
             while (!cts.IsCancellationRequested)
