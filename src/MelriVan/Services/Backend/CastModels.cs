@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -47,7 +48,7 @@ public static class CastJson
         return v.ValueKind switch
         {
             JsonValueKind.Number => v.TryGetDouble(out var n) ? n : def,
-            JsonValueKind.String => double.TryParse(v.GetString(), out var n) ? n : def,
+            JsonValueKind.String => double.TryParse(v.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n) ? n : def,
             _ => def,
         };
     }
@@ -62,7 +63,7 @@ public static class CastJson
         return v.ValueKind switch
         {
             JsonValueKind.Number => v.TryGetDouble(out var n) ? n : null,
-            JsonValueKind.String => double.TryParse(v.GetString(), out var n) ? n : null,
+            JsonValueKind.String => double.TryParse(v.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n) ? n : null,
             _ => null,
         };
     }
