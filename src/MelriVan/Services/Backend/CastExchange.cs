@@ -74,7 +74,7 @@ public sealed class CastExchange
 
             if (!string.IsNullOrEmpty(Remark))
             {
-                return "配送内容：" + Remark + "。";
+                return "备注：" + Remark + "。";
             }
 
             return string.Empty;
