@@ -80,7 +80,7 @@ public sealed class CastShopItem
 
             if (PerUserDailyLimit > 0)
             {
-                parts.Add($"每日 {PerUserDailyLimit}次");
+                parts.Add($"每日≤{PerUserDailyLimit}次");
             }
 
             return string.Join(" · ", parts);
