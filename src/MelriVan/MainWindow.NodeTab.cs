@@ -415,7 +415,7 @@ public partial class MainWindow
         }
     }
 
-    // ══════════════════ H2: 批量操作菜单 ══════════════════
+    // ══════════════════ 批量操作菜单 ══════════════════
     /// <summary>「批量」按钮：弹出 Popup 菜单。</summary>
     private void NodeBatch_Click(object sender, RoutedEventArgs e)
     {
@@ -520,7 +520,7 @@ public partial class MainWindow
                 break;
         }
     }
-    // ══════════════════ H3: 交互力刷新 ══════════════════
+    // ══════════════════ 交互力刷新 ══════════════════
     /// <summary>请求服务端重扫当前窗口的交互能力，并刷新节点树显示。</summary>
     private async Task RefreshNodeCapabilityAsync()
     {

@@ -129,7 +129,7 @@ public partial class MainWindow
         _scriptWindow.Activate();
     }
 
-    #region P5.B (index 6) 无线投屏浮动窗
+    #region 无线投屏浮动窗
 
     private void WirelessBar_Click(object sender, MouseButtonEventArgs e)
     {
@@ -162,12 +162,12 @@ public partial class MainWindow
     }
     #endregion
 
-    #region Agent F6b smoke 模式：自动开浮动窗 + 5s 关闭（供 Agent 视觉自检）
+    #region smoke 模式：自动开浮动窗 + 5s 关闭
 
     private async void RunWindowSmoke()
     {
         var result = Localization.UiStrings.emv();
-        // Agent F/G smoke：每页切换截图 + Resource 页 lazy load 验证
+        // smoke：每页切换截图 + Resource 页 lazy load 验证
         try
         {
             if (MainTabControl != null)
@@ -219,7 +219,7 @@ public partial class MainWindow
         catch (Exception ex) { result += Localization.UiStrings.eni() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }
         try { dwin = new DevicesWindow(App.Auth) { Owner = this }; dwin.Show(); }
         catch (Exception ex) { result += Localization.UiStrings.enj() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }
-        // 5s 自动关闭 + 截 PNG（供 Agent 视觉自检主窗口活性，可观察性原则）
+        // 5s 自动关闭 + 截 PNG
         var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         // After 5 s each window is dumped and then closed. Each dump has its own try, so a failed
         // dump still lets its window close.
@@ -339,7 +339,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region P5.B (index 7) 设置浮动窗
+    #region 设置浮动窗
 
     private void BtnSettings_Click(object sender, RoutedEventArgs e)
     {
@@ -353,7 +353,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region P5.B (index 8) 主题切换
+    #region 主题切换
 
     private void BtnThemeToggle_Click(object sender, RoutedEventArgs e)
     {
@@ -371,7 +371,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region P5.B (index 9) 页面切换与导航
+    #region 页面切换与导航
 
     private void ApiDocsTile_Click(object sender, RoutedEventArgs e)
     {
@@ -388,7 +388,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region P5.B (index 10) 会话工具栏文字刷新与设备切换
+    #region 会话工具栏文字刷新与设备切换
 
     /// <summary>更新会话工具栏「节点总数」标签。</summary>
     private void UpdateNodeCountLabel()
@@ -428,7 +428,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region P5.B (index 11) 控件树节点选中与框选过滤
+    #region 控件树节点选中与框选过滤
 
     private void NodeTree_SelectedChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
