@@ -249,11 +249,11 @@ public partial class MainWindow
             case HotkeyActions.FirstDevice: SwitchToFirstDevice(); break;
 
             // —— 媒体/输入 ——
-            case HotkeyActions.SendBack: _vm.SendSysKey(17); break;
-            case HotkeyActions.SendHome: _vm.SendSysKey(11); break;
-            case HotkeyActions.SendRecent: _vm.SendSysKey(12); break;
-            case HotkeyActions.SendVolUp: _vm.SendSysKey(16); break;
-            case HotkeyActions.SendVolDown: _vm.SendSysKey(15); break;
+            case HotkeyActions.SendBack: _vm.SendSysKey(Protocol.SysKey.BACK); break;
+            case HotkeyActions.SendHome: _vm.SendSysKey(Protocol.SysKey.HOME); break;
+            case HotkeyActions.SendRecent: _vm.SendSysKey(Protocol.SysKey.RECENT); break;
+            case HotkeyActions.SendVolUp: _vm.SendSysKey(Protocol.SysKey.VOL_UP); break;
+            case HotkeyActions.SendVolDown: _vm.SendSysKey(Protocol.SysKey.VOL_DOWN); break;
 
             // —— 窗口快捷键 ——
             case HotkeyActions.FullScreen: VideoMaxBtn_Click(this, new RoutedEventArgs()); break;
@@ -281,11 +281,11 @@ public partial class MainWindow
         }
     }
 
-    private void BtnBack_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(17);
-    private void BtnHome_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(11);
-    private void BtnRecent_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(12);
-    private void BtnVolDown_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(15);
-    private void BtnVolUp_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(16);
+    private void BtnBack_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(Protocol.SysKey.BACK);
+    private void BtnHome_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(Protocol.SysKey.HOME);
+    private void BtnRecent_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(Protocol.SysKey.RECENT);
+    private void BtnVolDown_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(Protocol.SysKey.VOL_DOWN);
+    private void BtnVolUp_Click(object sender, RoutedEventArgs e) => _vm.SendSysKey(Protocol.SysKey.VOL_UP);
 
     // 亮度滑块：松手时把滑块位移换算成若干次亮度键，在后台逐次发送。
     private void BrightnessSlider_DragStarted(object sender, DragStartedEventArgs e)
@@ -311,12 +311,12 @@ public partial class MainWindow
         if (sliderEnd >= 99.5)                     // 拖到顶 → 连发 30 次往大
         {
             n = 30;
-            key = 18;
+            key = Protocol.SysKey.BRIGHTNESS_UP;
         }
         else if (sliderEnd <= 0.5)                 // 拖到底 → 连发 30 次往小
         {
             n = 30;
-            key = 19;
+            key = Protocol.SysKey.BRIGHTNESS_DOWN;
         }
         else if (curPct >= 0)                      // 已知当前亮度 → 与目标之差每 6.7% 一次
         {
@@ -324,7 +324,7 @@ public partial class MainWindow
             // rounded up. For example, current 40 and target 80 gives 40 / 6.7 = 5.97, so 6
             // presses of key 18.
             n = (int)Math.Ceiling(Math.Abs(sliderEnd - curPct) / 6.7);
-            key = sliderEnd > curPct ? 18 : 19;
+            key = sliderEnd > curPct ? Protocol.SysKey.BRIGHTNESS_UP : Protocol.SysKey.BRIGHTNESS_DOWN;
         }
         else                                       // 未知当前亮度 → 按滑块位移每 5% 一次
         {
@@ -332,7 +332,7 @@ public partial class MainWindow
             // example, 30 → 52 gives 22 / 5 = 4.4, so 4 presses of 18. Travel under 2.5 rounds to
             // 0 and sends nothing.
             n = (int)Math.Round(Math.Abs(sliderEnd - sliderStart) / 5.0);
-            key = sliderEnd > sliderStart ? 18 : 19;
+            key = sliderEnd > sliderStart ? Protocol.SysKey.BRIGHTNESS_UP : Protocol.SysKey.BRIGHTNESS_DOWN;
         }
 
         if (n <= 0) return;
