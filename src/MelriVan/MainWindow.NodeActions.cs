@@ -216,20 +216,20 @@ public partial class MainWindow : Window
         string? param = null;
         if (act == A11yActionCatalog.SetText)
         {
-            var d = new InputDialog(t("node.actionInputTitle"),
+            var dlg = new InputDialog(t("node.actionInputTitle"),
                 $"{t("node.actionInputBatchPrefix")}{node.NodeId}{t("node.actionInputBatchSuffix")}",
                 "")
             { Owner = this };
             // Cancelling the input aborts the action. For every other action, param stays null.
-            if (d.ShowDialog() != true) return;
-            param = d.Value;
+            if (dlg.ShowDialog() != true) return;
+            param = dlg.Value;
         }
 
         NodeBatchBtn.IsEnabled = false;
         try
         {
-            var r = await _vm.Accessibility!.ActionAsync(node.NodeId, act, param);
-            if (r.Ok)
+            var result = await _vm.Accessibility!.ActionAsync(node.NodeId, act, param);
+            if (result.Ok)
             {
                 ToastService.Show($"{t("node.actionOk")}#{node.NodeId} {act}{t("node.actionOkSuffix")}",
                                   ToastType.Success);
@@ -240,8 +240,8 @@ public partial class MainWindow : Window
             {
                 // On failure, the info panel is replaced by the error row alone.
                 NodeInfoPanel.Children.Clear();
-                AddInfoRow(t("node.actionFailed"), r.Error ?? t("connection.unknownError"));
-                ToastService.Show($"{t("node.actionFailed")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{r.Error}",
+                AddInfoRow(t("node.actionFailed"), result.Error ?? t("connection.unknownError"));
+                ToastService.Show($"{t("node.actionFailed")}#{node.NodeId} {act}{t("node.actionFailedStatus")}{result.Error}",
                                   ToastType.Warn);
             }
         }

@@ -86,8 +86,8 @@ public partial class MainWindow
 
     private void RefreshPerfOverlay()
     {
-        var d = _vm.ActiveDevice;
-        if (d == null)
+        var dev = _vm.ActiveDevice;
+        if (dev == null)
         {
             PerfTitle.Text = Localization.UiStrings.emd();
             PerfResolution.Text = Localization.UiStrings.eme();
@@ -99,19 +99,19 @@ public partial class MainWindow
             return;
         }
         // Product is shown when Alias is null or empty.
-        var alias = !string.IsNullOrEmpty(d.Alias) ? d.Alias : d.Product;
-        PerfTitle.Text = Localization.UiStrings.eiw() + d.DisplayIndex + Localization.UiStrings.ecs() + alias;
+        var alias = !string.IsNullOrEmpty(dev.Alias) ? dev.Alias : dev.Product;
+        PerfTitle.Text = Localization.UiStrings.eiw() + dev.DisplayIndex + Localization.UiStrings.ecs() + alias;
         // A width of 0 means the size is unknown, so the placeholder is shown.
-        PerfResolution.Text = d.Width > 0 ? d.Width + Localization.UiStrings.emk() + d.Height : Localization.UiStrings.eme();
-        PerfFps.Text = d.PerfFps > 0 ? d.PerfFps + Localization.UiStrings.eml() : Localization.UiStrings.emf();
-        PerfLatency.Text = d.PerfDecodeLatencyMs > 0 ? d.PerfDecodeLatencyMs.ToString(Localization.UiStrings.emm()) + Localization.UiStrings.emn() : Localization.UiStrings.emg();
-        PerfUsbBw.Text = d.PerfUsbBwMbps > 0 ? d.PerfUsbBwMbps.ToString(Localization.UiStrings.emo()) + Localization.UiStrings.emp() : Localization.UiStrings.emh();
-        PerfBitrate.Text = d.PerfBitrateMbps > 0 ? d.PerfBitrateMbps.ToString(Localization.UiStrings.emo()) + Localization.UiStrings.emq() : Localization.UiStrings.emi();
+        PerfResolution.Text = dev.Width > 0 ? dev.Width + Localization.UiStrings.emk() + dev.Height : Localization.UiStrings.eme();
+        PerfFps.Text = dev.PerfFps > 0 ? dev.PerfFps + Localization.UiStrings.eml() : Localization.UiStrings.emf();
+        PerfLatency.Text = dev.PerfDecodeLatencyMs > 0 ? dev.PerfDecodeLatencyMs.ToString(Localization.UiStrings.emm()) + Localization.UiStrings.emn() : Localization.UiStrings.emg();
+        PerfUsbBw.Text = dev.PerfUsbBwMbps > 0 ? dev.PerfUsbBwMbps.ToString(Localization.UiStrings.emo()) + Localization.UiStrings.emp() : Localization.UiStrings.emh();
+        PerfBitrate.Text = dev.PerfBitrateMbps > 0 ? dev.PerfBitrateMbps.ToString(Localization.UiStrings.emo()) + Localization.UiStrings.emq() : Localization.UiStrings.emi();
         // PerfDropRate is a fraction, so 0.034 is shown as 3.4. The colour threshold 0.05 below is
         // 5%.
-        PerfDropRate.Text = d.PerfDropRate > 0 ? (d.PerfDropRate * 100).ToString(Localization.UiStrings.emm()) + Localization.UiStrings.ems() : Localization.UiStrings.emr();
+        PerfDropRate.Text = dev.PerfDropRate > 0 ? (dev.PerfDropRate * 100).ToString(Localization.UiStrings.emm()) + Localization.UiStrings.ems() : Localization.UiStrings.emr();
         // 掉帧率超过 5% 时染色为浅暗红
-        PerfDropRate.Foreground = d.PerfDropRate > 0.05
+        PerfDropRate.Foreground = dev.PerfDropRate > 0.05
             ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE0, 0x88, 0x88))
             : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE6, 0xE9, 0xEE));
     }
@@ -220,12 +220,12 @@ public partial class MainWindow
         try { dwin = new DevicesWindow(App.Auth) { Owner = this }; dwin.Show(); }
         catch (Exception ex) { result += Localization.UiStrings.enj() + ex.GetType().Name + Localization.UiStrings.ecs() + ex.Message; }
         // 5s 自动关闭 + 截 PNG
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        var closeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         // After 5 s each window is dumped and then closed. Each dump has its own try, so a failed
         // dump still lets its window close.
-        t.Tick += (_, _) =>
+        closeTimer.Tick += (_, _) =>
         {
-            t.Stop();   // 只跑一次
+            closeTimer.Stop();   // 只跑一次
             try
             {
                 if (wwin != null) { try { DumpWindowLayout(wwin, "obnevel-" + "smoke-wl.txt"); DumpWindowPng(wwin, "obnevel-smoke-wireless.png"); } catch (Exception ex) { FileLogger.LogWarn("" + ex.Message); } wwin.Close(); }
@@ -247,7 +247,7 @@ public partial class MainWindow
                 FileLogger.LogInfo("Smoke W=" + (wwin?.IsVisible == true ? ":" : "O") + " V=" + (vwin?.IsVisible == true ? ":" : "O") + " S=" + (swin?.IsVisible == true ? ":" : "O") + " N=" + (nwin != null ? ":" : "O") + " R=" + (rwin?.IsVisible == true ? ":" : "O") + " D=" + (dwin?.IsVisible == true ? ":" : "O") + " Main=" + IsVisible + " : " + result);
             }
         };
-        t.Start();
+        closeTimer.Start();
     }
 
     private static void ScheduleVideoOverlayAudit(VideoWindow vwin, string result)

@@ -160,10 +160,10 @@ namespace MelriVan
             Dispatcher.BeginInvoke(
                 () =>
                 {
-                    var a = Auth;
+                    var current = Auth;
                     // State is read again because login or binding can change before the
                     // Background-priority callback runs.
-                    if (a?.IsLoggedIn != true || a.UserInfo?.NeedBindPhone != true)
+                    if (current?.IsLoggedIn != true || current.UserInfo?.NeedBindPhone != true)
                         return;
                     ShowBindPhoneWindow();
                 },
