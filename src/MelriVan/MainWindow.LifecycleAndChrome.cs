@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         {
             ToastHost.Visibility = ToastService.Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         };
-        ElevatedHelper.UacDeclined += OnDevicePairChanged;
+        ElevatedHelper.UacDeclined += OnUacDeclined;
         _vm.DeviceLimitExceeded += OnDeviceLimitExceeded;
         _vm.FileProgress += OnFileProgress;
         _vm.ActiveDeviceChanged += OnActiveDeviceChanged;

@@ -529,7 +529,7 @@ namespace MelriVan
 
             panel.Child = grid;
             box.Content = panel;
-            box.Closing += (_, _) => CheckShutdown();
+            box.Closing += (_, _) => ShutdownOnForceUpdateClosed();
             box.Show();
             // The main window is hidden so the forced-update box is the only window left.
             Hide();
