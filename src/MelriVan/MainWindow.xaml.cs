@@ -160,10 +160,10 @@ namespace MelriVan
             Dispatcher.BeginInvoke(
                 () =>
                 {
-                    var a = Auth;
+                    var current = Auth;
                     // State is read again because login or binding can change before the
                     // Background-priority callback runs.
-                    if (a?.IsLoggedIn != true || a.UserInfo?.NeedBindPhone != true)
+                    if (current?.IsLoggedIn != true || current.UserInfo?.NeedBindPhone != true)
                         return;
                     ShowBindPhoneWindow();
                 },
@@ -529,7 +529,7 @@ namespace MelriVan
 
             panel.Child = grid;
             box.Content = panel;
-            box.Closing += (_, _) => CheckShutdown();
+            box.Closing += (_, _) => ShutdownOnForceUpdateClosed();
             box.Show();
             // The main window is hidden so the forced-update box is the only window left.
             Hide();
