@@ -321,7 +321,7 @@ public partial class MainWindow
                         $"{UiStrings.hlo()}{textPos.X.ToString(fmt)}{UiStrings.eer()}{textPos.Y.ToString(fmt)}" +
                         $"{UiStrings.hlp()}{(textPos.X - clickTargetRoot.X).ToString(fmt)}{UiStrings.eer()}{(textPos.Y - clickTargetRoot.Y).ToString(fmt)}" +
                         $"{UiStrings.hlq()}{vwin.InkTextEdit.Visibility}");
-                    vwin.bfr(true);
+                    vwin.SetMouseHighlight(true);
                     Rect content = AnnotationLayer.ContentRect(vwin.FsImage.ActualWidth, vwin.FsImage.ActualHeight, 1080, 2400);
                     // The target is a quarter across and three quarters down the content rect. For
                     // example, a 400x800 rect at (10,0) gives (110,600).

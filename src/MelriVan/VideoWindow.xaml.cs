@@ -189,10 +189,10 @@ public partial class VideoWindow : Window
 
     // ---- 鼠标高亮 ----
 
-    private void BtnHighlight_Click(object sender, RoutedEventArgs e) => bfr(!HighlightOn);
+    private void BtnHighlight_Click(object sender, RoutedEventArgs e) => SetMouseHighlight(!HighlightOn);
 
     /// <summary>开关鼠标高亮光圈。</summary>
-    public void bfr(bool on)
+    public void SetMouseHighlight(bool on)
     {
         HighlightOn = on;
         MouseHighlight.Visibility = on && RootGrid.IsMouseOver ? Visibility.Visible : Visibility.Collapsed;
