@@ -35,12 +35,12 @@ namespace MelriVan
         /// <summary>
         /// This counts the untrimmed text, so it can be larger than what gets sent.
         /// </summary>
-        private void MsgBox_TextChanged(object sender, TextChangedEventArgs e)
-            => CharCount.Text = $"{MsgBox.Text.Length}/500";
+        private void ContentBox_TextChanged(object sender, TextChangedEventArgs e)
+            => CharCount.Text = $"{ContentBox.Text.Length}/500";
 
         private async void BtnSubmit_Click(object sender, RoutedEventArgs e)
         {
-            var content = MsgBox.Text.Trim();
+            var content = ContentBox.Text.Trim();
             // The text is trimmed first, so whitespace-only input is rejected too.
             if (string.IsNullOrEmpty(content))
             {
@@ -72,7 +72,7 @@ namespace MelriVan
                 var gw = await _auth.EnsureGatewayAsync();
                 await gw.SubmitFeedbackAsync(finalContent);
                 ShowStatus("提交成功！感谢你的反馈 ✓", false);
-                MsgBox.Clear();
+                ContentBox.Clear();
                 // Keeps the success message visible for 1.2 s before closing.
                 await System.Threading.Tasks.Task.Delay(1200);
                 Close();
@@ -94,7 +94,7 @@ namespace MelriVan
 
         private void SetBusy(bool busy)
         {
-            MsgBox.IsEnabled       = !busy;
+            ContentBox.IsEnabled   = !busy;
             TypeComboBox.IsEnabled = !busy;
             BtnSubmit.IsEnabled    = !busy;
             BtnCancel.IsEnabled    = !busy;
