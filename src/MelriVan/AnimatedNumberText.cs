@@ -110,7 +110,7 @@ public class AnimatedNumberText : TextBlock
         pulse.KeyFrames.Add(new EasingDoubleKeyFrame(1.0,
             KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(480))) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         _pulse.BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
-        _pulse.BeginAnimation(ScaleTransform.ScaleYProperty, (AnimationTimeline)pulse.Clone());
+        _pulse.BeginAnimation(ScaleTransform.ScaleYProperty, pulse.Clone());
     }
 
     private void Refresh()
