@@ -524,10 +524,10 @@ public partial class App : System.Windows.Application
             try
             {
                 Directory.CreateDirectory(FileLogger.LogDir);
-                string p = Path.Combine(FileLogger.LogDir, "MelriVan.log");
+                string path = Path.Combine(FileLogger.LogDir, "MelriVan.log");
                 // This uses the same line format as WriteCrashEntry so ReadLastCrashTime will find
                 // it on the next start.
-                File.AppendAllText(p, $"[{DateTime.Now.ToString(CrashTimeFmt)}] <ERROR> {report}{Environment.NewLine}");
+                File.AppendAllText(path, $"[{DateTime.Now.ToString(CrashTimeFmt)}] <ERROR> {report}{Environment.NewLine}");
             } catch { /* 连兜底日志都失败就真没办法了（磁盘满/根目录权限） */ }
         }
         catch { }
