@@ -337,7 +337,7 @@ namespace MelriVan.ViewModels
                 {
                     var device = kv.Value.Device;
                     if (device == null || !device.IsConnected || !_castStartReported.ContainsKey(device.DevicePath)) continue;
-                    if (!byId.TryGetValue(CastDeviceId(device), out var cd2) || cd2.CastActive) continue;
+                    if (!byId.TryGetValue(CastDeviceId(device), out var ledgerEntry) || ledgerEntry.CastActive) continue;
                     var key = RetryKey(device);
                     var now = DateTime.UtcNow;
                     if (_reconcileLastTry.TryGetValue(key, out var last) && (now - last) < ReconcileCooldown) continue;
@@ -472,9 +472,9 @@ namespace MelriVan.ViewModels
                 catch (Exception ex) { FileLogger.LogWarn($"音频播放器释放失败: {ex.Message}"); }
                 _audioPlayers.TryRemove(path, out _);
             }
-            if (_aacDecoders.TryGetValue(path, out var ap2))
+            if (_aacDecoders.TryGetValue(path, out var aac))
             {
-                try { ap2.Dispose(); }
+                try { aac.Dispose(); }
                 catch (Exception ex) { FileLogger.LogWarn($"AAC解码器释放失败: {ex.Message}"); }
                 _aacDecoders.TryRemove(path, out _);
             }
@@ -2049,7 +2049,7 @@ namespace MelriVan.ViewModels
             OnLog($"[{device.LogTag}] 已断开 - {device.DisconnectReason}", FileLogger.Category.System);
             // 仅移除仍绑定为本会话的条目
             TeardownDeviceResources(device.DevicePath, releaseSession: false);
-            if (_sessions.TryGetValue(device.DevicePath, out var sd) && ReferenceEquals(sd, session))
+            if (_sessions.TryGetValue(device.DevicePath, out var current) && ReferenceEquals(current, session))
             {
                 _sessions.TryRemove(device.DevicePath, out _);
                 UsageSessionEnd(device.DevicePath);                    // 使用时长在断开时结算
@@ -2083,12 +2083,12 @@ namespace MelriVan.ViewModels
                 var retried = _firstFrameRetry.TryGetValue(key, out var retry) ? retry : 0;
                 bool appAliveStall = session.AppAliveAtDisconnect &&
                     (reason == DisconnectReason.VideoStall || reason == DisconnectReason.FirstFrameTimeout);
-                var bo = _stallBackoffRetry.TryGetValue(key, out var bor) ? bor : 0;
-                if (appAliveStall && bo < StallBackoffMaxRetry)
+                var backoffTries = _stallBackoffRetry.TryGetValue(key, out var backoff) ? backoff : 0;
+                if (appAliveStall && backoffTries < StallBackoffMaxRetry)
                 {
                     // 熄屏/静止屏心跳活而视频停：退避重连
-                    _stallBackoffRetry[key] = bo + 1;
-                    OnLog($"[{device.LogTag}] {label}（app 存活，熄屏/静止屏可能），{StallBackoffRetryDelayMs / 1000}s 后退避重连（第 {bo + 1}/{StallBackoffMaxRetry} 次）", FileLogger.Category.System);
+                    _stallBackoffRetry[key] = backoffTries + 1;
+                    OnLog($"[{device.LogTag}] {label}（app 存活，熄屏/静止屏可能），{StallBackoffRetryDelayMs / 1000}s 后退避重连（第 {backoffTries + 1}/{StallBackoffMaxRetry} 次）", FileLogger.Category.System);
                     if (ActiveDevice == null || ActiveDevice == device) IsAwaitingVideo = true;
                     device.IsAwaitingFirstFrame = true;
                     _ = Application.Current?.Dispatcher.BeginInvoke(async () =>
@@ -2124,7 +2124,7 @@ namespace MelriVan.ViewModels
                             OnLog($"[{device.LogTag}] {label}持续，发送 App 冷启动指令（免重启恢复）", FileLogger.Category.System);
                             session.SendAppRestart();
                         }
-                        catch (Exception ex2) { OnLog($"[{device.LogTag}] App 冷启动指令发送失败: " + ex2.Message, FileLogger.Category.System); }
+                        catch (Exception ex) { OnLog($"[{device.LogTag}] App 冷启动指令发送失败: " + ex.Message, FileLogger.Category.System); }
                     }
                     OnLog($"[{device.LogTag}] {label}，自动重连（第 {retried + 1}/{FirstFrameMaxRetry} 次{(forceReswitch ? "，强制软拔插" : "")}）", FileLogger.Category.System);
                     if (ActiveDevice == null || ActiveDevice == device) IsAwaitingVideo = true;
@@ -2239,7 +2239,6 @@ namespace MelriVan.ViewModels
             }
             if (snapNv12 != null && decoding)
             {
-                var devRef = device;
                 _ = Task.Run(() =>  // 后台转换，主线程只做贴图
                 {
                     try
@@ -2247,7 +2246,7 @@ namespace MelriVan.ViewModels
                         byte[] tBgra = MfVideoDecoder.Nv12ToBgra(snapNv12, snapW, snapH);
                         Application.Current?.Dispatcher.BeginInvoke(() =>
                         {
-                            if (ActiveDevice != devRef) return;  // 已切到另一台
+                            if (ActiveDevice != device) return;  // 已切到另一台
                             if (_d3dRenderer != null)
                             {
                                 _d3dRenderer.RenderBgra(tBgra, snapW, snapH);
@@ -2265,15 +2264,15 @@ namespace MelriVan.ViewModels
             else
             {
                 // 快照不可用：回落缩略图
-                var convBgra = device.Thumbnail as WriteableBitmap;
-                if (convBgra != null && decoding)
+                var thumbBitmap = device.Thumbnail as WriteableBitmap;
+                if (thumbBitmap != null && decoding)
                 {
-                    _videoBitmap = convBgra;
-                    if (_d3dRenderer != null && convBgra.PixelWidth > 0 && convBgra.PixelHeight > 0)
+                    _videoBitmap = thumbBitmap;
+                    if (_d3dRenderer != null && thumbBitmap.PixelWidth > 0 && thumbBitmap.PixelHeight > 0)
                     {
-                        byte[] tBgra = new byte[convBgra.PixelWidth * convBgra.PixelHeight * 4];
-                        convBgra.CopyPixels(tBgra, convBgra.PixelWidth * 4, 0);
-                        _d3dRenderer.RenderBgra(tBgra, convBgra.PixelWidth, convBgra.PixelHeight);
+                        byte[] tBgra = new byte[thumbBitmap.PixelWidth * thumbBitmap.PixelHeight * 4];
+                        thumbBitmap.CopyPixels(tBgra, thumbBitmap.PixelWidth * 4, 0);
+                        _d3dRenderer.RenderBgra(tBgra, thumbBitmap.PixelWidth, thumbBitmap.PixelHeight);
                     }
                     VideoFrameReady?.Invoke();
                     IsAwaitingVideo = false;
@@ -2405,7 +2404,7 @@ namespace MelriVan.ViewModels
             if (!_lastVideoKeyNal.TryGetValue(devicePath, out var key)) return null;
             _lastRefedKeyNal.TryGetValue(devicePath, out var refed);
             if (ReferenceEquals(key, refed)) return null;            // 这枚 IDR 已补喂过
-            if (!TrySniffKeyNal(key, out var kc) || kc != session.Codec) return null;
+            if (!TrySniffKeyNal(key, out var keyCodec) || keyCodec != session.Codec) return null;
             _lastRefedKeyNal[devicePath] = key;
             OnLog($"[Decoder] 补喂缓存 IDR len={key.Length}（{why}）", FileLogger.Category.Device);
             return decoder.DecodeNv12(key, false);
@@ -2419,7 +2418,7 @@ namespace MelriVan.ViewModels
         {
             var dev = Devices.FirstOrDefault(d => d.DevicePath == devicePath);
             if (dev == null) return;
-            if (!auto && _firstFrameRetry.TryGetValue(RetryKey(dev), out var rr) && rr >= 2)
+            if (!auto && _firstFrameRetry.TryGetValue(RetryKey(dev), out var retries) && retries >= 2)
             {
                 ForceAoaReswitchDevice(devicePath);
                 return;
