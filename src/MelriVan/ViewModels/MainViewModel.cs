@@ -1290,11 +1290,11 @@ namespace MelriVan.ViewModels
             {
                 string keyName = keycode switch
                 {
-                    11 => "Home",
-                    12 => "最近任务",
-                    13 => "电源",
-                    14 => "通知栏",
-                    17 => "返回",
+                    Protocol.SysKey.HOME => "Home",
+                    Protocol.SysKey.RECENT => "最近任务",
+                    Protocol.SysKey.POWER => "电源",
+                    Protocol.SysKey.NOTIFY => "通知栏",
+                    Protocol.SysKey.BACK => "返回",
                     _ => $"按键({keycode})"
                 };
                 long now = Environment.TickCount64;
