@@ -79,7 +79,7 @@ internal static class ActionParser
     }
 
     /// <summary>修饰键名（左右 Ctrl/Shift/Alt/GUI）-> HID 用法。</summary>
-    internal static bool TryParseKeyCode(string? name, out byte usage)
+    internal static bool TryParseModifier(string? name, out byte usage)
     {
         usage = name switch
         {
@@ -187,14 +187,14 @@ internal static class ActionParser
         foreach (var p in foundMods)
         {
             var trim = p.Trim().ToLowerInvariant();
-            if (!TryParseKeyCode(trim, out var mu)) return UiStrings.fth() + trim; // unknown modifier
-            mods.Add(mu);
+            if (!TryParseModifier(trim, out var modUsage)) return UiStrings.fth() + trim; // unknown modifier
+            mods.Add(modUsage);
         }
         // 末尾尽量解析主用法（单字符走 CharMap 会自动拆 + 带 Shift），命名键走 TryParseSpecialKey 直接是主用法。
         var last = parts[^1].Trim();
         if (last.Length == 0) return UiStrings.fti();
         // 若末尾即修饰键 -> 认为写错
-        if (TryParseKeyCode(last.ToLowerInvariant(), out _)) return UiStrings.ftj();
+        if (TryParseModifier(last.ToLowerInvariant(), out _)) return UiStrings.ftj();
         // The single char keeps its case so that CharMap can tell 'a' from 'A'. Named keys and the
         // modifier test use the lowercased form.
         if (last.Length == 1)
@@ -271,8 +271,8 @@ internal static class ActionParser
             case var _ when type == UiStrings.ftt():
                 item.Kind = UiStrings.ftt();
                 if (!el.TryGetProperty(UiStrings.fuq(), out var kpEl) || kpEl.ValueKind != JsonValueKind.String) return UiStrings.fur();
-                var parse = ParseCombo(kpEl.GetString() ?? UiStrings.ecf(), out item.Modifiers, out item.MainUsage);
-                if (parse is not null) return UiStrings.fus() + parse;
+                var comboError = ParseCombo(kpEl.GetString() ?? UiStrings.ecf(), out item.Modifiers, out item.MainUsage);
+                if (comboError is not null) return UiStrings.fus() + comboError;
                 // An out-of-range press is clamped to 10..1000, not rejected.
                 item.PressMs = Math.Clamp(GetInt(el, UiStrings.fut(), DefaultPressMs), MinPressMs, MaxPressMs);
                 return null;
@@ -284,11 +284,11 @@ internal static class ActionParser
                 return null;
             case var _ when type == UiStrings.ftq():
                 item.Kind = UiStrings.ftq();
-                var u = GetInt(el, UiStrings.fuw(), -1);
+                var usage = GetInt(el, UiStrings.fuw(), -1);
                 // 4..231 is 0x04..0xE7, which includes the modifier usages 0xE0..0xE7. A missing
                 // or non-integer value gives -1 and is rejected.
-                if (u is < 4 or > 231) return UiStrings.fux();
-                item.Usage = (byte)u;
+                if (usage is < 4 or > 231) return UiStrings.fux();
+                item.Usage = (byte)usage;
                 item.Down = GetBool(el, UiStrings.fsp(), true);
                 return null;
             case var _ when type == UiStrings.fts():
