@@ -206,7 +206,7 @@ public class A11yNode
     /// </summary>
     public Dictionary<string, object> ToDict()
     {
-        var noScale = new Dictionary<string, object>
+        var dict = new Dictionary<string, object>
         {
             ["nodeId"] = NodeId,
             ["text"] = Text,
@@ -226,8 +226,8 @@ public class A11yNode
             ["password"] = Password,
             ["selected"] = Selected,
         };
-        AppendCenter(noScale, Bounds, TreeDisplayW, TreeDisplayH);
-        return noScale;
+        AppendCenter(dict, Bounds, TreeDisplayW, TreeDisplayH);
+        return dict;
     }
 
     public XElement ToXElement()
