@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
+using MelriVan.Constants;
 
 namespace MelriVan.Services
 {
@@ -252,8 +253,8 @@ namespace MelriVan.Services
             var (rx, ry) = _mapper.Normalize(pos.X, pos.Y);
             // Clamping can shrink the swipe. At ry 0.95 with d 0.15 it ends at 1.0 and moves 0.05.
             // At ry 0.995 it moves 0.005, which is under 0.01 and is skipped.
-            double me = Math.Clamp(ry + d, 0, 1);
-            if (Math.Abs(me - ry) < 0.01)
+            double endY = Math.Clamp(ry + d, 0, 1);
+            if (Math.Abs(endY - ry) < 0.01)
             {
                 FinishScroll();
                 return;
@@ -266,8 +267,8 @@ namespace MelriVan.Services
                 try
                 {
                     // Start and end share x, so the swipe is always vertical.
-                    Coop?.BroadcastSwipe(rx, ry, rx, me, landscape, 120, false);
-                    session.SendSwipeInput(rx, ry, rx, me, landscape, 120, false);
+                    Coop?.BroadcastSwipe(rx, ry, rx, endY, landscape, 120, false);
+                    session.SendSwipeInput(rx, ry, rx, endY, landscape, 120, false);
                 }
                 finally
                 {
@@ -344,8 +345,8 @@ namespace MelriVan.Services
                 try
                 {
                     // A false result is only logged. The broadcast and OnSysKeyEvent still happen.
-                    bool bOk = session.SendSysKeyInput(actionCode);
-                    FileLogger.LogInfo(FileLogger.Category.Input, $"物理键 SendSysKey(actionCode={actionCode}) 检验和成功 = {bOk}");
+                    bool sent = session.SendSysKeyInput(actionCode);
+                    FileLogger.LogInfo(FileLogger.Category.Input, $"物理键 SendSysKey(actionCode={actionCode}) 检验和成功 = {sent}");
 
                     // 分布式广播给合作节点
                     Coop?.BroadcastSysKey(actionCode);
@@ -481,9 +482,9 @@ namespace MelriVan.Services
             // Both null and 0 count as success.
             string? error = ack switch
             {
-                null or 0 => null,
-                1 => "设备应答异常（1）",
-                2 => "设备应答异常（2）",
+                null or ImeAck.Ok => null,
+                ImeAck.Empty => "设备应答异常（1）",
+                ImeAck.ImeDenied => "设备应答异常（2）",
                 _ => $"未知应答 {ack}",
             };
 
