@@ -96,8 +96,8 @@ internal sealed class UsbDevice : DeviceBase, IDisposable
 
         // Only vendor 0x18D1 with a PID listed in Protocol.AoaPids continues. No libusb context is
         // created otherwise.
-        var desired = _vid == 0x18D1 && Protocol.AoaPids.Contains(_pid);
-        if (!desired)
+        var isAoa = _vid == Protocol.AoaVid && Protocol.AoaPids.Contains(_pid);
+        if (!isAoa)
         {
             log?.Invoke($"VID:PID={_vid:X4}:{_pid:X4} 不是 AOA 设备，中断辅助路径");
             LastFailReason = "VID:PID 不是 AOA 设备";
@@ -199,12 +199,12 @@ internal sealed class UsbDevice : DeviceBase, IDisposable
     {
         // -4 is the same code that LibUsbRcName labels NO_DEV.
         if (_usbHandle == IntPtr.Zero) return -4;
-        int read = LibUsb.libusb_bulk_transfer(_usbHandle, EP_BULK_IN, buffer, buffer.Length, out int tr, (uint)timeoutMs);
+        int rc = LibUsb.libusb_bulk_transfer(_usbHandle, EP_BULK_IN, buffer, buffer.Length, out int transferred, (uint)timeoutMs);
         // Success and a timeout both return the byte count, so a timeout with nothing read returns
         // 0.
-        if (read == 0) return tr;                 // 成功，传输长度
-        if (read == -7) return tr;                // timeout 带回部分数据
-        return read;                              // pipe/no_dev 等错误码
+        if (rc == 0) return transferred;          // 成功，传输长度
+        if (rc == -7) return transferred;         // timeout 带回部分数据
+        return rc;                                // pipe/no_dev 等错误码
     }
 
     /// <summary>顺序 bulk OUT：分段写完整个 payload，最多 25 次传输；失败返回 0，成功返回 payload 长度。</summary>
@@ -342,9 +342,9 @@ internal sealed class UsbDevice : DeviceBase, IDisposable
                 {
                     // If reading the descriptor fails or returns 0 bytes, devSerial stays empty
                     // and cannot match the non-empty serial required to reach this point.
-                    var sb = new byte[256];
-                    int rr = LibUsb.libusb_get_string_descriptor_ascii(h2, desc.iSerialNumber, sb, sb.Length);
-                    if (rr > 0) devSerial = Encoding.ASCII.GetString(sb, 0, rr);
+                    var serialBuf = new byte[256];
+                    int len = LibUsb.libusb_get_string_descriptor_ascii(h2, desc.iSerialNumber, serialBuf, serialBuf.Length);
+                    if (len > 0) devSerial = Encoding.ASCII.GetString(serialBuf, 0, len);
                 }
                 catch (Exception ex)
                 {
