@@ -644,13 +644,13 @@ public class DeviceSession : IDisposable
         public long Acked;
         public volatile bool Paused, Finished;
         public volatile string? Error;
-        readonly object _l = new();
+        readonly object _lock = new();
         TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public Task Changed { get { lock (_l) return _changed.Task; } }
+        public Task Changed { get { lock (_lock) return _changed.Task; } }
         public void Signal()
         {
             TaskCompletionSource old;
-            lock (_l) { old = _changed; _changed = new(TaskCreationOptions.RunContinuationsAsynchronously); }
+            lock (_lock) { old = _changed; _changed = new(TaskCreationOptions.RunContinuationsAsynchronously); }
             old.TrySetResult();
         }
     }
