@@ -202,8 +202,8 @@ public class UsbDeviceMonitor : IDisposable
                 var androidDevices = devices.Count(d => !d.IsAoa);
 
                 // 检查哪些 Android 设备还在冷却期内
-                int tokenRemaining = 0;
-                int cooldownRemaining = 0;
+                int inCooldown = 0;
+                int outOfCooldown = 0;
                 foreach (var d in devices.Where(d => !d.IsAoa))
                 {
                     // Key format shared with cleanup and the Clear and Reset methods. For example,
@@ -213,16 +213,16 @@ public class UsbDeviceMonitor : IDisposable
                     {
                         var cooldownMs = GetCooldownMs(key);
                         if ((DateTime.Now - t).TotalMilliseconds < cooldownMs)
-                            tokenRemaining++;
+                            inCooldown++;
                         else
-                            cooldownRemaining++;
+                            outOfCooldown++;
                     }
                     else
-                        cooldownRemaining++;
+                        outOfCooldown++;
                 }
                 if (androidDevices > 0)
                 {
-                    Log?.Invoke(Translations.Tr("usb-aoa", ("android", androidDevices), ("aoa", aoaDevices), ("token", tokenRemaining), ("cooldown", cooldownRemaining)));
+                    Log?.Invoke(Translations.Tr("usb-aoa", ("android", androidDevices), ("aoa", aoaDevices), ("token", inCooldown), ("cooldown", outOfCooldown)));
                 }
 
                 var vip = GetFreeDeviceLimit?.Invoke() ?? 0;
