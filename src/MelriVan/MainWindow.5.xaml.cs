@@ -323,11 +323,11 @@ namespace MelriVan
             NameScope.SetNameScope(this, new NameScope());
             RegisterName(MacroGuideResources.TargetWelcomeCard, LeftPanel);
             RegisterName(MacroGuideResources.TargetPlayScreen, VideoBorder);
-            RegisterName(MacroGuideResources.TargetWechatCard, ConnectGuidePanel);
+            RegisterName(MacroGuideResources.TargetConnectGuide, ConnectGuidePanel);
             RegisterName(MacroGuideResources.TargetDeviceCard, DeviceGrid);
-            RegisterName(MacroGuideResources.TargetNewZone, CoopDeviceListGrid);
-            RegisterName(MacroGuideResources.TargetBulkRow, ShopList);
-            RegisterName(MacroGuideResources.TargetQuickRow, NodeBatchBtn);
+            RegisterName(MacroGuideResources.TargetCoopDevices, CoopDeviceListGrid);
+            RegisterName(MacroGuideResources.TargetShop, ShopList);
+            RegisterName(MacroGuideResources.TargetNodeBatch, NodeBatchBtn);
             RegisterName(MacroGuideResources.TargetNodeTree, NodeTree);
 
             BuildItemTemplates();
