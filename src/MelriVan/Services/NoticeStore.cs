@@ -70,32 +70,32 @@ public static class NoticeStore
         // Only the first call reads the disk. Afterwards all callers share and change this one
         // instance, so every caller holds Lock.
         if (_cache != null) return _cache;
-        var f = new NoticeStorage();
+        var storage = new NoticeStorage();
         try
         {
             if (File.Exists(FilePath))
             {
                 // A file holding JSON null deserializes to null, hence the fallback. An "Items":
                 // null entry is repaired on the next line.
-                f = JsonSerializer.Deserialize<NoticeStorage>(File.ReadAllText(FilePath)) ?? f;
-                f.Items ??= new List<StoredNotice>();
+                storage = JsonSerializer.Deserialize<NoticeStorage>(File.ReadAllText(FilePath)) ?? storage;
+                storage.Items ??= new List<StoredNotice>();
             }
         }
-        catch (IOException) { return f; } // 暂时读不了（如被占用）：不缓存，下次重读
+        catch (IOException) { return storage; } // 暂时读不了（如被占用）：不缓存，下次重读
         catch { /* 损坏则视作空文件 */ }
         // This is cached even when the file was corrupt, so the next Write replaces it. A file
         // that could not be read is not cached, and Write leaves it alone.
-        _cache = f;
-        return f;
+        _cache = storage;
+        return storage;
     }
 
-    private static void Write(NoticeStorage f)
+    private static void Write(NoticeStorage storage)
     {
-        if (f != _cache) return; // 未读到的文件不被空仓库覆盖
+        if (storage != _cache) return; // 未读到的文件不被空仓库覆盖
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(f, new JsonSerializerOptions { WriteIndented = false }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(storage, new JsonSerializerOptions { WriteIndented = false }));
         }
         catch { /* 写失败不影响公告功能本身 */ }
     }
@@ -108,16 +108,16 @@ public static class NoticeStore
     {
         lock (Lock)
         {
-            var f = Read();
+            var storage = Read();
             // The match is a linear scan over at most MaxItems entries. ServerId, Popup and the
             // times are ignored, so a resent notice with the same text is dropped.
-            if (f.Items.Any(x => x.Title == notice.Title && x.Content == notice.Content))
+            if (storage.Items.Any(x => x.Title == notice.Title && x.Content == notice.Content))
                 return false; // 内容已存在,跳过
-            f.Items.Insert(0, notice); // 新公告置顶,列表倒序展示
+            storage.Items.Insert(0, notice); // 新公告置顶,列表倒序展示
             // Example: 200 stored plus one new gives 201, and RemoveRange(200, 1) drops the oldest
             // one at the tail.
-            if (f.Items.Count > MaxItems) f.Items.RemoveRange(MaxItems, f.Items.Count - MaxItems);
-            Write(f);
+            if (storage.Items.Count > MaxItems) storage.Items.RemoveRange(MaxItems, storage.Items.Count - MaxItems);
+            Write(storage);
             return true;
         }
     }
@@ -143,9 +143,9 @@ public static class NoticeStore
     {
         lock (Lock)
         {
-            var f = Read();
+            var storage = Read();
             // ReceivedAt is local time, so it is converted here to compare with the UTC mark.
-            return f.Items.Count(x => x.ReceivedAt.ToUniversalTime() > f.LastSeenAtUtc);
+            return storage.Items.Count(x => x.ReceivedAt.ToUniversalTime() > storage.LastSeenAtUtc);
         }
     }
 
@@ -154,9 +154,9 @@ public static class NoticeStore
     {
         lock (Lock)
         {
-            var f = Read();
-            f.LastSeenAtUtc = DateTime.UtcNow;
-            Write(f);
+            var storage = Read();
+            storage.LastSeenAtUtc = DateTime.UtcNow;
+            Write(storage);
         }
     }
 
