@@ -16,7 +16,7 @@ using MelriVan.ViewModels;
 using TextBox = System.Windows.Controls.TextBox;
 using Point = System.Windows.Point;
 
-using static MelriVan.Resources.Z;
+using static MelriVan.Resources.Localizer;
 
 namespace MelriVan;
 

@@ -50,7 +50,7 @@ namespace MelriVan.Strings
 
 namespace MelriVan.Resources
 {
-    public static class Z
+    public static class Localizer
     {
         public static string L(string s) => s;
     }
