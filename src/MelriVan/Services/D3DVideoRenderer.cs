@@ -103,9 +103,9 @@ float4 PSMain(VSOut i) : SV_TARGET {
         {
             if (s_zeroPool == null || s_zeroPool.Length < size)
             {
-                int b = 1;
-                while (b < size) b <<= 1;
-                s_zeroPool = new byte[b];
+                int length = 1;
+                while (length < size) length <<= 1;
+                s_zeroPool = new byte[length];
             }
         }
         return s_zeroPool!;
@@ -246,7 +246,7 @@ float4 PSMain(VSOut i) : SV_TARGET {
     // ---------------------------------------------------------------
     // 纹理/共享表面/双缓冲渲染目标管理
     // ---------------------------------------------------------------
-    private static int AlignTo16(int a) { return (a + 15) & ~15; }
+    private static int AlignTo16(int value) { return (value + 15) & ~15; }
     /// <summary>
     /// Rebuilds every size-dependent resource only when the frame size changes or after
     /// ReleaseSurfaces. The Y and UV textures use the visible size; the shared surfaces, render
