@@ -60,8 +60,7 @@ public class UsbDeviceMonitor : IDisposable
     /// </summary>
     private const int AoaAckRetryCooldownMs = 6000;
     /// <summary>
-    /// The same threshold of 3 is written as a literal in DoScan and GetCooldownMs, so change them
-    /// together.
+    /// The ACK-only threshold that DoScan and GetCooldownMs share.
     /// </summary>
     private const int AoaAckQuickRetryMax = 3;
     /// <summary>Cmd1 ACK 成功的累计次数（设备仍停在Android态时累积），超过 AoaAckQuickRetryMax 后进入卡死通知路径</summary>
@@ -261,7 +260,7 @@ public class UsbDeviceMonitor : IDisposable
                         // Once more than 3 ACK-only successes have piled up (the same value as
                         // AoaAckQuickRetryMax), the device is treated as stuck and no switch is
                         // resent this round. The stuck event fires at most once per 60 s per key.
-                        if (_switchAckOnlyCounts.TryGetValue(key, out int ackCnt) && ackCnt > 3)
+                        if (_switchAckOnlyCounts.TryGetValue(key, out int ackCnt) && ackCnt > AoaAckQuickRetryMax)
                         {
                             if (!_softReplugTimes.TryGetValue(key, out DateTime lastReplug)
                                 || (DateTime.Now - lastReplug).TotalMilliseconds > 60000)
@@ -384,7 +383,7 @@ public class UsbDeviceMonitor : IDisposable
 
         // Cmd1 已ACK但次数 ≤3：缩短冷却快速重发(6s)
         if (_switchAckOnlyCounts.TryGetValue(key, out int ackCount)
-            && ackCount > 0 && ackCount <= 3)
+            && ackCount > 0 && ackCount <= AoaAckQuickRetryMax)
         {
             // ACK counts 1 to 3 retry after 6 s. Above 3 the cooldown falls back to 15 s, and the
             // stuck path at the scan loop takes over.
