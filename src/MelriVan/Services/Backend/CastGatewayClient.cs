@@ -162,7 +162,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
     /// </summary>
     public async Task<CastUserInfo> ResumeAsync(string token, string clientVersion, CancellationToken ct = default)
     {
-        var resp = await RequestAsync("cast.resume",
+        var resp = await RequestAsync(CastCommands.CastResume,
             new { token, client_version = clientVersion, hardware = HwHash }, ct);
         // LoggedIn is set only after a successful response, because a failed request throws before
         // reaching this line.
@@ -182,7 +182,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
     /// <summary>拉取验证码题面(按场景)。</summary>
     public async Task<CastCaptchaChallenge> GetCaptchaAsync(string scene, CancellationToken ct = default)
     {
-        var resp = await RequestAsync("cast.captcha", new { scene }, ct);
+        var resp = await RequestAsync(CastCommands.CastCaptcha, new { scene }, ct);
         return CastCaptchaChallenge.Parse(resp);
     }
 
@@ -719,7 +719,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         {
             // RequestRawAsync does not throw on a non-zero code. Any answered ping counts as
             // success, and only transport failures and timeouts add to the streak.
-            await RequestRawAsync("cast.ping", stats, CancellationToken.None);
+            await RequestRawAsync(CastCommands.CastPing, stats, CancellationToken.None);
             _pingFailStreak = 0;
         }
         catch (Exception ex)
