@@ -228,7 +228,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
             client_version = clientVersion, hardware = HwHash,
         }, ct);
         LoggedIn = true;
-        return (StampTime(CastUserInfo.Parse(resp)), CastJson.Str(resp, "token"));   // CR-2.2 戳记计时
+        return (StampTime(CastUserInfo.Parse(resp)), CastJson.Str(resp, "token"));   // 戳记计时
     }
 
     /// <summary>找回密码:校验手机号与验证码。</summary>
@@ -596,12 +596,12 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
             lock (_writeLock)
             {
                 sNum = Interlocked.Increment(ref _seq);
-                var utc_sec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                long gw = utc_sec + _clockOffsetSec;
+                var utcSec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long serverTime = utcSec + _clockOffsetSec;
                 var frame = new Dictionary<string, object?>
                 {
                     ["S"] = sNum,
-                    ["客户端时间戳"] = gw,
+                    ["客户端时间戳"] = serverTime,
                     ["api"] = api,
                 };
                 if (d != null) frame["d"] = ToSerializableValue(d);
