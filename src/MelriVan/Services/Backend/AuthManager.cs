@@ -306,9 +306,9 @@ public sealed class AuthManager : IDisposable
     /// <summary>登出:网关无登出接口,断开连接并清空本地会话。</summary>
     public Task LogoutAsync()
     {
-        bool was = _loggedIn;
+        bool wasLoggedIn = _loggedIn;
         EndSession();
-        if (was) LoggedOut?.Invoke(this, EventArgs.Empty);
+        if (wasLoggedIn) LoggedOut?.Invoke(this, EventArgs.Empty);
         return Task.CompletedTask;
     }
 
