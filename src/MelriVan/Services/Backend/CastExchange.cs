@@ -151,10 +151,10 @@ public sealed class CastExchange
                     // Non-string entries and empty strings are dropped.
                     if (img.ValueKind == JsonValueKind.String)
                     {
-                        string? v2 = img.GetString();
-                        if (v2 != null && v2.Length > 0)
+                        string? image = img.GetString();
+                        if (image != null && image.Length > 0)
                         {
-                            item.AdminImages.Add(v2);
+                            item.AdminImages.Add(image);
                         }
                     }
                 }
