@@ -93,7 +93,7 @@ public partial class PasswordRecoveryWindow : Window
         try
         {
             // 免验证码时直接继续；否则弹出验证码窗口，把 captchaId 与答案一并提交。
-            var challenge = await _auth.GetCaptchaAsync(GatewayRequestKind.ForgotPwdChallenge);
+            var challenge = await _auth.GetCaptchaAsync(CaptchaScene.ForgotPwdChallenge);
             // Both stay empty when the backend reports no captcha is needed.
             var captchaId = "";
             var captchaAnswer = "";
@@ -102,7 +102,7 @@ public partial class PasswordRecoveryWindow : Window
                 // The captcha dialog is modal; clear the busy state and grey status first rather
                 // than leaving them up behind it.
                 SetBusy(false);
-                var captchaWindow = new CaptchaWindow(_auth, GatewayRequestKind.ForgotPwdChallenge) { Owner = this };
+                var captchaWindow = new CaptchaWindow(_auth, CaptchaScene.ForgotPwdChallenge) { Owner = this };
                 if (captchaWindow.ShowDialog() != true)
                 {
                     ShowError(/*需要完成验证码验证才能继续*/"需要完成验证码验证才能继续");

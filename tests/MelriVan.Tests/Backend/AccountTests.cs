@@ -163,7 +163,7 @@ public sealed class AccountTests(BackendFixture fx)
         try
         {
             using var auth = new AuthManager(fx.Config);
-            var (id, answer) = await SolveCaptchaAsync(auth, GatewayRequestKind.ForgotPwdChallenge);
+            var (id, answer) = await SolveCaptchaAsync(auth, CaptchaScene.ForgotPwdChallenge);
             await auth.ForgotPwdCheckAsync(phone, id, answer);
             await auth.ForgotPwdResetAsync(phone, fx.Server.LastSms(phone)!, "newpass1");
             RememberStore.UpdatePasswordIfRemembered(phone, "newpass1");

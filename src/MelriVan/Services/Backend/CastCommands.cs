@@ -71,7 +71,7 @@ public static class CastCommands
 }
 
 /// <summary>验证码场景(GetCaptchaAsync / CaptchaWindow 的 scene)。注册 = UiStrings.hss(),登录 = UiStrings.hjo()。</summary>
-public static class GatewayRequestKind
+public static class CaptchaScene
 {
     public const string ForgotPwdChallenge = "forgot_pwd";
 }
