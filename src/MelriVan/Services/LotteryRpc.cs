@@ -23,7 +23,7 @@ public static class LotteryRpc
         catch (Exception ex)
         {
             FileLogger.LogWarn("[lottery] 取转盘信息失败: " + ex.Message);
-            return MelriVan.Backend.NoticeReader.ReadableError(ex);
+            return MelriVan.Backend.ErrorMessages.ReadableError(ex);
         }
     }
 }

@@ -101,7 +101,7 @@ public static class CastJson
     /// <summary>异常的简短文字(首行,最多 80 字),用于 toast。</summary>
     public static string Brief(Exception ex)
     {
-        var msg = MelriVan.Backend.NoticeReader.ReadableError(ex).Split('\n')[0].Trim();
+        var msg = MelriVan.Backend.ErrorMessages.ReadableError(ex).Split('\n')[0].Trim();
         return msg.Length > 80 ? msg[..80] + "…" : msg;
     }
 

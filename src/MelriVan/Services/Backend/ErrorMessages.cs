@@ -4,7 +4,7 @@ using MelriVan.Services.Backend;
 namespace MelriVan.Backend;
 
 /// <summary>把网关/网络异常转成给用户看的一句话。</summary>
-public static class NoticeReader
+public static class ErrorMessages
 {
     public static string ReadableError(Exception ex)
     {
