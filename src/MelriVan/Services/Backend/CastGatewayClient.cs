@@ -162,7 +162,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
     /// </summary>
     public async Task<CastUserInfo> ResumeAsync(string token, string clientVersion, CancellationToken ct = default)
     {
-        var resp = await RequestAsync("cast.resume",
+        var resp = await RequestAsync(CastCommands.CastResume,
             new { token, client_version = clientVersion, hardware = HwHash }, ct);
         // LoggedIn is set only after a successful response, because a failed request throws before
         // reaching this line.
@@ -182,7 +182,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
     /// <summary>拉取验证码题面(按场景)。</summary>
     public async Task<CastCaptchaChallenge> GetCaptchaAsync(string scene, CancellationToken ct = default)
     {
-        var resp = await RequestAsync("cast.captcha", new { scene }, ct);
+        var resp = await RequestAsync(CastCommands.CastCaptcha, new { scene }, ct);
         return CastCaptchaChallenge.Parse(resp);
     }
 
@@ -228,7 +228,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
             client_version = clientVersion, hardware = HwHash,
         }, ct);
         LoggedIn = true;
-        return (StampTime(CastUserInfo.Parse(resp)), CastJson.Str(resp, "token"));   // CR-2.2 戳记计时
+        return (StampTime(CastUserInfo.Parse(resp)), CastJson.Str(resp, "token"));   // 戳记计时
     }
 
     /// <summary>找回密码:校验手机号与验证码。</summary>
@@ -596,12 +596,12 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
             lock (_writeLock)
             {
                 sNum = Interlocked.Increment(ref _seq);
-                var utc_sec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                long gw = utc_sec + _clockOffsetSec;
+                var utcSec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long serverTime = utcSec + _clockOffsetSec;
                 var frame = new Dictionary<string, object?>
                 {
                     ["S"] = sNum,
-                    ["客户端时间戳"] = gw,
+                    ["客户端时间戳"] = serverTime,
                     ["api"] = api,
                 };
                 if (d != null) frame["d"] = ToSerializableValue(d);
@@ -719,7 +719,7 @@ public sealed class CastGatewayClient(string tcpAddr, string? publicKeyPemOverri
         {
             // RequestRawAsync does not throw on a non-zero code. Any answered ping counts as
             // success, and only transport failures and timeouts add to the streak.
-            await RequestRawAsync("cast.ping", stats, CancellationToken.None);
+            await RequestRawAsync(CastCommands.CastPing, stats, CancellationToken.None);
             _pingFailStreak = 0;
         }
         catch (Exception ex)
