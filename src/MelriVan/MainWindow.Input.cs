@@ -304,18 +304,18 @@ public partial class MainWindow
         // Reset before sending so OnDeviceBrightnessChanged can move the slider again.
         _brightnessDragStart = -1;
 
-        var act = _vm.ActiveDevice;
-        int curPct = act?.BrightnessPct ?? -1;    // 当前亮度百分比（-1=未知）
+        var activeDevice = _vm.ActiveDevice;
+        int curPct = activeDevice?.BrightnessPct ?? -1;    // 当前亮度百分比（-1=未知）
         int key;                                   // 亮度键：18=往大，19=往小
-        int n;
+        int pressCount;
         if (sliderEnd >= 99.5)                     // 拖到顶 → 连发 30 次往大
         {
-            n = 30;
+            pressCount = 30;
             key = Protocol.SysKey.BRIGHTNESS_UP;
         }
         else if (sliderEnd <= 0.5)                 // 拖到底 → 连发 30 次往小
         {
-            n = 30;
+            pressCount = 30;
             key = Protocol.SysKey.BRIGHTNESS_DOWN;
         }
         else if (curPct >= 0)                      // 已知当前亮度 → 与目标之差每 6.7% 一次
@@ -323,7 +323,7 @@ public partial class MainWindow
             // Known brightness: one key press per 6.7 points of distance from the current level,
             // rounded up. For example, current 40 and target 80 gives 40 / 6.7 = 5.97, so 6
             // presses of key 18.
-            n = (int)Math.Ceiling(Math.Abs(sliderEnd - curPct) / 6.7);
+            pressCount = (int)Math.Ceiling(Math.Abs(sliderEnd - curPct) / 6.7);
             key = sliderEnd > curPct ? Protocol.SysKey.BRIGHTNESS_UP : Protocol.SysKey.BRIGHTNESS_DOWN;
         }
         else                                       // 未知当前亮度 → 按滑块位移每 5% 一次
@@ -331,18 +331,18 @@ public partial class MainWindow
             // Unknown brightness: one press per 5 points of slider travel, rounded to nearest. For
             // example, 30 → 52 gives 22 / 5 = 4.4, so 4 presses of 18. Travel under 2.5 rounds to
             // 0 and sends nothing.
-            n = (int)Math.Round(Math.Abs(sliderEnd - sliderStart) / 5.0);
+            pressCount = (int)Math.Round(Math.Abs(sliderEnd - sliderStart) / 5.0);
             key = sliderEnd > sliderStart ? Protocol.SysKey.BRIGHTNESS_UP : Protocol.SysKey.BRIGHTNESS_DOWN;
         }
 
-        if (n <= 0) return;
+        if (pressCount <= 0) return;
         // Only one burst runs at a time. The previous token is cancelled before a new source
         // replaces it.
         _brightnessSendCts?.Cancel();                // 打断上一次还没发完的连续脉冲
         _brightnessSendCts?.Dispose();
         var cts = new CancellationTokenSource();
         _brightnessSendCts = cts;
-        int repeatCount = Math.Min(n, 30);
+        int repeatCount = Math.Min(pressCount, 30);
         // The lambda captures this drag's own cts, so a later drag swapping the field cannot
         // change the token this loop sees.
         Task.Run(new BrightnessSendContext { window = this, key = key, repeatCount = repeatCount, cts = cts }.SendKeysLoop);
@@ -497,12 +497,12 @@ public partial class MainWindow
     /// 诊断切换。F4=边框 F5=拖放 F6=钩子 F7=裸窗口 F8=扫描 F9=内容 F10=轮播；
     /// 切换后把各项状态写进窗口标题。
     /// </summary>
-    private void ExperimentToggle(Key k)
+    private void ExperimentToggle(Key key)
     {
         try
         {
             // —— F7=裸窗口：另开一个不带任何内容的普通窗口作对照
-            if (k == Key.F7)
+            if (key == Key.F7)
             {
                 if (_expPlainWindow == null)
                 {
@@ -525,7 +525,7 @@ public partial class MainWindow
                 }
             }
             // —— F6=窗口消息钩子与剪贴板监听
-            if (k == Key.F6 && _hwnd != IntPtr.Zero)
+            if (key == Key.F6 && _hwnd != IntPtr.Zero)
             {
                 var src = System.Windows.Interop.HwndSource.FromHwnd(_hwnd);
                 if (_expHookOn)
@@ -540,7 +540,7 @@ public partial class MainWindow
                 }
                 _expHookOn = !_expHookOn;
             }
-            if (k == Key.F5)
+            if (key == Key.F5)
             {
                 // —— F5=根元素 AllowDrop
                 if (Content is FrameworkElement rootEl)
@@ -549,25 +549,25 @@ public partial class MainWindow
                     _expDropOn = !_expDropOn;
                 }
             }
-            if (k == Key.F4)
+            if (key == Key.F4)
             {
                 // —— F4=边框（ResizeMode：CanResize ↔ CanResizeWithGrip）
                 ResizeMode = _expGripOn ? ResizeMode.CanResize : ResizeMode.CanResizeWithGrip;
                 _expGripOn = !_expGripOn;
             }
-            if (k == Key.F8)
+            if (key == Key.F8)
             {
                 // —— F8=扫描开关
                 _expScanOn = !_expScanOn;
                 _vm.SetScanEnabled(_expScanOn);
             }
-            if (k == Key.F9)
+            if (key == Key.F9)
             {
                 // —— F9=窗口内容显示/隐藏
                 _expContentOn = !_expContentOn;
                 if (Content is FrameworkElement cf) cf.Visibility = _expContentOn ? Visibility.Visible : Visibility.Hidden;
             }
-            if (k == Key.F10)
+            if (key == Key.F10)
             {
                 // —— F10=轮播计时器 ——
                 _expCarouselOn = !_expCarouselOn;
