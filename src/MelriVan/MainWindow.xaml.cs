@@ -66,21 +66,21 @@ namespace MelriVan
         private void OnAuthGatewayResumed(object? sender, EventArgs e) =>
             Dispatcher.BeginInvoke(ReloadLazyTabsForLogin);
 
-        private void OnAuthNotice(CastNotice n) =>
-            Dispatcher.BeginInvoke(new NoticeDisplayState { notice = n, window = this }.ShowNotice);
+        private void OnAuthNotice(CastNotice notice) =>
+            Dispatcher.BeginInvoke(new NoticeDisplayState { notice = notice, window = this }.ShowNotice);
 
-        private void OnAuthPointsNotice(CastPointsNotice p) =>
+        private void OnAuthPointsNotice(CastPointsNotice notice) =>
             Dispatcher.BeginInvoke(() =>
             {
-                new PointsNoticeState { pointsNotice = p, window = this }.ShowPointsToast();
+                new PointsNoticeState { pointsNotice = notice, window = this }.ShowPointsToast();
                 RefreshLotteryCardAsync();
             });
 
-        private void OnAuthExchangeNotice(CastExchangeNotice n)
+        private void OnAuthExchangeNotice(CastExchangeNotice notice)
         {
             Dispatcher.BeginInvoke(() =>
             {
-                _ = TryConfirmExchangePointsAsync(n);
+                _ = TryConfirmExchangePointsAsync(notice);
             });
         }
 
