@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         if (msg == WM_NCACTIVATE && !StandardChromeExperiment)
         {
             handled = true;
-            return (IntPtr)1;
+            return 1;
         }
 
         // The maximize position is relative to the monitor's origin, so a maximized borderless
@@ -437,28 +437,28 @@ public partial class MainWindow : Window
     private static bool IsSensitiveClipboardText(string text)
     {
         if (string.IsNullOrEmpty(text)) return false;
-        string t = text.Trim();
+        string trimmed = text.Trim();
         // Text is trimmed first. With an "ssh-" prefix it counts only at 42 characters or more,
         // and "123456" counts as a code. Any unspaced text of 20 or more characters with both
         // letters and digits also counts, for example "abc123def456ghi789jk".
-        if (t.StartsWith("sk-", StringComparison.OrdinalIgnoreCase)
-            || t.StartsWith("ghp_", StringComparison.OrdinalIgnoreCase)
-            || (t.StartsWith("ssh-", StringComparison.OrdinalIgnoreCase) && t.Length >= 42))
+        if (trimmed.StartsWith("sk-", StringComparison.OrdinalIgnoreCase)
+            || trimmed.StartsWith("ghp_", StringComparison.OrdinalIgnoreCase)
+            || (trimmed.StartsWith("ssh-", StringComparison.OrdinalIgnoreCase) && trimmed.Length >= 42))
             return true;
         // 纯数字 6-8 位：短信/邮箱 验证项
-        int len = t.Length;
-        if (len >= 6 && len <= 8 && t.All(char.IsDigit))
+        int len = trimmed.Length;
+        if (len >= 6 && len <= 8 && trimmed.All(char.IsDigit))
             return true;
         // 无空格长字母+数字：用于不常见格式的密钥域名 / Token
-        if (t.Length >= 20 && !t.Contains(' ') && t.Any(char.IsLetter) && t.Any(char.IsDigit))
+        if (trimmed.Length >= 20 && !trimmed.Contains(' ') && trimmed.Any(char.IsLetter) && trimmed.Any(char.IsDigit))
             return true;
         return false;
     }
 
     private void BtnClipboardSync_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not ToggleButton t) return;
-        _clipboardSyncOn = t.IsChecked == true;
+        if (sender is not ToggleButton toggle) return;
+        _clipboardSyncOn = toggle.IsChecked == true;
         if (_clipboardSyncOn && _vm.GetActiveSession() == null)
             ToastService.Show("正常来说 图传 连接 ，为成功需可以不会开启剪贴同步", ToastType.Info);
         else
