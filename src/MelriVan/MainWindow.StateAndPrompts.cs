@@ -117,9 +117,9 @@ public partial class MainWindow
     private void StartUserRefreshTimer()
     {
         if (_userRefreshTimer != null) return;
-        var h = new UserRefreshHandler { auth = Auth, Owner = this };
+        var handler = new UserRefreshHandler { auth = Auth, Owner = this };
         _userRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-        _userRefreshTimer.Tick += h.OnRefreshTick;
+        _userRefreshTimer.Tick += handler.OnRefreshTick;
         _userRefreshTimer.Start();
     }
 }
