@@ -115,10 +115,10 @@ public partial class MainWindow : Window
         }
         // The user confirms before any gateway call, since the dialog says points will be
         // deducted.
-        var ok = MsgBox.Show(this,
+        var answer = MsgBox.Show(this,
             L("将为你创建下载链接，并扣除对应积分。\n\n") + $"{it.Name}" + L("\n\n是否继续？"),
             L("下载"), MessageBoxButton.OKCancel, MessageBoxImage.Question);
-        if (ok != MessageBoxResult.OK) return;
+        if (answer != MessageBoxResult.OK) return;
         try
         {
             var client = await Auth.EnsureGatewayAsync();
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             // The first 50 exchange records from the server replace the local list entirely.
             var (rows, _) = await client.GetMyExchangesAsync(1, 50);
             _shopExchanges.Clear();
-            foreach (var ex in rows) _shopExchanges.Add(ex);
+            foreach (var exchange in rows) _shopExchanges.Add(exchange);
             ApplyExchangeFilterView(null);
 
             // 刷新一次完整账户信息
