@@ -319,7 +319,7 @@ public partial class MainWindow
         sb.AppendLine(Localization.UiStrings.enw() + w.Title + Localization.UiStrings.enx() + w.ActualWidth.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.ekl() + w.ActualHeight.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.enm() + w.Left.ToString(Localization.UiStrings.enl()) + Localization.UiStrings.enn() + w.Top.ToString(Localization.UiStrings.enl()));
         // The window's Content must be a Visual, or this cast throws.
         var dc = new DumpContext { Host = w, Text = sb };
-        DumpVisualTree((System.Windows.Media.Visual)((System.Windows.Controls.ContentControl)w).Content,1, ref dc);
+        DumpVisualTree((System.Windows.Media.Visual)w.Content,1, ref dc);
         // Files are written to the temp folder and overwrite the previous run's files.
         System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName), sb.ToString());
     }
@@ -424,7 +424,7 @@ public partial class MainWindow
     private void NodeDevicePick_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Only elements whose DataContext is a DeviceInfo switch the device.
-        if (sender is FrameworkElement fe && fe.DataContext is DeviceInfo d) SwitchPageDevice(d);
+        if (sender is FrameworkElement fe && fe.DataContext is DeviceInfo dev) SwitchPageDevice(dev);
     }
     #endregion
 
