@@ -54,9 +54,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>兑换结果提示。</summary>
-    private static void ShowExchangeToast(CastExchangeNotice n)
+    private static void ShowExchangeToast(CastExchangeNotice notice)
     {
-        string statusText = n.Status switch
+        string statusText = notice.Status switch
         {
             1 => Localization.UiStrings.hch(),
             2 => Localization.UiStrings.hci(),
@@ -64,14 +64,14 @@ public partial class MainWindow : Window
             4 => Localization.UiStrings.hmh(),
             _ => Localization.UiStrings.hmi(),
         };
-        string deliver = n.Status == 1 && !string.IsNullOrEmpty(n.DeliverText)
-            ? Localization.UiStrings.eqs() + n.DeliverText
+        string deliver = notice.Status == 1 && !string.IsNullOrEmpty(notice.DeliverText)
+            ? Localization.UiStrings.eqs() + notice.DeliverText
             : Localization.UiStrings.ecf();
-        string msg = string.IsNullOrEmpty(n.Msg) ? Localization.UiStrings.ecf() : Localization.UiStrings.eqs() + n.Msg;
+        string msg = string.IsNullOrEmpty(notice.Msg) ? Localization.UiStrings.ecf() : Localization.UiStrings.eqs() + notice.Msg;
 
         ToastService.Show(
-            $"{Localization.UiStrings.ewe()}{n.ItemName}{Localization.UiStrings.eft()}{statusText}{deliver}{msg}",
-            n.Status == 3 ? ToastType.Warn : ToastType.Info);
+            $"{Localization.UiStrings.ewe()}{notice.ItemName}{Localization.UiStrings.eft()}{statusText}{deliver}{msg}",
+            notice.Status == 3 ? ToastType.Warn : ToastType.Info);
     }
 
     /// <summary>提示警告后在后台刷新用户信息。</summary>
