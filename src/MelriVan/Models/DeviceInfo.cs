@@ -14,13 +14,13 @@ public partial class DeviceInfo : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private void Set<T>(ref T field, T value, string? also1 = null, string? also2 = null, [CallerMemberName] string name = "")
+    private void Set<T>(ref T field, T value, string? dependent1 = null, string? dependent2 = null, [CallerMemberName] string name = "")
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return;
         field = value;
         Raise(name);
-        if (also1 != null) Raise(also1);
-        if (also2 != null) Raise(also2);
+        if (dependent1 != null) Raise(dependent1);
+        if (dependent2 != null) Raise(dependent2);
     }
 
     private string _devicePath = "";
