@@ -156,12 +156,12 @@ public class A11yNode
         var parts = new List<string>();
         // Fragment order is fixed: id, text, desc, clz, pkg, bounds. Backslash and double quote
         // are escaped, so each value stays one string literal.
-        static string Q(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        if (!string.IsNullOrEmpty(ResourceId)) parts.Add($"id(\"{Q(ResourceId)}\")");
-        if (!string.IsNullOrEmpty(Text)) parts.Add($"text(\"{Q(Text)}\")");
-        if (!string.IsNullOrEmpty(ContentDesc)) parts.Add($"desc(\"{Q(ContentDesc)}\")");
-        if (!string.IsNullOrEmpty(Class)) parts.Add($"clz(\"{Q(Class)}\")");
-        if (!string.IsNullOrEmpty(Package)) parts.Add($"pkg(\"{Q(Package)}\")");
+        static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        if (!string.IsNullOrEmpty(ResourceId)) parts.Add($"id(\"{Escape(ResourceId)}\")");
+        if (!string.IsNullOrEmpty(Text)) parts.Add($"text(\"{Escape(Text)}\")");
+        if (!string.IsNullOrEmpty(ContentDesc)) parts.Add($"desc(\"{Escape(ContentDesc)}\")");
+        if (!string.IsNullOrEmpty(Class)) parts.Add($"clz(\"{Escape(Class)}\")");
+        if (!string.IsNullOrEmpty(Package)) parts.Add($"pkg(\"{Escape(Package)}\")");
         if (TryGetBounds(out int l, out int t, out int r, out int b))
             parts.Add($"bounds({l},{t},{r},{b})");
         return parts;
