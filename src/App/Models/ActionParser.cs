@@ -183,11 +183,11 @@ internal static class ActionParser
         // negative.
         var mods = new List<byte>(parts.Length - 1);
         // 前面的 parts 全部当修饰键解析
-        var foundMods = parts[..^1];
-        foreach (var p in foundMods)
+        var modParts = parts[..^1];
+        foreach (var p in modParts)
         {
-            var trim = p.Trim().ToLowerInvariant();
-            if (!TryParseModifier(trim, out var modUsage)) return UiStrings.fth() + trim; // unknown modifier
+            var modName = p.Trim().ToLowerInvariant();
+            if (!TryParseModifier(modName, out var modUsage)) return UiStrings.fth() + modName; // unknown modifier
             mods.Add(modUsage);
         }
         // 末尾尽量解析主用法（单字符走 CharMap 会自动拆 + 带 Shift），命名键走 TryParseSpecialKey 直接是主用法。
