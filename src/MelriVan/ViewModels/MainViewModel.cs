@@ -2398,8 +2398,8 @@ namespace MelriVan.ViewModels
         private ValueTuple<byte[], int, int>? TryRefeedKeyNal(VideoDecoder decoder, DeviceSession session,
             string devicePath, string why)
         {
-            if (!AllowKeyNalRefeed(_lastDecodeOutputMs.TryGetValue(devicePath, out var decMsOut),
-                    decMsOut, Environment.TickCount64))
+            if (!AllowKeyNalRefeed(_lastDecodeOutputMs.TryGetValue(devicePath, out var lastOutputMs),
+                    lastOutputMs, Environment.TickCount64))
                 return null;
             if (!_lastVideoKeyNal.TryGetValue(devicePath, out var key)) return null;
             _lastRefedKeyNal.TryGetValue(devicePath, out var refed);
