@@ -74,7 +74,7 @@ internal static class StreamStats
         Interlocked.Increment(ref _decodedFrames);
         // Stored in 100 ns ticks (10,000 per ms) so fractions survive summing; 2.5 ms adds 25,000.
         // A zero or negative time still counts the frame.
-        if (decodeMs > 0) Interlocked.Add(ref _decodeTicks, (long)(decodeMs * 10_000.0));
+        if (decodeMs > 0) Interlocked.Add(ref _decodeTicks, (long)(decodeMs * TimeSpan.TicksPerMillisecond));
 
         // Last writer wins, so the link type reflects the most recent frame.
         Volatile.Write(ref _linkType, isWireless ? LinkWireless : LinkUsb);
@@ -152,7 +152,7 @@ internal static class StreamStats
             RecvBytes:     Interlocked.Read(ref _recvBytes),
             DecodedFrames: Interlocked.Read(ref _decodedFrames),
             IdrRequests:   Interlocked.Read(ref _idrRequests),
-            DecodeMs:      Interlocked.Read(ref _decodeTicks) / 10_000,
+            DecodeMs:      Interlocked.Read(ref _decodeTicks) / TimeSpan.TicksPerMillisecond,
             DroppedFrames: Interlocked.Read(ref _droppedFrames),
             DecodeMode:    Volatile.Read(ref _decodeMode),
             LinkType:      Volatile.Read(ref _linkType));
