@@ -392,17 +392,17 @@ float4 PSMain(VSOut i) : SV_TARGET {
     private static void ReleaseResources(
         ID3D11Texture2D? yTex, ID3D11Texture2D? yStaging, ID3D11ShaderResourceView? srvY,
         ID3D11Texture2D? uvTex, ID3D11Texture2D? uvStaging, ID3D11ShaderResourceView? srvUV,
-        ID3D11Texture2D? bgraStaging, IDirect3DTexture9[]? oldD3d9Tex,
-        ID3D11Texture2D[]? oldRenderTargets, ID3D11RenderTargetView[]? oldRtvs)
+        ID3D11Texture2D? bgraStaging, IDirect3DTexture9[]? d3d9Tex,
+        ID3D11Texture2D[]? renderTargets, ID3D11RenderTargetView[]? rtvs)
     {
         srvY?.Dispose();
         srvUV?.Dispose();
         yTex?.Dispose(); yStaging?.Dispose();
         uvTex?.Dispose(); uvStaging?.Dispose();
         bgraStaging?.Dispose();
-        if (oldRtvs != null) foreach (var rtv in oldRtvs) rtv?.Dispose();
-        if (oldRenderTargets != null) foreach (var rt in oldRenderTargets) rt?.Dispose();
-        if (oldD3d9Tex != null) foreach (var tex in oldD3d9Tex) tex?.Dispose();
+        if (rtvs != null) foreach (var rtv in rtvs) rtv?.Dispose();
+        if (renderTargets != null) foreach (var rt in renderTargets) rt?.Dispose();
+        if (d3d9Tex != null) foreach (var tex in d3d9Tex) tex?.Dispose();
     }
 
     // 释放当前全部表面资源
@@ -680,18 +680,18 @@ float4 PSMain(VSOut i) : SV_TARGET {
     }
 
     /// <summary>
-    /// Copies surfH rows of surfW*4 bytes from a tightly packed source, in one copy when the mapped
+    /// Copies height rows of width*4 bytes from a tightly packed source, in one copy when the mapped
     /// pitch has no padding.
     /// </summary>
-    private static void CopyBgraToMapped(byte[] src, nint dst, int dstStride, int surfW, int surfH)
+    private static void CopyBgraToMapped(byte[] src, nint dst, int dstStride, int width, int height)
     {
-        int rowBytes = surfW * 4;
+        int rowBytes = width * 4;
         if (dstStride == rowBytes)
         {
-            Marshal.Copy(src, 0, dst, rowBytes * surfH);
+            Marshal.Copy(src, 0, dst, rowBytes * height);
             return;
         }
-        for (int row = 0; row < surfH; row++)
+        for (int row = 0; row < height; row++)
         {
             Marshal.Copy(src, row * rowBytes, IntPtr.Add(dst, row * dstStride), rowBytes);
         }
