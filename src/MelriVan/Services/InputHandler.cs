@@ -240,7 +240,7 @@ namespace MelriVan.Services
         }
 
         /// <summary>异步发送滚轮 Swipe，完成后检查是否有积压的增量 delta</summary>
-        void HandleScroll(DeviceSession session, Point pos, double d)
+        void HandleScroll(DeviceSession session, Point pos, double dist)
         {
             // Every exit path must reach FinishScroll. Otherwise _isScrolling stays true and every
             // later wheel event only piles up in the pending distance.
@@ -251,9 +251,9 @@ namespace MelriVan.Services
             }
 
             var (rx, ry) = _mapper.Normalize(pos.X, pos.Y);
-            // Clamping can shrink the swipe. At ry 0.95 with d 0.15 it ends at 1.0 and moves 0.05.
+            // Clamping can shrink the swipe. At ry 0.95 with dist 0.15 it ends at 1.0 and moves 0.05.
             // At ry 0.995 it moves 0.005, which is under 0.01 and is skipped.
-            double endY = Math.Clamp(ry + d, 0, 1);
+            double endY = Math.Clamp(ry + dist, 0, 1);
             if (Math.Abs(endY - ry) < 0.01)
             {
                 FinishScroll();
@@ -460,14 +460,14 @@ namespace MelriVan.Services
             string preview = text.Length > 20 ? text[..20] + "…" : text;
             FileLogger.LogInfo(FileLogger.Category.Input, $"文本输入：{preview}（{text.Length} 字符）");
 
-            BroadcastTextAsync(session, text);
+            SendTextAsync(session, text);
             // Raised once sending starts, before any ack, so it mirrors what was sent, not whether
             // it succeeded.
             OnImeEvent?.Invoke(text);
         }
 
         /// <summary>SendText 的真实实现 —— 下发文本并等设备应答（最多 2 秒），同时广播给合作节点。</summary>
-        async Task BroadcastTextAsync(DeviceSession session, string text)
+        async Task SendTextAsync(DeviceSession session, string text)
         {
             // Started before the peer broadcast so that the two run concurrently. The device is
             // given 2000 ms to answer.
