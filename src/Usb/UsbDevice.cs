@@ -173,18 +173,18 @@ internal sealed class UsbDevice : DeviceBase, IDisposable
         // Auto-detach is set before the first claim. The manual detach below covers a claim that
         // still fails while a kernel driver is active.
         LibUsb.libusb_set_auto_detach_kernel_driver(_usbHandle, 1);
-        int r = LibUsb.libusb_claim_interface(_usbHandle, 0);
-        if (r != 0)
+        int rc = LibUsb.libusb_claim_interface(_usbHandle, 0);
+        if (rc != 0)
         {
             // 接口被内核驱动占用时先分离再重新认领
             if (LibUsb.libusb_kernel_driver_active(_usbHandle, 0) == 1)
             {
                 LibUsb.libusb_detach_kernel_driver(_usbHandle, 0);
-                r = LibUsb.libusb_claim_interface(_usbHandle, 0);
+                rc = LibUsb.libusb_claim_interface(_usbHandle, 0);
             }
         }
         // ReleaseInterface also drops the (bus,addr) registration made when the device was opened.
-        if (r != 0) { log?.Invoke($"libusb_claim_interface(0) 返回 {r}"); LastFailReason = $"libusb_claim_interface(0) 返回 {r}"; ReleaseInterface(); return false; }  /* 释放句柄与 ctx */
+        if (rc != 0) { log?.Invoke($"libusb_claim_interface(0) 返回 {rc}"); LastFailReason = $"libusb_claim_interface(0) 返回 {rc}"; ReleaseInterface(); return false; }  /* 释放句柄与 ctx */
 
         _interfaceClaimed = true;
         log?.Invoke($"libusb 辅助 VID:PID={_vid:X4}:{_pid:X4}");
