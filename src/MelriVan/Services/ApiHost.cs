@@ -192,8 +192,8 @@ public sealed class ApiHost : IDisposable
             case "/active":
                 return (200, new { device = _deps.ActivePath() });
             case "/encode" when post:
-                var (w0, h0, f0, b0) = _deps.GetEncode();
-                _deps.SetEncode(Int(body, "width", w0), Int(body, "height", h0), Int(body, "fps", f0), Int(body, "bitrate", b0),
+                var (curW, curH, curFps, curBitrate) = _deps.GetEncode();
+                _deps.SetEncode(Int(body, "width", curW), Int(body, "height", curH), Int(body, "fps", curFps), Int(body, "bitrate", curBitrate),
                     body.ValueKind == JsonValueKind.Object && body.TryGetProperty("codec", out var c) ? c.GetString() : null);
                 return (200, new { ok = true });
             case "/encode":
