@@ -14,7 +14,7 @@ public partial class PasswordRecoveryWindow : Window
 
     private readonly AuthManager _auth;
     private readonly bool _isChangeMode;
-    private bool _submitting;
+    private bool _busy;
     private DispatcherTimer? _smsTimer;
     private int _smsCountdown;
 
@@ -36,7 +36,7 @@ public partial class PasswordRecoveryWindow : Window
         PreviewKeyDown += (_, e) =>
         {
             // Enter submits from any field, but is ignored while a request is in flight.
-            if (e.Key == System.Windows.Input.Key.Enter && !_submitting)
+            if (e.Key == System.Windows.Input.Key.Enter && !_busy)
             {
                 e.Handled = true;
                 BtnSubmit_Click(this, e);
@@ -80,7 +80,7 @@ public partial class PasswordRecoveryWindow : Window
     private async void BtnSendSms_Click(object sender, RoutedEventArgs e)
     {
         // A non-null timer means a countdown is running, so resends are blocked until it ends.
-        if (_submitting || _smsTimer != null) return;
+        if (_busy || _smsTimer != null) return;
 
         var phone = PhoneBox.Text.Trim();
         if (!RegisterWindow.IsValidCnMobile(phone))
@@ -135,13 +135,13 @@ public partial class PasswordRecoveryWindow : Window
         {
             // The captcha path clears busy before its dialog and may return while idle, so reset
             // only if still busy.
-            if (_submitting) SetBusy(false);
+            if (_busy) SetBusy(false);
         }
     }
 
     private async void BtnSubmit_Click(object sender, RoutedEventArgs e)
     {
-        if (_submitting) return;
+        if (_busy) return;
 
         var newPwd = NewPasswordBox.Password;
         var confirm = ConfirmPasswordBox.Password;
@@ -265,14 +265,14 @@ public partial class PasswordRecoveryWindow : Window
         }
         else
         {
-            BtnSendSms.IsEnabled = !_submitting;
+            BtnSendSms.IsEnabled = !_busy;
             BtnSendSms.Content = /*获取验证码*/"获取验证码";
         }
     }
 
     private void SetBusy(bool busy, string status = "")
     {
-        _submitting = busy;
+        _busy = busy;
         PhoneBox.IsEnabled = !busy;
         SmsCodeBox.IsEnabled = !busy;
         OldPasswordBox.IsEnabled = !busy;
