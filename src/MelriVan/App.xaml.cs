@@ -69,11 +69,11 @@ public partial class App : System.Windows.Application
             // ignored. A --pid value that fails to parse leaves the pid at 0 (no wait).
             for (int i = 2; i + 1 < args.Length; ++i)
             {
-                var a = args[i];
-                if (a == "--url") url = args[++i];
-                else if (a == "--file") fileName = args[++i];
-                else if (a == "--md5") md5 = args[++i];
-                else if (a == "--pid") _ = int.TryParse(args[++i], out parentPid);
+                var arg = args[i];
+                if (arg == "--url") url = args[++i];
+                else if (arg == "--file") fileName = args[++i];
+                else if (arg == "--md5") md5 = args[++i];
+                else if (arg == "--pid") _ = int.TryParse(args[++i], out parentPid);
             }
             // Without --url the helper exits with code 1 before any window is created.
             if (string.IsNullOrEmpty(url))
