@@ -515,7 +515,7 @@ public sealed class CastLotteryInfo
         // A missing "sectors" key passes a default JsonElement, whose ValueKind is Undefined.
         // ParseSectorList then takes the non-array path and returns an empty list, so Sectors is
         // never null and no exception is raised.
-        info.Sectors = ParseSectorList(e.TryGetProperty("sectors", out var a) ? a : default);
+        info.Sectors = ParseSectorList(e.TryGetProperty("sectors", out var sectors) ? sectors : default);
         // Sectors keeps the server's order. A draw result's SectorIndex is only meaningful against
         // this same order, so sorting or filtering the list would misplace the wheel.
         return info;
